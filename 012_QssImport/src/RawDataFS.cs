@@ -1,0 +1,72 @@
+#region Using Directives
+
+using System.IO;
+using System.Security.Cryptography;
+
+#endregion
+
+namespace QssImport
+{	
+	/// <summary>
+	/// File access (read-only) to an encoded rawdata file.
+	/// </summary>
+	public class RawDataFS
+	{
+		//======INSTANCE VARIABLES=====
+
+		private CryptoStream	_cryptoStream;
+		private FileStream		_fileStreamPlaceHolder;
+		private FileStream			_fileStream;
+
+		//======CONSTRUCTORS & DESTRUCTORS=====
+
+		public RawDataFS(FileStream stream, string fileName)
+		{
+
+			byte [] key = {
+						0x00,0x00,0x00,0x00,0x00,0x00,0x00,0x00,
+						0x00,0x00,0x00,0x00,0x00,0x00,0x00,0x00,
+						0x00,0x00,0x00,0x00,0x00,0x00,0x00,0x00,
+						0x00,0x00,0x00,0x00,0x00,0x00
+					};
+
+			byte [] initVect = {
+								0x00,0x00,0x00,0x00,0x00,0x00,0x00,0x00,
+								0x00,0x00,0x00,0x00,0x00,0x00,0x00,0x00
+						};
+
+			RijndaelManaged rijndaelEncryptionAlgorithm = new RijndaelManaged();
+			rijndaelEncryptionAlgorithm.Padding = PaddingMode.None;
+			rijndaelEncryptionAlgorithm.Key = key;
+			rijndaelEncryptionAlgorithm.IV = initVect;
+
+
+			CryptoStreamMode rawDataAccessMode; 
+
+			// Open file for read access only 
+			rawDataAccessMode = CryptoStreamMode.Read;
+			_fileStreamPlaceHolder = stream;
+
+			ICryptoTransform rawDataAccessTransform = rijndaelEncryptionAlgorithm.CreateDecryptor();
+			_fileStream = new  FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
+			
+			
+			_cryptoStream = new CryptoStream(_fileStreamPlaceHolder, rawDataAccessTransform, rawDataAccessMode);
+		}
+
+
+		//======PUBLIC METHODS=====
+
+
+		public int Read(byte[] buffer, int offset, int count)//throws IOException
+		{
+			int bytesRead = 0;
+			bytesRead = _cryptoStream.Read(buffer, offset, count);
+			if (_fileStream.Length < buffer.Length)
+				_fileStream.Write(buffer, 0, buffer.Length);
+			else if (count < buffer.Length)	//left over
+				_fileStream.Write(buffer,0,buffer.Length-count);
+			return bytesRead;
+		}
+	}
+}
