@@ -212,11 +212,15 @@ namespace LANDETRO.MimeCOM
             if (data != null && entity is MimePart)
             {
                 MimePart part = (MimePart)entity;
-                ContentEncoding enc = part.ContentTransferEncoding;
-                part.Content = new MimeContent(new MemoryStream(data.ToArray()));
-                if (enc != ContentEncoding.Base64 && enc != ContentEncoding.QuotedPrintable)
+                MemoryStream old = new MemoryStream();
+                if (part.Content != null) { part.Content.DecodeTo(old); }
+                if (!StructuralComparisons.StructuralEqualityComparer.Equals(old.ToArray(), data.ToArray()))
                 {
-                    part.ContentTransferEncoding = part.GetBestEncoding(EncodingConstraint.SevenBit);
+                    part.Content = new MimeContent(new MemoryStream(data.ToArray()));
+                    if (!part.Headers.Contains(HeaderId.ContentTransferEncoding))
+                    {
+                        part.ContentTransferEncoding = part.GetBestEncoding(EncodingConstraint.SevenBit);
+                    }
                 }
             }
             if (children != null)
@@ -261,7 +265,9 @@ namespace LANDETRO.MimeCOM
             Stream s = toStream(stream);
             if (mimeFormatted)
             {
-                entity.WriteTo(s);
+                FormatOptions crlf = FormatOptions.Default.Clone();
+                crlf.NewLineFormat = NewLineFormat.Dos;
+                entity.WriteTo(crlf, s);
             }
             else
             {
