@@ -1,0 +1,36 @@
+using System;
+using System.Collections;
+using System.Configuration;
+using System.Diagnostics;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
+using System.Runtime.Serialization.Formatters;
+using System.Threading;
+using SelraNix.ML.CS;
+
+namespace SelraNix.ML.SVC.Attendant
+{
+	/// <summary>
+	/// The back-end service: publishes the product's remoting objects on tcp://localhost:8013/ and runs until stopped.
+	/// </summary>
+	class Program
+	{
+		static void Main(string[] args)
+		{
+			string port = ConfigurationManager.AppSettings["Port"];
+
+			BinaryServerFormatterSinkProvider provider = new BinaryServerFormatterSinkProvider();
+			provider.TypeFilterLevel = TypeFilterLevel.Full;
+			Hashtable props = new Hashtable();
+			props["port"] = Convert.ToInt32(port == null ? "8013" : port);
+			ChannelServices.RegisterChannel(new TcpChannel(props, new BinaryClientFormatterSinkProvider(), provider), false);
+
+			RemotingServices.Marshal(new ConfigurationService(), "ConfigurationServices", typeof(ConfigurationService));
+
+			Trace.WriteLine("Attendant: listening on port " + props["port"], "Attendant");
+			Console.WriteLine("Attendant: listening on port " + props["port"] + "; Ctrl+C stops it.");
+			Thread.Sleep(Timeout.Infinite);
+		}
+	}
+}
