@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Data;
 using SelraNix.ML.QSS.DAL.QuarFilters;
-using SelraNix.ML.QSS.Server.Base;
-using SelraNix.ML.QSS.Base;
 
 namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 {

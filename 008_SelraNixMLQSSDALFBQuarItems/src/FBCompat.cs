@@ -41,7 +41,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
       FbStatistical fbstatistics = new FbStatistical();
       fbstatistics.ConnectionString = connectionStringBuilder.ToString();
       fbstatistics.Options = FbStatisticalFlags.DataPages;
-      fbstatistics.ServiceOutput += new ServiceOutputEventHandler(fbstatistics_ServiceOutput);
+      fbstatistics.ServiceOutput += new EventHandler<ServiceOutputEventArgs>(fbstatistics_ServiceOutput);
       fbstatistics.Execute();
       string stats = dbstatistics.ToString();
       // Without the message file the statistics text cannot be parsed, so compaction is skipped.
@@ -95,7 +95,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
           fbbak.BackupFiles.Add(new FbBackupFile(this.dbfilepath + ".bak", 2048));
           fbbak.Options = FbBackupFlags.IgnoreLimbo | FbBackupFlags.NonTransportable;
           fbbak.Verbose = true;
-          fbbak.ServiceOutput += new ServiceOutputEventHandler(fbbak_ServiceOutput);
+          fbbak.ServiceOutput += new EventHandler<ServiceOutputEventArgs>(fbbak_ServiceOutput);
           fbbak.Execute();
           mcx.logDebugInfo("FBCompat...Backup OK");
         }
@@ -126,7 +126,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
       fbres.BackupFiles.Add(new FbBackupFile(this.dbfilepath + ".bak", 2048));
       fbres.Options = FbRestoreFlags.NoValidity | FbRestoreFlags.Replace | FbRestoreFlags.Create;
       fbres.Verbose = true;
-      fbres.ServiceOutput += new ServiceOutputEventHandler(fbres_ServiceOutput);
+      fbres.ServiceOutput += new EventHandler<ServiceOutputEventArgs>(fbres_ServiceOutput);
       fbres.Execute();
       mcx.logDebugInfo("FBCompat...Restore OK");
       // Drops pooled connections that still point at the file from before the restore.

@@ -7,7 +7,6 @@ using SelraNix.ML.QSS.SrcIDPlugins;
 using SelraNix.ML.QSS.DAL;
 using SelraNix.ML.QSS.DAL.QuarItems;
 using FirebirdSql.Data.FirebirdClient;
-using SelraNix.ML.QSS.Base;
 
 using LANDETRO.Common.ModuleContext;
 

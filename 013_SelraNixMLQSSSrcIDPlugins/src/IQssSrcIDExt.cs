@@ -1,9 +1,7 @@
 using System.IO;
 using System.Data;
 using System.Collections;
-using MEC.TicketManager.Base;
 using LANDETRO.Common.ModuleContext;
-using SelraNix.ML.QSS.Base;
 
 namespace SelraNix.ML.QSS.SrcIDPlugins
 {

@@ -1,0 +1,51 @@
+namespace SelraNix.ML.QSS
+{
+	public enum FILTEROPERATORS
+	{
+		FILTERFIELD_EQ = 0,
+		FILTERFIELD_GT = 1,
+		FILTERFIELD_GOE = 2,
+		FILTERFIELD_LT = 3,
+		FILTERFIELD_LOE = 4,
+		FILTERFIELD_STARTS_W = 5,
+		FILTERFIELD_UNIQUE = 6,
+
+		COMPARE_OPERATOR_LIKE = FILTERFIELD_EQ,
+		COMPARE_OPERATOR_GREATEROREQUAL = FILTERFIELD_GOE,
+		COMPARE_OPERATOR_LESSOREQUAL = FILTERFIELD_LOE
+	}
+
+	public enum EXPRESSIONOPERATORS
+	{
+		AND = 0,
+		OR = 1,
+		LOGICALOPERATOR_AND = AND,
+		LOGICALOPERATOR_OR = OR
+	}
+
+	public enum SORTDIRECTION
+	{
+		ASCENDING = 0,
+		DESCENDING = 1,
+		SD_ASC = ASCENDING,
+		SD_DESC = DESCENDING
+	}
+
+	/// <summary>
+	/// PropertyType of a filter field in the store's filterfields XML (4 there is time).
+	/// </summary>
+	public enum FILTERTYPES
+	{
+		INT = 0,
+		STRING = 1,
+		DATETIME = 2
+	}
+
+	public enum QSSFILTERSMASK : ulong
+	{
+		qssLOAD_ALL = 0x1,
+		qssLOAD_SYSTEM = 0x2,
+		qssLOAD_AUTOPURGE_ENABLED = 0x4,
+		qssLOAD_RSS_ENABLED = 0x8
+	}
+}
