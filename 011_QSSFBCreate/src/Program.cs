@@ -43,7 +43,7 @@ namespace QSSFBCreate
       }
       catch
       {
-        AllocConsole();
+        try { AllocConsole(); } catch {}
       }
 
       if (args == null || args.Length == 0)

@@ -1,0 +1,3 @@
+/* Items database schema step 10 to 11. */
+UPDATE quaritemstoreinfo SET schemaversion = 11
+/*end*/
