@@ -8,15 +8,29 @@ using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Serialization.Formatters;
 using System.Threading;
 using SelraNix.ML.CS;
+using SelraNix.ML.QSS.Server;
+using MEC.NotificationServices;
 
 namespace SelraNix.ML.SVC.Attendant
 {
 	/// <summary>
 	/// The back-end service: publishes the product's remoting objects on tcp://localhost:8013/ and runs until stopped.
 	/// </summary>
-	class Program
+	public class Program
 	{
 		static void Main(string[] args)
+		{
+			Hashtable props = Start();
+
+			Trace.WriteLine("Attendant: listening on port " + props["port"], "Attendant");
+			Console.WriteLine("Attendant: listening on port " + props["port"] + "; Ctrl+C stops it.");
+			Thread.Sleep(Timeout.Infinite);
+		}
+
+		/// <summary>
+		/// Opens the quarantine store and publishes the services; the examples start it the same way.
+		/// </summary>
+		public static Hashtable Start()
 		{
 			string port = ConfigurationManager.AppSettings["Port"];
 
@@ -27,10 +41,10 @@ namespace SelraNix.ML.SVC.Attendant
 			ChannelServices.RegisterChannel(new TcpChannel(props, new BinaryClientFormatterSinkProvider(), provider), false);
 
 			RemotingServices.Marshal(new ConfigurationService(), "ConfigurationServices", typeof(ConfigurationService));
-
-			Trace.WriteLine("Attendant: listening on port " + props["port"], "Attendant");
-			Console.WriteLine("Attendant: listening on port " + props["port"] + "; Ctrl+C stops it.");
-			Thread.Sleep(Timeout.Infinite);
+			RemotingServices.Marshal(new NotificationServices(), "NotificationServices", typeof(NotificationServices));
+			props["store"] = new QuarantineStore();
+			RemotingServices.Marshal((QuarantineStore)props["store"], "QuarantineStore", typeof(QuarantineStore));
+			return props;
 		}
 	}
 }

@@ -812,7 +812,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
 
                     String path = qssCore.QssDiscardQueueManager.RawDataDir;
                     String itmFilename = tempItemId + ".itm";
-                    String partPath = path + "\\" + itmFilename;
+                    String partPath = Path.Combine(path, itmFilename);
 
                     // Get data from raw-data-dal
                     getItemRawData(qssCore, itemId, out rawData);
@@ -916,7 +916,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                             partFilename += ".prt";
 
                             String extPartPath = path;
-                            extPartPath += "\\";
+                            extPartPath += Path.DirectorySeparatorChar;
                             extPartPath += partFilename;
 
                             UCOMIStream comStream = (UCOMIStream)(partEntity.GetData());
@@ -1404,7 +1404,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     XslTransform xformDocument = new XslTransform();
                     // The notice template is loaded from the SuitePath app setting. A missing
                     // setting or template throws, and the release fails through the strip catch.
-                    xformDocument.Load(transformPath + "\\Templates\\sapprovereport\\html.txt");
+                    xformDocument.Load(Path.Combine(transformPath, "Templates", "sapprovereport", "html.txt"));
                     XmlTextWriter xmlWriter = new XmlTextWriter(bodyPartCStream, encoding);
                     xformDocument.Transform(xmlDocument, null, xmlWriter, null);
                     xmlWriter.Flush();
@@ -1562,7 +1562,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             String xsend = "x-sender:";
             String xrecv = "x-receiver:";
             String xend = "x-landetro-smtp: end";
-            String endl = System.Environment.NewLine;
+            String endl = "\r\n";
 
             // Make ASCII encoder
             ASCIIEncoding encoder = new ASCIIEncoding();
@@ -1782,7 +1782,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             // FILENAME
             path = qssCore.QssDiscardQueueManager.RawDataDir;
             tempFilename = System.Guid.NewGuid().ToString() + ".tmp";
-            tempStreamItm = path + "\\" + tempFilename;
+            tempStreamItm = Path.Combine(path, tempFilename);
 
             // Get raw-data
             Stream rawData;
@@ -1886,8 +1886,8 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             ASCIIEncoding ae = new ASCIIEncoding();
             // The replacement header names are written over the original bytes in place, so each
             // pair must have equal length. "Message-ID:" and "X-OldMsgId:" are both 11 bytes,
-            // "Received:" and "x-landetro-rh:" are both 9, the two ticket names are both 15, and the
-            // two internal-email names are both 20. A longer replacement would overwrite the
+            // "Received:" and "x-old-rh:" are both 9, the two ticket names are both 20, and the
+            // two internal-email names are both 25. A longer replacement would overwrite the
             // following header text.
             Byte[] xOldMsgId = new Byte["X-OldMsgId:".Length];
             ae.GetBytes("X-OldMsgId:", 0, "X-OldMsgId:".Length, xOldMsgId, 0);
@@ -1900,13 +1900,13 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             Byte[] receivedSplitter = new Byte["\nReceived:".Length];
 
             Byte[] xoldTktID = new Byte["X-LANDETRO-METKTSID:".Length];
-            ae.GetBytes("X-OLD-METKTSID:", 0, "X-OLD-METKTSID:".Length, xoldTktID, 0);
+            ae.GetBytes("X-LANDETRO-OLDTKTID:", 0, "X-LANDETRO-OLDTKTID:".Length, xoldTktID, 0);
             Byte[] xoldTktSIG = new Byte["X-LANDETRO-METKTSIG:".Length];
-            ae.GetBytes("X-OLD-METKTSIG:", 0, "X-OLD-METKTSIG:".Length, xoldTktSIG, 0);
+            ae.GetBytes("X-LANDETRO-OLDTKSIG:", 0, "X-LANDETRO-OLDTKSIG:".Length, xoldTktSIG, 0);
             Byte[] xoldInternalEml = new Byte["X-LANDETRO-InternalEmail:".Length];
-            ae.GetBytes("X-OLD-InternalEmail:", 0, "X-OLD-InternalEmail:".Length, xoldInternalEml, 0);
+            ae.GetBytes("X-LANDETRO-OldInternlEml:", 0, "X-LANDETRO-OldInternlEml:".Length, xoldInternalEml, 0);
             Byte[] xoldReceived = new Byte["Received:".Length];
-            ae.GetBytes("x-landetro-rh:", 0, "x-landetro-rh:".Length, xoldReceived, 0);
+            ae.GetBytes("x-old-rh:", 0, "x-old-rh:".Length, xoldReceived, 0);
 
             Byte[] eoh = new Byte["\n\r\n".Length];
 
@@ -2310,7 +2310,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 Hashtable itemPartPropsHashTable = null;
                 try
                 {
-                    manageItem.getItemPartProps(itemId, i, ref itemPartPropsHashTable);
+                    result = manageItem.getItemPartProps(itemId, i, ref itemPartPropsHashTable);
                 }
                 catch (Exception x)
                 {
@@ -2352,7 +2352,6 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 }
 
 
-                filename = filename.Replace("&", "&amp;").Replace("\"", "&quot;").Replace("'", "&apos;");
                 mcx.logDebugInfo("QuarManageItemImpl::sendDeleteNotification..filename" + filename);
 
                 strbuilder.Append("<part>");

@@ -103,6 +103,12 @@ namespace SelraNix.ML.QSS
 	/// </summary>
 	public interface IQssCoreCtx
 	{
+		IQssDirectoryServices QssDirectoryServices { get; }
+		IItemsDal ItemsDal { get; }
+		Server.RawDataDal RawDataDal { get; }
+		Server.QssDiscardQueueManager QssDiscardQueueManager { get; }
+		Server.QssContextManager QssContextManager { get; }
+		MEC.TicketManager.Base.QuarTicketManager QuarTicketManager { get; }
 	}
 
 	/// <summary>
@@ -110,6 +116,9 @@ namespace SelraNix.ML.QSS
 	/// </summary>
 	public interface IQuarManageItemBase
 	{
+		QSSRESULT getItemProps(string itemId, out Hashtable itemProps);
+		QSSRESULT getItemPartProps(string itemId, int partIndex, ref Hashtable itemPartProps);
+		QSSRESULT discardItem(string itemId);
 	}
 
 	/// <summary>
