@@ -3,7 +3,6 @@ using LANDETRO.Common.AutoUpdate;
 using SelraNix.ML.RCRemoting;
 using System.Runtime.InteropServices;
 using System.Text;
-using GFD;
 using System.Diagnostics;
 
 namespace SelraNix.AutoUpdate

@@ -180,7 +180,7 @@ namespace SelraNix.AutoUpdate
             {
                 _notify(parm, "aunewfilesavail");
             }
-            else if ((DOWNLOADFINALSTATE)parm[AUPROPERTY.DOWNLOADFINALSTATE] == DOWNLOADFINALSTATE.UPDATEERROR)
+            else if ((UPDATEFINALSTATE)parm[AUPROPERTY.UPDATEFINALSTATE] == UPDATEFINALSTATE.UPDATEERROR)
             {
                 if (parm[AUPROPERTY.UPDATEFINALSTATEERROR] != null)
                     parm[AUNOTIFYPROPERTY.UPDATERERRORMESSAGE] = parm[AUPROPERTY.UPDATEFINALSTATEERROR];

@@ -11,16 +11,14 @@ namespace SelraNix.AutoUpdate
 	{
 		private const string CATEGORY = "AutoUpdate";
 
-		[DllImport("propbag.dll")]
-		private static extern int CreatePropertyHolder(out IPropertyBag bag);
+		private static int CreatePropertyHolder(out IPropertyBag bag) { bag = new PropertyHolder(); return 0; }
 
-		[DllImport("kernel32.dll")]
-		private static extern UInt32 GetPrivateProfileInt(
+		private static UInt32 GetPrivateProfileInt(
 			string lpAppName,
 			string lpKeyName,
 			Int32 nDefault,
 			string lpFileName
-			);
+			) => Kernel32.PrivateProfile.GetPrivateProfileInt(lpAppName, lpKeyName, nDefault, lpFileName);
 
 		public AuUpdate()
 		{

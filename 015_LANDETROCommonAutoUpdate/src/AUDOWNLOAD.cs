@@ -26,14 +26,12 @@ namespace LANDETRO.Common.AutoUpdate
 		private IAUPlugin m_AuDiff = null;
 		private const string CATEGORY = "autoupdate";
 		
-		[DllImport("kernel32.dll")]
-		private static extern uint GetPrivateProfileString(string lpAppName, 
+		private static uint GetPrivateProfileString(string lpAppName, 
 			string lpKeyName, string lpDefault, StringBuilder lpReturnedString,
-			uint nSize, string lpFileName);
+			uint nSize, string lpFileName) => (uint)Kernel32.PrivateProfile.GetPrivateProfileString(lpAppName, lpKeyName, lpDefault, lpReturnedString, (int)nSize, lpFileName);
 
-		[DllImport("kernel32.dll")]
-		private static extern uint GetPrivateProfileInt(string lpAppName, 
-			string lpKeyName, int nDefault, string lpFileName);
+		private static uint GetPrivateProfileInt(string lpAppName, 
+			string lpKeyName, int nDefault, string lpFileName) => Kernel32.PrivateProfile.GetPrivateProfileInt(lpAppName, lpKeyName, nDefault, lpFileName);
 
 		public AuDownload()
 		{
@@ -220,14 +218,14 @@ namespace LANDETRO.Common.AutoUpdate
 					if (context.local_version.version == context.remote_version.version)
 					{
 						context.parm["DOWNLOADFINALSTATE"] = DOWNLOADFINALSTATE.DOWNLOADFINALSTATE_CURRENT;
-						context.parm["UPDATEFINALSTATEERROR"] =
+						context.parm["DOWNLOADFINALSTATEERROR"] =
 							"";
 
 						return true;
 					}
 					// update server has a new version
 					context.parm["DOWNLOADFINALSTATE"] = DOWNLOADFINALSTATE.DOWNLOADFINALSTATE_NEWER;
-					context.parm["UPDATEFINALSTATEERROR"] =
+					context.parm["DOWNLOADFINALSTATEERROR"] =
 						"";
 
 					File.Delete(context.local_version_file_checked);
@@ -266,7 +264,7 @@ namespace LANDETRO.Common.AutoUpdate
 					Trace.WriteLine("local and remote versions are identical",
 						CATEGORY);
 					context.parm["DOWNLOADFINALSTATE"] = DOWNLOADFINALSTATE.DOWNLOADFINALSTATE_CURRENT;
-					context.parm["UPDATEFINALSTATEERROR"] =
+					context.parm["DOWNLOADFINALSTATEERROR"] =
 						"";
 
 					return true;
@@ -285,7 +283,7 @@ namespace LANDETRO.Common.AutoUpdate
 					else
 					{
 						context.parm["DOWNLOADFINALSTATE"] = DOWNLOADFINALSTATE.DOWNLOADFINALSTATE_CURRENT;
-						context.parm["UPDATEFINALSTATEERROR"] =
+						context.parm["DOWNLOADFINALSTATEERROR"] =
 							"";
 
 						return true;
@@ -684,8 +682,7 @@ namespace LANDETRO.Common.AutoUpdate
 			Trace.WriteLine("AuDownload::read_plugins_config()", CATEGORY);
 
 			try	{
-				string filename = Process.GetCurrentProcess().
-					MainModule.FileName + ".plugins.xml";
+				string filename = new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath + ".plugins.xml";
 					
 				StreamReader pluginreader = new StreamReader(filename);
 
@@ -898,8 +895,10 @@ namespace LANDETRO.Common.AutoUpdate
 
 
 				Trace.WriteLine("Starting async request", CATEGORY);
+				context.allDone.Reset();
 				request.BeginGetRequestStream(
 					new AsyncCallback (ReadCallback), myRequestState);
+				context.allDone.WaitOne();
 
 				Trace.WriteLine("async request started, getting response", CATEGORY);
 
@@ -1038,8 +1037,6 @@ namespace LANDETRO.Common.AutoUpdate
 							return false;
 						}
 					}
-
-					context.allDone.WaitOne();
 
 					response.Close();
 
