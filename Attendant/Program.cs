@@ -10,6 +10,8 @@ using System.Threading;
 using SelraNix.ML.CS;
 using SelraNix.ML.QSS.Server;
 using MEC.NotificationServices;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace SelraNix.ML.SVC.Attendant
 {
@@ -24,7 +26,10 @@ namespace SelraNix.ML.SVC.Attendant
 
 			Trace.WriteLine("Attendant: listening on port " + props["port"], "Attendant");
 			Console.WriteLine("Attendant: listening on port " + props["port"] + "; Ctrl+C stops it.");
-			Thread.Sleep(Timeout.Infinite);
+			// the embedded Firebird engine takes SIGINT and SIGTERM for itself: wait for them here
+			UnixSignal.WaitAny(new UnixSignal[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
+			((QuarantineStore)props["store"]).close();
+			Trace.WriteLine("Attendant: stopped", "Attendant");
 		}
 
 		/// <summary>

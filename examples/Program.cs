@@ -17,8 +17,11 @@ namespace Examples
 			{
 				case "autoupdate":
 					return AutoUpdateService.Run(rest);
+				case "quarantine":
+					return QuarantineConsole.Run(rest);
 				default:
 					Console.WriteLine("usage: Examples.exe autoupdate [licence key]   one cycle of the auto-update service");
+					Console.WriteLine("       Examples.exe quarantine <service .config> <operation> <item id> [part index]   one quarantine-console operation on a stored item");
 					return 2;
 			}
 		}

@@ -994,7 +994,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 			FbParameter pSubject = new FbParameter( "@itemsubject", FbDbType.VarChar, 5000, "itemsubject");
 			pSubject.Charset = FbCharset.UnicodeFss;
 			cmd.Parameters.Add(pSubject);
-			FbParameter pThreatReport = new FbParameter( "@itemthreatreport", FbDbType.Binary, 80, "itemthreatreport");
+			FbParameter pThreatReport = new FbParameter( "@itemthreatreport", FbDbType.Binary, 0, "itemthreatreport");
 			cmd.Parameters.Add(pThreatReport);
 			cmd.Parameters.Add(new FbParameter( "@itemtopthreatparentpluginid", FbDbType.Integer, 0, "itemtopthreatparentpluginid"   ));
 			cmd.Parameters.Add(new FbParameter( "@itemtopthreatpluginid", FbDbType.Integer, 0, "itemtopthreatpluginid"   ));

@@ -1401,7 +1401,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 
         /// <summary>
         /// Returns an empty string, never null, when the query fails or no file name is stored.
-        /// Otherwise the path is &lt;store&gt;\rawdata\&lt;filename&gt;, using the same store path
+        /// Otherwise the path is &lt;store&gt;\RawData\&lt;filename&gt;, using the same store path
         /// fallback as initialisation.
         /// </summary>
         public String getFullFilename(String itemid)
@@ -1435,7 +1435,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
             if (sQuarStorePath == null) {
                 sQuarStorePath = System.IO.Path.Combine(sProductPath, "QuarStoreFB");
             }
-            String sFilePath = System.IO.Path.Combine(sQuarStorePath, "rawdata") + System.IO.Path.DirectorySeparatorChar;
+            String sFilePath = System.IO.Path.Combine(sQuarStorePath, "RawData") + System.IO.Path.DirectorySeparatorChar;
             return System.IO.Path.Combine(sFilePath, filename.ToString());
 	     }
 

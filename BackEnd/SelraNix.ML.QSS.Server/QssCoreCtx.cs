@@ -130,6 +130,15 @@ namespace SelraNix.ML.QSS.Server
 				m_vparts.Add(new string[] { id, Path.Combine(m_rawDataDir, fileName) });
 		}
 
+		/// <summary>At shutdown no stream is open any more: the queue is worked without leases.</summary>
+		public void close()
+		{
+			m_timer.Dispose();
+			lock (this)
+				m_leases.Clear();
+			processDiscardQueue();
+		}
+
 		/// <summary>Moves an item to the discard queue and works the queue.</summary>
 		public QSSRESULT discardItem(string itemId)
 		{

@@ -77,6 +77,7 @@ namespace SelraNix.ML.QSS.Server
 
 		public void close()
 		{
+			m_ctx.QssDiscardQueueManager.close();
 			m_plugins.uninitPlugins();
 			m_filters.uninitDalQuarFilters();
 			m_itemsDal.uninitQssDal();
