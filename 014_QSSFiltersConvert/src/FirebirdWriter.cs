@@ -38,9 +38,9 @@ namespace QSSFiltersConvert
 					// statements on the same connection.
 					cmd.CommandText = "SELECT count(fltid) FROM quarfilterprops WHERE fltid=@fltid";
 					cmd.Parameters.AddWithValue("@fltid", filter["fltid"]);
-					// COUNT always returns one row, so the cast to int gets a number even when
+					// COUNT always returns one row, so the conversion to int gets a number even when
 					// there is no match.
-					int cnt = (int)cmd.ExecuteScalar();
+					int cnt = Convert.ToInt32(cmd.ExecuteScalar());
 					if (cnt <= 0)
 					{
                         //
@@ -113,7 +113,7 @@ namespace QSSFiltersConvert
 					// This is the same skip-if-present rule used for filters, keyed on tick_id.
 					cmd.CommandText = "SELECT count(tick_id) FROM quarticketmanager WHERE tick_id=@tick_id";
 					cmd.Parameters.AddWithValue("@tick_id", ticket["tick_id"]);
-					int cnt = (int)cmd.ExecuteScalar();
+					int cnt = Convert.ToInt32(cmd.ExecuteScalar());
 					if (cnt <= 0)
 					{
                         //

@@ -80,7 +80,7 @@ namespace QSSFiltersConvert
 				{
 					debug("Filters To Firebird");
 
-					string			firebirdDatabase = Path.Combine(newQuarStore, @"Filters\QSS2FILTERS.FDB");
+					string			firebirdDatabase = Path.Combine(newQuarStore, "Filters", "qss2filters.fdb");
 					// ServerType=1 selects the embedded Firebird server, so the database file is
 					// opened directly by path.
 					string			firebirdCon = "Database=" + firebirdDatabase + ";User=SA;Password=PASSWORD_PLACEHOLDER;Dialect=3;ServerType=1;";
@@ -119,7 +119,7 @@ namespace QSSFiltersConvert
 					{
 						debug("Tickets To Firebird");
 
-						string			firebirdDatabase = Path.Combine(newQuarStore, @"TicketMan\QSS2TICKMAN.FDB");
+						string			firebirdDatabase = Path.Combine(newQuarStore, "TicketMan", "qss2tickman.fdb");
 						string			firebirdCon = "Database=" + firebirdDatabase + ";User=SA;Password=PASSWORD_PLACEHOLDER;Dialect=3;ServerType=1;";
 
 						FirebirdWriter.WriteTickets(firebirdCon, tickets);
