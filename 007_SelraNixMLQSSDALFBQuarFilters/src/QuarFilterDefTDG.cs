@@ -92,8 +92,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 		/// <summary>
 		/// A mask of 0, or one holding every qssLOAD_ALL bit, adds no WHERE clause and lists all
 		/// filters. Each selected flag adds a condition joined with AND. For example,
-		/// SYSTEM|RSS_ENABLED gives "WHERE fltsysflag= 1 AND fltrssflag= 1". Results are sorted by
-		/// display name.
+		/// SYSTEM|RSS_ENABLED gives "WHERE (1=1) AND fltsysflag= 1 AND fltrssflag= 1"; a mask with
+		/// no known flag lists all filters. Results are sorted by display name.
 		/// </summary>
 		public QSSRESULT GetFilterDefListByMask( ulong mask, out DataRowCollection drFilterDefs )
 		{
@@ -105,9 +105,9 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 
 			if ( ( mask != 0x0 ) && ( ( mask & ( ulong )( QSSFILTERSMASK.qssLOAD_ALL ) ) != ( ulong )( QSSFILTERSMASK.qssLOAD_ALL ) ) )
 			{ 				
-				bool iterationStatus = false;
+				bool iterationStatus = true;
 
-				strSQLCommand.Append ( " WHERE " );
+				strSQLCommand.Append ( " WHERE (1=1)" );
 				if ( ( mask & ( ulong )( QSSFILTERSMASK.qssLOAD_SYSTEM ) ) == ( ulong )( QSSFILTERSMASK.qssLOAD_SYSTEM ) )
 				{
 					if ( iterationStatus == true )
@@ -173,9 +173,9 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 
 			if ( ( mask != 0x0 ) && ( ( mask & ( ulong )( QSSFILTERSMASK.qssLOAD_ALL ) ) != ( ulong )( QSSFILTERSMASK.qssLOAD_ALL ) ) )
 			{ 				
-				bool iterationStatus = false;
+				bool iterationStatus = true;
 
-				strSQLCommand.Append ( " WHERE " );
+				strSQLCommand.Append ( " WHERE (1=1)" );
 				if ( ( mask & ( ulong )( QSSFILTERSMASK.qssLOAD_SYSTEM ) ) == ( ulong )( QSSFILTERSMASK.qssLOAD_SYSTEM ) )
 				{
 					if ( iterationStatus == true )
@@ -224,8 +224,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 		}
 
 		/// <summary>
-		/// Upsert by fltid. The existence check runs first and then selects update or insert. The
-		/// result of the write is not checked, so this always returns qssOK.
+		/// Upsert by fltid. The existence check runs first and then selects update or insert, whose
+		/// result is returned.
 		/// </summary>
 		public QSSRESULT SaveFilterDef( string strFilterId, 
 			string strFilterDisplayName, 
@@ -271,11 +271,9 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 			// The check and the write use separate connections, so the row can change between
 			// them.
 			if ( isFilterInStore(strFilterId) )
-				m_fbDbCore.updateQuarFilterProps ( dsQuarFilterProps );
+				return m_fbDbCore.updateQuarFilterProps ( dsQuarFilterProps );
 			else
-				m_fbDbCore.insertQuarFilterProps ( dsQuarFilterProps );
-
-			return QSSRESULT.qssOK;
+				return m_fbDbCore.insertQuarFilterProps ( dsQuarFilterProps );
 		}
 
 		/// <summary>

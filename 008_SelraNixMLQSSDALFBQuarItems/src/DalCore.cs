@@ -728,8 +728,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
                     FilterFieldDbParameter.FbDbType = FbDbType.VarChar;
                     FilterFieldDbParameter.Charset = FbCharset.UnicodeFss;
                     // The literal text "null" for a non-STARTS_W string filter becomes DBNull with
-                    // " IS ", giving a condition such as "threaterror IS null". No parameter is
-                    // added for it. A STARTS_W value never matches here, because it has already
+                    // " IS ", giving a condition such as "threaterror IS null". Its unused parameter
+                    // still names the column for the inner query. A STARTS_W value never matches here, because it has already
                     // become "%NULL%" or "NULL".
                     if (strParamValue == "null")
                     {
@@ -794,9 +794,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
             //parameter name must match with auto-increment value of parameter collection...
             string finalParamName = "@parm" + ParametersCollection.Count.ToString();
             // Worked example: with two parameters already in ParametersCollection, "?" becomes
-            // "@parm2" and "? ESCAPE '\'" becomes "@parm2 ESCAPE '\'". A DBNull parameter is never
-            // added below, so the next call reuses the same index and names stay in step with
-            // collection positions.
+            // "@parm2" and "? ESCAPE '\'" becomes "@parm2 ESCAPE '\'". Every parameter is added
+            // below, so names stay in step with collection positions.
             strParamName = strParamName.Replace("?", finalParamName);
             FilterFieldDbParameter.ParameterName = finalParamName;
             FilterFieldDbParameter.SourceColumn = FilterFieldDBName;
@@ -850,10 +849,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
                     strCondition = FilterFieldDBName + strOperator + strParamName;
                 }
             }
-            if (FilterFieldDbParameter.Value != DBNull.Value)               //fixes issue when filtering items by missing properties ('null' provided from XML filter)
-            {
-                ParametersCollection.Add(FilterFieldDbParameter);
-            }
+            ParametersCollection.Add(FilterFieldDbParameter);             //also for 'null': its SourceColumn puts the column into the inner query
             // Each mapped table is added once, however many filters use its columns, so the caller
             // joins it a single time.
             if (columnTableMapping.ContainsKey(FilterFieldDBName) && !JoinTableNames.Contains(columnTableMapping[FilterFieldDBName]))

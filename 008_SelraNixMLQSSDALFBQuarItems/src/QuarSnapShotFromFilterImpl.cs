@@ -463,10 +463,9 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 						}
                         else if (m_dalcore.columnTableMapping.ContainsKey(sortprop))
                         {
-                            // A mapped column is qualified with its own table name. That table
-                            // must also be joined in the page query, or the ORDER BY cannot
-                            // resolve it.
-                            strSortFieldSS += m_dalcore.columnTableMapping[sortprop] + "." + sortprop;
+                            // A mapped column lives in its own table, which the page query does
+                            // not join; it is read per item (the largest value of the item's rows).
+                            strSortFieldSS += "(SELECT MAX(" + sortprop + ") FROM " + m_dalcore.columnTableMapping[sortprop] + " WHERE " + m_dalcore.columnTableMapping[sortprop] + ".itemid=props.itemid)";
                         }
 						else
 						{

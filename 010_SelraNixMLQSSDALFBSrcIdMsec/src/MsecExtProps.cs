@@ -31,35 +31,35 @@ namespace SelraNix.ML.QSS.DAL.FB.SrcId.Msec
             itemExtPropNames = new Hashtable();
             // Keys are the column names that insertItemExtProps writes. Hashtable.Add throws on a
             // duplicate key, so each name may appear only once.
-            itemExtPropNames.Add("itemdatabasename",SqlDbType.NVarChar);
-            itemExtPropNames.Add("itemmailboxname",SqlDbType.NVarChar);
-            itemExtPropNames.Add("itemfoldername",SqlDbType.NVarChar);
-            itemExtPropNames.Add("itemurlname",SqlDbType.NVarChar);
+            itemExtPropNames.Add("itemdatabasename",FbDbType.VarChar);
+            itemExtPropNames.Add("itemmailboxname",FbDbType.VarChar);
+            itemExtPropNames.Add("itemfoldername",FbDbType.VarChar);
+            itemExtPropNames.Add("itemurlname",FbDbType.VarChar);
 
-            itemExtPropNames.Add("itemsendername",SqlDbType.NVarChar);
-            itemExtPropNames.Add("itemsenderaddrtype",SqlDbType.NVarChar);
-            itemExtPropNames.Add("itemsenderemailaddress",SqlDbType.NVarChar);
+            itemExtPropNames.Add("itemsendername",FbDbType.VarChar);
+            itemExtPropNames.Add("itemsenderaddrtype",FbDbType.VarChar);
+            itemExtPropNames.Add("itemsenderemailaddress",FbDbType.VarChar);
 
-            itemExtPropNames.Add("itemsentrepresentingname",SqlDbType.NVarChar);
-            itemExtPropNames.Add("itemsentrepresentingaddrtype",SqlDbType.NVarChar);
-            itemExtPropNames.Add("itemsentrepresentingemailaddress",SqlDbType.NVarChar);
+            itemExtPropNames.Add("itemsentrepresentingname",FbDbType.VarChar);
+            itemExtPropNames.Add("itemsentrepresentingaddrtype",FbDbType.VarChar);
+            itemExtPropNames.Add("itemsentrepresentingemailaddress",FbDbType.VarChar);
 
-            itemExtPropNames.Add("itemreceivedbyname",SqlDbType.NVarChar);
-            itemExtPropNames.Add("itemreceivedbyaddrtype",SqlDbType.NVarChar);
-            itemExtPropNames.Add("itemreceivedbyemailaddress",SqlDbType.NVarChar);
+            itemExtPropNames.Add("itemreceivedbyname",FbDbType.VarChar);
+            itemExtPropNames.Add("itemreceivedbyaddrtype",FbDbType.VarChar);
+            itemExtPropNames.Add("itemreceivedbyemailaddress",FbDbType.VarChar);
 
-            itemExtPropNames.Add("itemdisplayto",SqlDbType.NVarChar);
-            itemExtPropNames.Add("itemaddrto",SqlDbType.NVarChar);
-            itemExtPropNames.Add("itemdisplaycc",SqlDbType.NVarChar);
-            itemExtPropNames.Add("itemaddrcc",SqlDbType.NVarChar);
+            itemExtPropNames.Add("itemdisplayto",FbDbType.VarChar);
+            itemExtPropNames.Add("itemaddrto",FbDbType.VarChar);
+            itemExtPropNames.Add("itemdisplaycc",FbDbType.VarChar);
+            itemExtPropNames.Add("itemaddrcc",FbDbType.VarChar);
 
-            itemExtPropNames.Add("itemsubmittime",SqlDbType.DateTime);
-            itemExtPropNames.Add("itemsubmitdatepart",SqlDbType.DateTime);
-            itemExtPropNames.Add("itemsubmittimepart",SqlDbType.DateTime);
-            itemExtPropNames.Add("itemscanresult",SqlDbType.Int);
-            itemExtPropNames.Add("itemscandirection", SqlDbType.Int);
-            itemExtPropNames.Add("itemsenderorig", SqlDbType.NVarChar);
-            itemExtPropNames.Add("itemrecipientorig", SqlDbType.NVarChar);
+            itemExtPropNames.Add("itemsubmittime",FbDbType.TimeStamp);
+            itemExtPropNames.Add("itemsubmitdatepart",FbDbType.TimeStamp);
+            itemExtPropNames.Add("itemsubmittimepart",FbDbType.TimeStamp);
+            itemExtPropNames.Add("itemscanresult",FbDbType.Integer);
+            itemExtPropNames.Add("itemscandirection", FbDbType.Integer);
+            itemExtPropNames.Add("itemsenderorig", FbDbType.VarChar);
+            itemExtPropNames.Add("itemrecipientorig", FbDbType.VarChar);
 
 
             //snapshot record
@@ -79,7 +79,7 @@ namespace SelraNix.ML.QSS.DAL.FB.SrcId.Msec
             itemThreatExtPropNames = new Hashtable();
             // This goes through the property, which returns the field assigned on the line above,
             // so it must stay after that assignment.
-            ItemThreatExtPropNames.Add("threatinfringedruleid", SqlDbType.NVarChar);
+            ItemThreatExtPropNames.Add("threatinfringedruleid", FbDbType.VarChar);
 
             mcx.logDebugInfo("MSec SQL DALPlugin Loaded.....");
         }
