@@ -6,8 +6,16 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
-  public class QSSFBCreateTests
+  public class QSSFBCreateTests : IDisposable
   {
+    string root;
+
+    public void Dispose()
+    {
+      if (root != null)
+        Directory.Delete(root, true);
+    }
+
     // Runs a program of the build the way its users do: mono <exe> args, with MONO_IOMAP=all.
     internal static int RunExe(string exe, string args, out string output)
     {
@@ -59,7 +67,7 @@ namespace BackEnd.Tests
     [Fact]
     public void CreatesTheThreeDatabasesAtTheirVersions()
     {
-      string root = TempRoot();
+      root = TempRoot();
       string output;
       Assert.Equal(0, Create(root, out output));
       Assert.Contains("Finished", output);
@@ -76,7 +84,7 @@ namespace BackEnd.Tests
     [Fact]
     public void SecondRunFindsTheDatabasesAndCreatesNothing()
     {
-      string root = TempRoot();
+      root = TempRoot();
       string output;
       Create(root, out output);
       Assert.Equal(0, Create(root, out output));
@@ -89,7 +97,7 @@ namespace BackEnd.Tests
     [Fact]
     public void UpgradesFiltersFromVersion4To5()
     {
-      string root = TempRoot();
+      root = TempRoot();
       string output;
       Create(root, out output);
       string filters = Db(root, "Filters", "qss2filters.fdb");

@@ -5,8 +5,16 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
-  public class QSSFiltersConvertTests
+  public class QSSFiltersConvertTests : IDisposable
   {
+    string root;
+
+    public void Dispose()
+    {
+      if (root != null)
+        Directory.Delete(root, true);
+    }
+
     const string FiltersMdb =
       "CREATE TABLE quarfilterstoreinfo (schemaversion INT); INSERT INTO quarfilterstoreinfo VALUES (4);" +
       "CREATE TABLE quarfilterprops (fltid VARCHAR(255), fltdisplayname VARCHAR(255), fltsysflag BIT, fltautprgflag BIT, fltautprginterval INT, fltrssflag BIT," +
@@ -62,7 +70,7 @@ namespace BackEnd.Tests
     public void ConvertsUserFiltersAndTicketsIntoTheFirebirdStore()
     {
       string oldStore;
-      string root = Setup(true, out oldStore);
+      root = Setup(true, out oldStore);
       string log = Convert(root, oldStore);
       Assert.Contains("Filters SchemaVersion : 4", log);
       Assert.Contains("Filters To Firebird...OK", log);
@@ -75,7 +83,7 @@ namespace BackEnd.Tests
     public void SkipsSystemFiltersAndRowsAlreadyThere()
     {
       string oldStore;
-      string root = Setup(true, out oldStore);
+      root = Setup(true, out oldStore);
       Convert(root, oldStore);
       string log = Convert(root, oldStore);
       Assert.Contains("Filter Already Present {33333333-3333-3333-3333-333333333333}", log);
@@ -89,7 +97,7 @@ namespace BackEnd.Tests
     public void MissingTicketsDatabaseIsSkipped()
     {
       string oldStore;
-      string root = Setup(false, out oldStore);
+      root = Setup(false, out oldStore);
       string log = Convert(root, oldStore);
       Assert.Contains("Conversion of Tickets SKIPPED .. Database not found", log);
       Assert.Equal(2, Count(root, "Filters", "qss2filters.fdb", "SELECT count(*) FROM quarfilterprops WHERE fltsysflag=0"));
