@@ -112,10 +112,16 @@ namespace Examples
 			string pickup = System.Configuration.ConfigurationManager.AppSettings["PickupFolder"];
 			if (pickup == null || pickup.Length == 0)
 				pickup = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Pickup");
+			int mails = 0;
 			if (Directory.Exists(pickup))
 				foreach (string eml in Directory.GetFiles(pickup, "*.eml"))
 					if (File.GetLastWriteTime(eml) >= start)
+					{
 						Console.WriteLine("mail: " + eml);
+						mails++;
+					}
+			if (mails == 0)
+				Console.WriteLine("no mail");
 			return 0;
 		}
 	}
