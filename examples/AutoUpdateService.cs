@@ -12,14 +12,14 @@ namespace Examples
 	/// (licence first; download and publish only with a valid licence; the administrator mail
 	/// last), and unloads them. Its settings point at this machine only.
 	/// </summary>
-	class AutoUpdateService : IAUCoreContext
+	public class AutoUpdateService : IAUCoreContext
 	{
 		public void UpdateState(string engineId, UPDATESTATE state, object info)
 		{
 			Console.WriteLine("engine " + engineId + ": " + state);
 		}
 
-		static Hashtable Parameters(string licensekey)
+		public static Hashtable Parameters(string licensekey)
 		{
 			string home = AppDomain.CurrentDomain.BaseDirectory;
 			Hashtable parm = new Hashtable();

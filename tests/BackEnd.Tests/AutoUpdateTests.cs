@@ -35,51 +35,18 @@ namespace BackEnd.Tests
     {
     }
 
+    // the example service's settings, pointed at this test's folders, mailbox and server
     private Hashtable Parameters(int port)
     {
-      Hashtable parm = new Hashtable();
-      parm["LICENSEKEY"] = "";
-      parm["MSECPROPERTY_PRODUCTID"] = 1;
-      parm["MSECPROPERTY_COMPONENTID"] = "EED";
-      parm["MSECPROPERTY_ENGINEFLAG"] = 1;
+      Hashtable parm = Examples.AutoUpdateService.Parameters("");
       parm["MSECPROPERTY_REPID"] = "rep" + Guid.NewGuid().ToString("N");
-      parm["MSECPROPERTY_NOTIFYNEEDED"] = true;
-      parm["MSECPROPERTY_NOTIFYONSUCCESS"] = true;
       parm["MSECPROPERTY_SUITEREGISTRYROOT"] = REGROOT;
       parm["MSECPROPERTY_LICENSEEVALUATION"] = false;
       parm["MSECPROPERTY_LICENSEAVEXPIRED"] = false;
       parm["MSECPROPERTY_ABOUTTOEXPIRE"] = false;
-      parm["MSECPROPERTY_DISPLAYNAME"] = "EED engine";
-      parm["MSECPROPERTY_SALESEMAIL"] = "sales@localhost";
-      parm["MSECPROPERTY_PRODUCTSHORTNAME"] = "MailSecurity";
       parm["ADMINISTRATOREMAIL"] = admin;
-      parm["ENGINEID"] = "EED";
       parm["WORKINGDIRECTORYBASE"] = Path.Combine(dir, "work");
-      parm["BASENAME"] = "eed";
-      parm["CHECKUPDATES"] = false;
-      parm["REMOTEPATH"] = "/eed";
-      parm["USER"] = "";
-      parm["PASSWORD"] = "";
-      parm["PROXYENABLED"] = true;
-      parm["PROXYESERVER"] = "127.0.0.1";
       parm["PROXYPORT"] = port;
-      parm["PROXYAUTHENABLED"] = false;
-      parm["PROXYUSER"] = "";
-      parm["PROXYPW"] = "";
-      parm["DIFFERENTIALUPDATE"] = true;
-      parm["PRODCODE"] = "MSEC";
-      parm["PRODVER"] = "1";
-      parm["BUILD"] = "1";
-      parm["INSTALLID"] = "";
-      parm["MAXTRIES"] = 1;
-      parm["MINRANDOMDELAY"] = 0;
-      parm["MAXRANDOMDELAY"] = 0;
-      parm["HTTPRESUMETIMESTAMPTHRESHOLD"] = 3600;
-      parm["MAXDIFFRRETRIES"] = 1;
-      parm["USEHTTPRESUMEDIFFUPDATE"] = false;
-      parm["AUDOWNLOADSIZE"] = 0L;
-      parm["DOWNLOADFINALSTATE"] = DOWNLOADFINALSTATE.DOWNLOADFINALSTATE_CURRENT;
-      parm["UPDATEFINALSTATE"] = UPDATEFINALSTATE.UPDATE_NOERROR;
       return parm;
     }
 
