@@ -1440,8 +1440,8 @@ namespace LANDETRO.Common.AutoUpdate
 				// Get the Stream object.
 				WebRequest myWebRequest		= myRequestState.Request;			
 
-				postStream					= myWebRequest.EndGetRequestStream(asynchronousResult);
 				allDone						= myRequestState.allDone;
+				postStream					= myWebRequest.EndGetRequestStream(asynchronousResult);
 
 				String postData				= myRequestState.PostData;
 

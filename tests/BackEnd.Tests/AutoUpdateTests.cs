@@ -107,8 +107,7 @@ namespace BackEnd.Tests
       Assert.False((bool)parm["MSECPROPERTY_LICENSEVALIDKEY"]);
     }
 
-    // every request is a POST whose body must reach the server (request-stream race), and a
-    // current download clears the download error, not the update error
+    // a current download clears the download error, not the update error
     [Fact]
     public void DownloadFullZipThenCurrentThenCheckOnlyNewer()
     {
@@ -137,8 +136,10 @@ namespace BackEnd.Tests
       }
     }
 
+    // the POST's body (license, path) must reach the server before the response is read
+    // (request-stream race), so a file the server lacks is its 404, not a lost request
     [Fact]
-    public void DownloadErrorSendsDownloadMail()
+    public void MissingFileIsProtocolError()
     {
       using (Stubs.UpdateServer server = new Stubs.UpdateServer(Path.Combine(dir, "empty")))
       {
@@ -147,12 +148,27 @@ namespace BackEnd.Tests
         Hashtable parm = Parameters(server.Port);
         download.DoWork(parm, this);
         Assert.Equal(DOWNLOADFINALSTATE.DOWNLOADFINALSTATE_PROTOCOLERR, parm["DOWNLOADFINALSTATE"]);
-
-        new AuNotify().DoWork(parm, this);
-        string mail = Mail();
-        Assert.Contains("Subject: MailSecurity: downloading the update of EED engine failed", mail);
-        Assert.Contains("Error: Server response: 404", mail);
       }
+    }
+
+    // no server answers: the request-stream callback must still let the POST go on to fail
+    [Fact]
+    public void DownloadErrorSendsDownloadMail()
+    {
+      System.Net.Sockets.TcpListener closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+      closed.Start();
+      int port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+      closed.Stop();
+      AuDownload download = new AuDownload();
+      download.Init();
+      Hashtable parm = Parameters(port);
+      download.DoWork(parm, this);
+      Assert.Equal(DOWNLOADFINALSTATE.DOWNLOADFINALSTATE_CONNERR, parm["DOWNLOADFINALSTATE"]);
+
+      new AuNotify().DoWork(parm, this);
+      string mail = Mail();
+      Assert.Contains("Subject: MailSecurity: downloading the update of EED engine failed", mail);
+      Assert.Contains("Error: " + parm["DOWNLOADFINALSTATEERROR"], mail);
     }
 
     // the downloaded folder and the revision file beside it, as AuDownload leaves them
