@@ -30,7 +30,7 @@ namespace Examples
 			parm["MSECPROPERTY_REPID"] = "EED";
 			parm["MSECPROPERTY_NOTIFYNEEDED"] = true;
 			parm["MSECPROPERTY_NOTIFYONSUCCESS"] = true;
-			parm["MSECPROPERTY_SUITEREGISTRYROOT"] = @"SOFTWARE\SelraNix\MailSecurity";
+			parm["MSECPROPERTY_SUITEREGISTRYROOT"] = @"SOFTWARE\LANDETRO\MailSecurity";
 			parm["MSECPROPERTY_DISPLAYNAME"] = "EED engine";
 			parm["MSECPROPERTY_SALESEMAIL"] = "sales@localhost";
 			parm["MSECPROPERTY_PRODUCTSHORTNAME"] = "MailSecurity";

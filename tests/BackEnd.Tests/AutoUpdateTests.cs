@@ -16,7 +16,7 @@ namespace BackEnd.Tests
   /// </summary>
   public class AutoUpdateTests : IAUCoreContext, IDisposable
   {
-    private const string REGROOT = @"SOFTWARE\SelraNix\AutoUpdateTests";
+    private const string REGROOT = @"SOFTWARE\BackEndTests\AutoUpdate";
     private readonly string dir = Path.Combine(Path.GetTempPath(), "autest-" + Guid.NewGuid().ToString("N"));
     private readonly string admin = Guid.NewGuid().ToString("N") + "@localhost";
 
