@@ -34,7 +34,7 @@ namespace SelraNix.ML.QAS.Plugins
         /// <summary>
         /// Lock object guarding the enumeration of rule users
         /// </summary>
-        private object _tempFix;
+        private object _tempFix = new object();
 
         /// <summary>
         /// Defines active directory ul
@@ -547,7 +547,7 @@ namespace SelraNix.ML.QAS.Plugins
                                                     }
                                                     // Free our memory
                                                     System.Runtime.InteropServices.Marshal.FreeHGlobal(pnsize);
-                                                    System.Runtime.InteropServices.Marshal.ReleaseComObject(μICOSTREAM);
+                                                    if (Marshal.IsComObject(μICOSTREAM)) System.Runtime.InteropServices.Marshal.ReleaseComObject(μICOSTREAM);
                                                     // Breaking here leaves the header loop after the
                                                     // original stream is copied. The release calls below
                                                     // run only for headers that did not match.
@@ -555,12 +555,12 @@ namespace SelraNix.ML.QAS.Plugins
                                                     // End Original Stream Processing
                                                 }
 
-                                                System.Runtime.InteropServices.Marshal.ReleaseComObject(NHeaders);
-                                                System.Runtime.InteropServices.Marshal.ReleaseComObject(IEChild);
+                                                if (Marshal.IsComObject(NHeaders)) System.Runtime.InteropServices.Marshal.ReleaseComObject(NHeaders);
+                                                if (Marshal.IsComObject(IEChild)) System.Runtime.InteropServices.Marshal.ReleaseComObject(IEChild);
                                             } // End process X-header to determine stream to be used. 
                                         }
-                                        System.Runtime.InteropServices.Marshal.ReleaseComObject(EntityTop);
-                                        System.Runtime.InteropServices.Marshal.ReleaseComObject(msg);
+                                        if (Marshal.IsComObject(EntityTop)) System.Runtime.InteropServices.Marshal.ReleaseComObject(EntityTop);
+                                        if (Marshal.IsComObject(msg)) System.Runtime.InteropServices.Marshal.ReleaseComObject(msg);
                                     } // Using Managed IStream
                                 } // Using FileStream handler
 
@@ -864,7 +864,7 @@ namespace SelraNix.ML.QAS.Plugins
                     // Create the IGFIDB
                     try
                     {
-                        Type t = Type.GetTypeFromCLSID(guidUl);
+                        Type t = ComActivation.GetTypeFromCLSID(guidUl);
                         IGFIDB ds = (IGFIDB)Activator.CreateInstance(t);
 
                         // Determine if there is a config string
