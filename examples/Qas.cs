@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using LANDETRO.UserLookups;
 using SelraNix.ML;
+using MEC;
 using SelraNix.ML.CS;
 using SelraNix.ML.QAS.Plugins;
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 using SelraNix.ML;
+using MEC;
 using SelraNix.ML.CS;
 using SelraNix.ML.QAS.Plugins;
 using Xunit;

@@ -8,6 +8,7 @@ using System.Text;
 using SelraNix.ML;
 using LANDETRO.UserLookups;
 using LANDETRO.MimeCOM;
+using MEC;
 
 namespace SelraNix.ML.QAS.Plugins
 {
