@@ -17,8 +17,11 @@ namespace Examples
 			{
 				case "autoupdate":
 					return AutoUpdateService.Run(rest);
+				case "qas":
+					return Qas.Run(rest);
 				default:
 					Console.WriteLine("usage: Examples.exe autoupdate [licence key]   one cycle of the auto-update service");
+					Console.WriteLine("       Examples.exe qas <raw message file> <source id> <source class id> <sender> <to> <rule path>...   one item through the QAS plug-in RAPlugin");
 					return 2;
 			}
 		}

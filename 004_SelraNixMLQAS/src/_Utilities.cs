@@ -23,26 +23,8 @@ namespace SelraNix.ML.QAS
      private static extern int GetPrivateProfileInt(string section,
           string key, int dflt, string filename);
 
-     // kernel32's GetPrivateProfileString does not exist here: a managed reader with its signature.
      private static int GetPrivateProfileString(string section,
-          string key, string dflt, StringBuilder buf, int nBufLen, string filename)
-     {
-        string value = dflt, current = null;
-        foreach (string raw in File.Exists(filename) ? File.ReadAllLines(filename) : new string[0])
-        {
-           string line = raw.Trim();
-           if (line.StartsWith("[") && line.EndsWith("]"))
-              current = line.Substring(1, line.Length - 2).Trim();
-           else if (line.IndexOf('=') > 0 && string.Compare(current, section, true) == 0 && string.Compare(line.Substring(0, line.IndexOf('=')).Trim(), key, true) == 0)
-           {
-              value = line.Substring(line.IndexOf('=') + 1).Trim();
-              break;
-           }
-        }
-        value = value.Length < nBufLen ? value : value.Substring(0, nBufLen - 1);
-        buf.Append(value);
-        return value.Length;
-     }
+          string key, string dflt, StringBuilder buf, int nBufLen, string filename) => Kernel32.PrivateProfile.GetPrivateProfileString(section, key, dflt, buf, nBufLen, filename);
 
      private string iniFileName;
      private Hashtable settings = new Hashtable();

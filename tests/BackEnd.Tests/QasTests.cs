@@ -41,7 +41,7 @@ namespace BackEnd.Tests
       File.WriteAllText(Path.Combine(_root, "app.config"), "<configuration><appSettings>"
         + "<add key=\"ProductPath\" value=\"" + _root + "\" />"
         + "<add key=\"RulesPath\" value=\"" + Path.Combine(_root, "rules.xml") + "\" />"
-        + "<add key=\"PickupPath\" value=\"" + Path.Combine(_root, "Pickup") + "\" />"
+        + "<add key=\"PickupFolder\" value=\"" + Path.Combine(_root, "Pickup") + "\" />"
         + "</appSettings></configuration>");
     }
 
@@ -108,8 +108,7 @@ namespace BackEnd.Tests
       string copy = File.ReadAllText(Directory.GetFiles(Path.Combine(_root, "Pickup")).Single());
       Assert.Contains("X-OldMsgId: <old@remote.test>", copy);
       Assert.Matches("Message-ID: <?[0-9a-f-]{36}@mailsecurity", copy);
-      Assert.Matches("boss@local.test.*y@remote.test", copy);
-      Assert.DoesNotContain("clerk@local.test", copy.Substring(0, copy.IndexOf("Subject:")));
+      Assert.StartsWith("x-sender: x@remote.test\r\nx-receiver: boss@local.test\r\nx-receiver: y@remote.test\r\n", copy);
     }
 
     [Fact]

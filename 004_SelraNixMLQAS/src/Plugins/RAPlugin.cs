@@ -90,7 +90,7 @@ namespace SelraNix.ML.QAS.Plugins
                 IniFile ini = new IniFile(System.IO.Path.Combine(sProductPath, "registrykey.ini"));
                 ini.Section = "registrykey";
                 _sRegistryPath = ini.GetStrVal("usekey", "");
-                LANDETRO.MimeCOM.Library.InitW(sProductPath + "\\temp", out m_ctxmime);
+                LANDETRO.MimeCOM.Library.InitW(System.IO.Path.Combine(sProductPath, "temp"), out m_ctxmime);
                 Trace.WriteLine("Init: registry path: " + _sRegistryPath, _cat);
             }
             catch (Exception e)
