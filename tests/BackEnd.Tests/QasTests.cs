@@ -17,7 +17,7 @@ namespace BackEnd.Tests
   {
     const string Clsid = "3c7d1f0e-8a52-4b0e-9d61-5a2f4e9b7c13";
     string _root = Path.Combine(Path.GetTempPath(), "qas-" + Guid.NewGuid().ToString("N"));
-    string _key = "SOFTWARE\\BackEndTests\\Qas" + Guid.NewGuid().ToString("N");
+    string _key = "SOFTWARE\\BackEndTestsQas" + Guid.NewGuid().ToString("N");
 
     public QasTests()
     {
