@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Linq;
 using System.Windows.Forms;
 using System.Configuration;
 using System.Drawing;
@@ -278,7 +279,7 @@ namespace MSecUIMode
 			// Only the first listeners element is changed.
 			XmlNodeList xNodeList = xDocument.SelectNodes(@"//configuration/system.diagnostics/trace/listeners");
 
-			foreach (XmlNode xNode in xNodeList[0].ChildNodes)
+			foreach (XmlNode xNode in xNodeList[0].ChildNodes.Cast<XmlNode>().ToArray())
 			{
 				switch (xNode.NodeType)
 				{

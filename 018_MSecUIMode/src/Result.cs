@@ -462,7 +462,7 @@ namespace MSecUIMode
                                 #region Deleting vdirs
 
                                 LBL_Progress.Text = "Deleting virtual directory...";
-                                if(IIS.DeleteVirtualDirectory((int)RegValues.WebSiteNumber, RegValues.VirtualDirectory, out ex))
+                                if(IIS.DeleteVirtualDirectory((int)OldRegValues.WebSiteNumber, OldRegValues.VirtualDirectory, out ex))
                                 {
                                     Trace.WriteLine("Deleted virtual directory", TRACECATEGORY);
                                 }

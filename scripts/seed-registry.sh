@@ -1,0 +1,57 @@
+#!/bin/bash
+# Seeds HKEY_LOCAL_MACHINE with the keys and values the programs read. Mono keeps HKLM in files:
+# <store>/LocalMachine/<key path, lower case>/values.xml, with <store> = $MONO_REGISTRY_PATH or
+# /etc/mono/registry (run as root). Usage: scripts/seed-registry.sh [product folder]
+# The product folder (default: this checkout) is where WwwConf/, Data/ and MailSecurity/ are.
+set -euo pipefail
+REPO="$(cd "$(dirname "$0")/.." && pwd)"
+PRODUCT="$(cd "${1:-$REPO}" && pwd)"
+STORE="${MONO_REGISTRY_PATH:-/etc/mono/registry}/LocalMachine"
+
+# key <HKLM subkey with backslashes> then pairs of: name type(string|int) value
+key() {
+	local dir="$STORE/$(echo "$1" | tr '\\' '/' | tr 'A-Z' 'a-z' | sed 's#/*$##')"
+	shift
+	mkdir -p "$dir"
+	[ -f "$dir/values.xml" ] || echo "<values></values>" > "$dir/values.xml"
+	while [ $# -ge 3 ]; do
+		python3 - "$dir/values.xml" "$1" "$2" "$3" <<'PY'
+import sys, xml.etree.ElementTree as ET
+f, name, typ, val = sys.argv[1:]
+t = ET.parse(f); r = t.getroot()
+for v in r.findall('value'):
+	if v.get('name') == name: r.remove(v)
+e = ET.SubElement(r, 'value', {'name': name, 'type': typ}); e.text = val
+t.write(f)
+PY
+		shift 3
+	done
+}
+
+# --- 018 SwitchBoard (018_MSecUIMode/App.config names the two product keys) ---
+MSKEY='SOFTWARE\LANDETRO\MailSecurity'
+SNKEY='SOFTWARE\LANDETRO\SelraNix'
+key "$MSKEY" Path string "$PRODUCT/MailSecurity/" VirtualDir string MailSecurity RssVirtualDir string MailSecurityRss \
+	WebAddress string "http://localhost:80/MailSecurity" RssWebAddress string "http://localhost:80/MailSecurityRss" WebSiteNum int 1
+key "$MSKEY\Config"
+key "$SNKEY" Path string "$PRODUCT/"
+key "$SNKEY\Config"
+key "$SNKEY\WwwConf\Config"
+key 'SYSTEM\CurrentControlSet\Services\W3SVC\Parameters' MajorVersion int 7
+# the product files SwitchBoard edits (plainest forms in 018_MSecUIMode/product), made only where missing;
+# beside an existing WwwConf/web.config only its local-mode copy web.config.cassini is made
+mkdir -p "$PRODUCT/WwwConf" "$PRODUCT/Data" "$PRODUCT/MailSecurity/WwwRss" "$PRODUCT/MiddleLayer"
+if [ ! -f "$PRODUCT/WwwConf/web.config" ] && [ "$PRODUCT" = "$REPO" ]; then
+	echo "WwwConf/web.config (the web console) is missing here: no web.config copies made"
+elif [ ! -f "$PRODUCT/WwwConf/web.config" ]; then
+	cp "$REPO/018_MSecUIMode/product/WwwConf/web.config" "$REPO/018_MSecUIMode/product/WwwConf/web.config.cassini" "$PRODUCT/WwwConf/"
+elif [ ! -f "$PRODUCT/WwwConf/web.config.cassini" ] && [ ! -f "$PRODUCT/WwwConf/web.config.iis" ]; then
+	cp "$PRODUCT/WwwConf/web.config" "$PRODUCT/WwwConf/web.config.cassini"
+fi
+for f in Data/asettings.xml MailSecurity/WwwRss/web.config; do
+	[ -f "$PRODUCT/$f" ] || cp "$REPO/018_MSecUIMode/product/$f" "$PRODUCT/$f"
+done
+# the tracing rows: the installed programs' own .config files
+[ -e "$PRODUCT/MailSecurity/SwitchBoard.exe.config" ] || ln -s "$REPO/018_MSecUIMode/bin/Debug/net48/SwitchBoard.exe.config" "$PRODUCT/MailSecurity/SwitchBoard.exe.config"
+[ -e "$PRODUCT/MiddleLayer/SelraNix.ML.SVC.Attendant.exe.config" ] || ln -s "$REPO/Attendant/bin/Debug/net48/SelraNix.ML.SVC.Attendant.exe.config" "$PRODUCT/MiddleLayer/SelraNix.ML.SVC.Attendant.exe.config"
+echo "seeded $STORE for product folder $PRODUCT"
