@@ -38,8 +38,6 @@ key "$SNKEY" Path string "$PRODUCT/"
 key "$SNKEY\Config"
 key "$SNKEY\WwwConf\Config"
 key 'SYSTEM\CurrentControlSet\Services\W3SVC\Parameters' MajorVersion int 7
-# --- 002 AuNotify keeps its licence reminder flags in <suite root>\licsvc (the example service's suite root) ---
-key "$MSKEY\licsvc"
 # the product files SwitchBoard edits (plainest forms in 018_MSecUIMode/product), made only where missing;
 # beside an existing WwwConf/web.config only its local-mode copy web.config.cassini is made
 mkdir -p "$PRODUCT/WwwConf" "$PRODUCT/Data" "$PRODUCT/MailSecurity/WwwRss" "$PRODUCT/MiddleLayer"
@@ -56,4 +54,10 @@ done
 # the tracing rows: the installed programs' own .config files
 [ -e "$PRODUCT/MailSecurity/SwitchBoard.exe.config" ] || ln -s "$REPO/018_MSecUIMode/bin/Debug/net48/SwitchBoard.exe.config" "$PRODUCT/MailSecurity/SwitchBoard.exe.config"
 [ -e "$PRODUCT/MiddleLayer/SelraNix.ML.SVC.Attendant.exe.config" ] || ln -s "$REPO/Attendant/bin/Debug/net48/SelraNix.ML.SVC.Attendant.exe.config" "$PRODUCT/MiddleLayer/SelraNix.ML.SVC.Attendant.exe.config"
+# AuNotify keeps its reminder flags in <suite root>\licsvc (the example's suite root)
+key 'SOFTWARE\SelraNix\MailSecurity\licsvc'
+# RAPlugin (004): source 1 of the product's key (examples/Product/registrykey.ini) looks users up through
+# the file directory stand-in (stubs/UserLookups), its CLSID registered the way regasm registers a class
+key 'SOFTWARE\SelraNix\MailSecurity\sources\1' ul string '{3c7d1f0e-8a52-4b0e-9d61-5a2f4e9b7c13}' connectionstring string "$REPO/examples/Product/users.xml"
+key 'SOFTWARE\Classes\CLSID\{3c7d1f0e-8a52-4b0e-9d61-5a2f4e9b7c13}\InprocServer32' Class string LANDETRO.UserLookups.FileDirectory Assembly string BackEnd
 echo "seeded $STORE for product folder $PRODUCT"
