@@ -77,10 +77,10 @@ namespace MSecUIMode
 
 			CMB_Area.DropDownStyle = ComboBoxStyle.DropDownList;
 			CMB_Area.Location = new Point(8, 196);
-			CMB_Area.Size = new Size(90, 21);
+			CMB_Area.Size = new Size(100, 21);
 
-			TXB_Name.Location = new Point(104, 196);
-			TXB_Name.Size = new Size(150, 20);
+			TXB_Name.Location = new Point(114, 196);
+			TXB_Name.Size = new Size(140, 20);
 			TXB_Name.Text = "DOMAIN\\name";
 
 			CMB_Type.DropDownStyle = ComboBoxStyle.DropDownList;
