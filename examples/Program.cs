@@ -19,9 +19,12 @@ namespace Examples
 					return AutoUpdateService.Run(rest);
 				case "quarantine":
 					return QuarantineConsole.Run(rest);
+				case "qas":
+					return Qas.Run(rest);
 				default:
 					Console.WriteLine("usage: Examples.exe autoupdate [licence key]   one cycle of the auto-update service");
 					Console.WriteLine("       Examples.exe quarantine <service .config> <operation> <item id> [part index]   one quarantine-console operation on a stored item");
+					Console.WriteLine("       Examples.exe qas <raw message file> <source id> <source class id> <sender> <to> <rule path>...   one item through the QAS plug-in RAPlugin");
 					return 2;
 			}
 		}

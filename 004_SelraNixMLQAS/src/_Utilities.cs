@@ -23,9 +23,8 @@ namespace SelraNix.ML.QAS
      private static extern int GetPrivateProfileInt(string section,
           string key, int dflt, string filename);
 
-     [DllImport("Kernel32.dll")]
-     private static extern int GetPrivateProfileString(string section,
-          string key, string dflt, StringBuilder buf, int nBufLen, string filename);
+     private static int GetPrivateProfileString(string section,
+          string key, string dflt, StringBuilder buf, int nBufLen, string filename) => Kernel32.PrivateProfile.GetPrivateProfileString(section, key, dflt, buf, nBufLen, filename);
 
      private string iniFileName;
      private Hashtable settings = new Hashtable();
