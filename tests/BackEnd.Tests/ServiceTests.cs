@@ -39,7 +39,7 @@ namespace BackEnd.Tests
       free.Stop();
       Config = Path.Combine(Bin, "SelraNix.ML.SVC.Attendant.exe.config");
       File.WriteAllText(Config, File.ReadAllText(Config).Replace("/var/lib/backend", Root).Replace("8013", port.ToString())
-        .Replace("ServerType=1;", "ServerType=1;Pooling=false;").Replace("key=\"RulesPath\" value=\"\"", "key=\"RulesPath\" value=\"" + Root + "/rules.xml\""));
+        .Replace("key=\"RulesPath\" value=\"\"", "key=\"RulesPath\" value=\"" + Root + "/rules.xml\""));
       File.WriteAllText(Path.Combine(Root, "rules.xml"), File.ReadAllText(Path.Combine(Bin, "ConfigurationRules.xml")).Replace(">3<", ">0<"));
 
       ProcessStartInfo psi = new ProcessStartInfo("mono", "SelraNix.ML.SVC.Attendant.exe");
