@@ -122,6 +122,7 @@ namespace BackEnd.Tests
 
     public void Dispose()
     {
+      Directory.Delete(Root, true);
     }
   }
 
