@@ -11,10 +11,11 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
-  // The filters and items stores (007, 008, 010) on a store QSSFBCreate made at the place app.config names.
+  // The filters and items stores (007, 008, 010) on a store QSSFBCreate made where app.config says.
   public class DalTests
   {
-    const string Root = "/tmp/BackEndDalTests";
+    // app.config names the store relative to the working directory, as Firebird opens it.
+    static readonly string Root = Path.GetFullPath("DalTestStore");
     static IItemsDal items;
     static IQssDalQuarFilters filters;
 
