@@ -80,16 +80,16 @@ namespace QssImport
 							{
 								BUFSIZE = 51200;
 								outputb = new byte[BUFSIZE];
+								string plainPath = Path.GetTempFileName();
 								using (FileStream fsource = File.Open(rawdataPath, FileMode.Open))
 								{
-									RawDataFS fs = new RawDataFS(fsource,rawdataPath);
+									RawDataFS fs = new RawDataFS(fsource,plainPath);
 									while(fs.Read(outputb, 0, BUFSIZE) > 0)
 									{}
 									fsource.Close();
 								}
-								File.WriteAllBytes(rawdataPath, outputb);
-								
-								QSSRESULT result = msgOper.addQuarItem(Hash, rawdataPath, ref errorMessage);
+								QSSRESULT result = msgOper.addQuarItem(Hash, plainPath, ref errorMessage);
+								File.Delete(plainPath);
 
 									if (result == QSSRESULT.QSSRESULT_NO_INSERT_DUPLICATE)
 									{
@@ -183,7 +183,7 @@ namespace QssImport
 					itemProps[MEC.ItemSchema.PROPID_ItemSentRepresentingName]=getElement("itemsentrepresentingname",ds);		
 					itemProps[MEC.ItemSchema.PROPID_ItemSentRepresentingAddrType]=getElement("itemsentrepresentingaddrtype",ds);
 					itemProps[MEC.ItemSchema.PROPID_ItemSentRepresentingEmailAddress]=getElement("itemsentrepresentingemailaddress",ds);
-					itemProps[MEC.ItemSchema.PROPID_ItemDisplayTo]=getElement("itemdisplaysrcaddr",ds);
+					itemProps[MEC.ItemSchema.PROPID_ItemDisplayTo]=getElement("itemdisplayto",ds);
 					itemProps[MEC.ItemSchema.PROPID_ItemAddrTo]=getElement("itemaddrto",ds);
 					itemProps[MEC.ItemSchema.PROPID_ItemDisplayCc]=getElement("itemdisplaycc",ds);
 					itemProps[MEC.ItemSchema.PROPID_ItemAddrCc]=getElement("itemaddrcc",ds);
