@@ -108,32 +108,6 @@ namespace QssImport
 			return path;
 		}
 
-		/// <summary>The quarantine database to read.</summary>
-		public string MdbFile
-		{
-			get { return mdbFile.Text; }
-			set { mdbFile.Text = value; }
-		}
-
-		/// <summary>The folder of the encrypted raw files.</summary>
-		public string RawDir
-		{
-			get { return rawDir.Text; }
-			set { rawDir.Text = value; }
-		}
-
-		/// <summary>The rows shown: record, sender, recipient, delivery time, subject, result, raw file.</summary>
-		public ListView Output
-		{
-			get { return output; }
-		}
-
-		/// <summary>True while workers run.</summary>
-		public bool Running
-		{
-			get { return workers.Count > 0; }
-		}
-
 		private void mdbBrowse_Click(object sender, EventArgs e)
 		{
 			OpenFileDialog dlg = new OpenFileDialog();
@@ -155,7 +129,7 @@ namespace QssImport
 			}
 		}
 
-		public void startButton_Click(object sender, EventArgs e)
+		private void startButton_Click(object sender, EventArgs e)
 		{
 			if (state == ProgState.Paused)
 			{
@@ -220,7 +194,7 @@ namespace QssImport
 			showState();
 		}
 
-		public void pauseButton_Click(object sender, EventArgs e)
+		private void pauseButton_Click(object sender, EventArgs e)
 		{
 			if (state == ProgState.Start)
 			{
@@ -229,7 +203,7 @@ namespace QssImport
 			}
 		}
 
-		public void stopButton_Click(object sender, EventArgs e)
+		private void stopButton_Click(object sender, EventArgs e)
 		{
 			state = ProgState.Stopped;
 			showState();
