@@ -1,0 +1,231 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using Microsoft.Win32;
+using MSecUIMode;
+using SelraNix.ML.CS;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+  // SwitchBoard (018): the Result dialog's apply run on a product folder made from 018_MSecUIMode/product,
+  // the registry keys app.config names, an IIS store file and a rules file of its own. Forms need an X
+  // display: without DISPLAY an Xvfb is started, which a shell ends when
+  // the test process has gone.
+  public class SwitchBoardTests : IDisposable
+  {
+    const string MsKey = @"SOFTWARE\BackEndTests\SwitchBoard\MailSecurity\";
+    const string SnKey = @"SOFTWARE\BackEndTests\SwitchBoard\SelraNix\";
+    static Process xvfb;
+    readonly string root = Path.Combine(Path.GetTempPath(), "SwitchBoardTests-" + Guid.NewGuid().ToString("N")) + "/";
+    readonly ConfigurationService cs;
+
+    public SwitchBoardTests()
+    {
+      lock (MsKey)
+      {
+        if (Environment.GetEnvironmentVariable("DISPLAY") == null && xvfb == null)
+        {
+          xvfb = Process.Start(new ProcessStartInfo("sh", "-c \"Xvfb :73 -screen 0 800x600x24 & while kill -0 " + Process.GetCurrentProcess().Id + "; do sleep 1; done; kill $!\"") { UseShellExecute = false });
+          for (int i = 0; i < 50 && !File.Exists("/tmp/.X11-unix/X73"); i++) Thread.Sleep(100);
+          Environment.SetEnvironmentVariable("DISPLAY", ":73");
+        }
+      }
+      string repo = AppDomain.CurrentDomain.BaseDirectory;
+      while (!File.Exists(Path.Combine(repo, "BackEnd.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
+      Copy(Path.Combine(repo, "018_MSecUIMode/product"), root);
+      File.Copy(Path.Combine(repo, "stubs/Microsoft.Web.Administration/applicationHost.config"), root + "applicationHost.config");
+      File.Copy(Path.Combine(repo, "Attendant/ConfigurationRules.xml"), root + "rules.xml");
+      Environment.SetEnvironmentVariable("IIS_APPLICATIONHOST", root + "applicationHost.config");
+      cs = new ConfigurationService(root + "rules.xml");
+
+      using (RegistryKey k = Registry.LocalMachine.CreateSubKey(MsKey))
+      {
+        k.SetValue("Path", root + "MailSecurity/");
+        k.SetValue("VirtualDir", "MailSecurity");
+        k.SetValue("RssVirtualDir", "MailSecurityRss");
+        k.SetValue("WebAddress", "http://localhost:80/MailSecurity");
+        k.SetValue("RssWebAddress", "http://localhost:80/MailSecurityRss");
+        k.SetValue("WebSiteNum", 1);
+      }
+      using (RegistryKey k = Registry.LocalMachine.CreateSubKey(SnKey)) k.SetValue("Path", root);
+      Registry.LocalMachine.CreateSubKey(MsKey + "Config").Close();
+      Registry.LocalMachine.CreateSubKey(SnKey + "Config").Close();
+      Registry.LocalMachine.CreateSubKey(SnKey + @"WwwConf\Config").Close();
+      using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\W3SVC\Parameters")) k.SetValue("MajorVersion", 7);
+    }
+
+    public void Dispose()
+    {
+      // the keys stay: Mono's registry cannot make a key again in the process that deleted it
+      Directory.Delete(root, true);
+    }
+
+    static void Copy(string from, string to)
+    {
+      Directory.CreateDirectory(to);
+      foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
+      foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
+    }
+
+    Hashtable Users(int uimode)
+    {
+      return new Hashtable {
+        { "configUsers", UsersAndGroups.ReadCurrentUsers("//configuration/system.web/authorization", root, uimode, false) },
+        { "quarUsers", UsersAndGroups.ReadCurrentUsers("//configuration/location/system.web/authorization", root, uimode, false) },
+        { "rssUsers", UsersAndGroups.ReadCurrentUsers("//configuration/system.web/authorization", root, uimode, true) } };
+    }
+
+    // What UiMode's Apply does once its checks pass: the Result dialog's switch, run on the one thread that
+    // makes forms here, with the notice box it shows for local mode closed as a user would.
+    void Apply(int switchto, RegistryValues regValues, Hashtable users)
+    {
+      OnFormsThread(() => {
+        using (UiMode owner = new UiMode())
+        using (Result result = new Result(switchto, regValues, new RegistryValues(), users, TracingOptions.GetTracingOptions(regValues), TracingOptions.GetTracingOptions(regValues)))
+        {
+          typeof(UiMode).GetField("m_cs", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(owner, cs);
+          result.Owner = owner;
+          // the box's modal loop goes idle on this thread once it is shown
+          EventHandler close = (s, e) => { foreach (Form f in new ArrayList(Application.OpenForms)) if (f != owner && f != result) f.Close(); };
+          Application.Idle += close;
+          typeof(Result).GetMethod("StartSwitch", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(result, null);
+          Application.Idle -= close;
+        }
+      });
+    }
+
+    // Mono's Windows Forms crashes when forms are made on more than one thread.
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> formsWork = new System.Collections.Concurrent.BlockingCollection<Action>();
+    static Thread formsThread;
+
+    static void OnFormsThread(Action work)
+    {
+      lock (formsWork)
+        if (formsThread == null)
+        {
+          formsThread = new Thread(() => { foreach (Action a in formsWork.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+          formsThread.Start();
+        }
+      Exception error = null;
+      using (ManualResetEvent done = new ManualResetEvent(false))
+      {
+        formsWork.Add(() => { try { work(); } catch (Exception e) { error = e; } done.Set(); });
+        done.WaitOne();
+      }
+      if (error != null) throw new Exception("on the forms thread", error);
+    }
+
+    int UiModeValue()
+    {
+      IRule rule = cs.Read("Rule://general/<General>");
+      return Convert.ToInt32(rule.GetValue("UIMODE"));
+    }
+
+    XmlElement Site(int id)
+    {
+      XmlDocument doc = new XmlDocument();
+      doc.Load(root + "applicationHost.config");
+      return (XmlElement)doc.SelectSingleNode("//site[@id='" + id + "']");
+    }
+
+    [Fact]
+    public void ApplyToLocalModeOnAnotherSiteAndBackToIis()
+    {
+      string iisConfig = File.ReadAllText(root + "WwwConf/web.config");
+      string localConfig = File.ReadAllText(root + "WwwConf/web.config.cassini");
+      RegistryValues rv = new RegistryValues();
+      rv.WebSiteNumber = 2;
+      Apply(1, rv, Users(0));
+
+      Assert.Equal(localConfig, File.ReadAllText(root + "WwwConf/web.config"));
+      Assert.Equal(iisConfig, File.ReadAllText(root + "WwwConf/web.config.iis"));
+      // the configuration directory leaves the site it was on, the RSS directory moves to site 2
+      Assert.Null(Site(1).SelectSingleNode("application[@path='/MailSecurity']"));
+      Assert.Null(Site(1).SelectSingleNode("application[@path='/MailSecurityRss']"));
+      Assert.NotNull(Site(2).SelectSingleNode("application[@path='/MailSecurityRss']"));
+      Assert.Equal(1, UiModeValue());
+      Assert.Equal(2, new RegistryValues().WebSiteNumber);
+      Assert.Contains("Enabled=\"true\"", File.ReadAllText(root + "Data/asettings.xml"));
+
+      Apply(0, new RegistryValues(), Users(1));
+
+      Assert.Contains("<authentication mode=\"Windows\" />", File.ReadAllText(root + "WwwConf/web.config"));
+      Assert.Equal(localConfig, File.ReadAllText(root + "WwwConf/web.config.cassini"));
+      Assert.False(File.Exists(root + "WwwConf/web.config.iis"));
+      Assert.Equal(root + "WwwConf", Site(2).SelectSingleNode("application[@path='/MailSecurity']/virtualDirectory/@physicalPath").Value);
+      Assert.Equal(0, UiModeValue());
+      Assert.Contains("Enabled=\"false\"", File.ReadAllText(root + "Data/asettings.xml"));
+      Assert.Equal("[InternetShortcut]\nURL=http://localhost:80/MailSecurity\n", File.ReadAllText(root + "MailSecurity/LANDETROMailSecurity.url"));
+    }
+
+    [Fact]
+    public void AccessEntriesAreWrittenBeforeTheClosingDenyAndReadBack()
+    {
+      Hashtable users = Users(0);
+      ((ArrayList)users["configUsers"]).Add(new UserObject { Name = @"EXAMPLE\jsmith", Type = "users", Access = true });
+      ((ArrayList)users["rssUsers"]).Add(new UserObject { Name = @"EXAMPLE\Auditors", Type = "roles", Access = false });
+      RegistryValues rv = new RegistryValues();
+      rv.VirtualDirectory = "MailSec2";
+      Apply(0, rv, users);
+
+      XmlDocument doc = new XmlDocument();
+      doc.Load(root + "WwwConf/web.config");
+      XmlNodeList rules = doc.SelectNodes("/configuration/system.web/authorization/*");
+      Assert.Equal(new[] { "allow roles=BUILTIN\\Administrators", "allow users=EXAMPLE\\jsmith", "deny users=*" },
+        new[] { Rule(rules[0]), Rule(rules[1]), Rule(rules[2]) });
+      Assert.Equal(3, rules.Count);
+      doc.Load(root + "MailSecurity/WwwRss/web.config");
+      Assert.Equal("deny roles=EXAMPLE\\Auditors", Rule(doc.SelectSingleNode("/configuration/system.web/authorization/*")));
+      // read back as the next start does: the closing catch-all is not one of the entries
+      Assert.Equal(2, UsersAndGroups.ReadCurrentUsers("//configuration/system.web/authorization", root, 0, false).Count);
+      // the renamed directory is in the IIS store, the old name is gone
+      Assert.NotNull(Site(1).SelectSingleNode("application[@path='/MailSec2']"));
+      Assert.Null(Site(1).SelectSingleNode("application[@path='/MailSecurity']"));
+    }
+
+    static string Rule(XmlNode n)
+    {
+      return n.Name + " " + n.Attributes[0].Name + "=" + n.Attributes[0].Value;
+    }
+
+    [Fact]
+    public void TracingOffCommentsOutEveryListener()
+    {
+      string config = root + "MailSecurity/SwitchBoard.exe.config";
+      File.WriteAllText(config, "<configuration><system.diagnostics><trace><listeners>" +
+        "<add name=\"a\" type=\"System.Diagnostics.TextWriterTraceListener\" initializeData=\"a.log\" />" +
+        "<add name=\"b\" type=\"System.Diagnostics.TextWriterTraceListener\" initializeData=\"b.log\" />" +
+        "</listeners></trace></system.diagnostics></configuration>");
+      RegistryValues rv = new RegistryValues();
+      TracingOptions options = TracingOptions.GetTracingOptions(rv);
+      TracingItem item = Find(options);
+      Assert.True(item.Enabled);
+
+      item.Enabled = false;
+      options.Save();
+      Assert.False(Find(TracingOptions.GetTracingOptions(rv)).Enabled);
+      XmlDocument doc = new XmlDocument();
+      doc.Load(config);
+      Assert.Equal(0, doc.SelectNodes("//listeners/add").Count);
+      Assert.Equal(2, doc.SelectNodes("//listeners/comment()").Count);
+
+      item.Enabled = true;
+      options.Save();
+      doc.Load(config);
+      Assert.Equal(2, doc.SelectNodes("//listeners/add").Count);
+    }
+
+    static TracingItem Find(TracingOptions options)
+    {
+      foreach (TracingItem t in options.TracingItems)
+        if (t.DisplayName == "LANDETRO MailSecurity SwitchBoard") return t;
+      return null;
+    }
+  }
+}
