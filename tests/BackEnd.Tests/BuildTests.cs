@@ -1,5 +1,8 @@
 using Xunit;
 
+// The programs under test share Firebird's embedded engine locks across processes: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BackEnd.Tests
 {
   public class BuildTests
