@@ -134,14 +134,14 @@ namespace LANDETRO.Common.Web.FEViews
 							+ "';</script>";
 						Literal1.Text = strTemp;
 						RadWindowManager1.Skin = "Blue";
-						Trace.WriteLine("Registry values have been returned successfully");
+						System.Diagnostics.Trace.WriteLine("Registry values have been returned successfully");
 					}
 				} 
 				
 			}
 			catch(Exception ex)
 			{
-                Trace.WriteLine(ex.Message, _Category);
+                System.Diagnostics.Trace.WriteLine(ex.Message, _Category);
 			}
 		
 		}
@@ -162,7 +162,7 @@ namespace LANDETRO.Common.Web.FEViews
 			dtExp=DateTime.Now;
 
 			string strRemotingURL = System.Configuration.ConfigurationSettings.AppSettings["RemotingUtil"];  
-			Trace.WriteLine("Web Config supplied remote address is :: " + strRemotingURL,_Category);
+			System.Diagnostics.Trace.WriteLine("Web Config supplied remote address is :: " + strRemotingURL,_Category);
 			RemotingHelper remudt;
 			Type remtype = typeof(RemotingHelper);
 			// GetObject only builds a proxy. A wrong or missing RemotingUtil address first fails

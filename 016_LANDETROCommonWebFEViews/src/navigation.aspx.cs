@@ -55,7 +55,7 @@ namespace LANDETRO.Common.Web.FEViews
 			if (!Page.IsPostBack || bForceReload)
 			{
 				//Load the host from context.items
-				Trace.WriteLine("Loading FEHost", _cat);
+				System.Diagnostics.Trace.WriteLine("Loading FEHost", _cat);
 				// Without an FEHost in the request items the tree is left empty.
 				if(Context.Items["FEHost"] != null)
 				{
@@ -63,7 +63,7 @@ namespace LANDETRO.Common.Web.FEViews
 				
 					//Transform the navigation host XML, into a displayable navigation 
 					//tree XML, using XSLT
-					Trace.WriteLine("Loading transformation from: " + System.Configuration.ConfigurationSettings.AppSettings["XSLTreePath"], _cat);
+					System.Diagnostics.Trace.WriteLine("Loading transformation from: " + System.Configuration.ConfigurationSettings.AppSettings["XSLTreePath"], _cat);
 					XslTransform transformer = new XslTransform();
 					string strXSLPath = System.Configuration.ConfigurationSettings.AppSettings["XSLTreePath"];
 					// Values containing "~" or "/" are treated as virtual paths and mapped to
@@ -71,13 +71,13 @@ namespace LANDETRO.Common.Web.FEViews
 					if(strXSLPath.IndexOfAny(new char[]{'~', '/'}) != -1)
 						strXSLPath = Request.MapPath(strXSLPath);
 					transformer.Load(strXSLPath);
-					Trace.WriteLine("Transforming", _cat);
+					System.Diagnostics.Trace.WriteLine("Transforming", _cat);
 
 					//Perform necessary transformation
 					StringWriter sw = new StringWriter();
 					transformer.Transform(_host.GetTree(), null, sw, null);
 
-					Trace.WriteLine("Populating tree", _cat);
+					System.Diagnostics.Trace.WriteLine("Populating tree", _cat);
 					TreeView.LoadXmlString( sw.ToString() );
 				
 					//Select the selected node
@@ -88,7 +88,7 @@ namespace LANDETRO.Common.Web.FEViews
 					// The zero-delay timeout runs SelectSavedNode only after the current script
 					// block has finished.
 					Page.RegisterStartupScript("treenavigate", strScript);
-					Trace.WriteLine("Completed", _cat);
+					System.Diagnostics.Trace.WriteLine("Completed", _cat);
 				}
 			}		
 		}

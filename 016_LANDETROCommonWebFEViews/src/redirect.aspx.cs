@@ -23,12 +23,12 @@ namespace LANDETRO.Common.Web.FEViews
 		/// <param name="e"></param>
 		private void Page_Load(object sender, System.EventArgs e)
 		{
-			Trace.WriteLine("Loading FEHost", _cat);
+			System.Diagnostics.Trace.WriteLine("Loading FEHost", _cat);
 			if(Context.Items["FEHost"] != null)
 			{
 				_host = (FEHost)Context.Items["FEHost"];
 				string strURL = _host.GetParameter("URL");
-				Trace.WriteLine("Redirect to: " + strURL, _cat);
+				System.Diagnostics.Trace.WriteLine("Redirect to: " + strURL, _cat);
 				Response.Redirect(strURL);
 			}
 		}

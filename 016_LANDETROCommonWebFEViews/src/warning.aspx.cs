@@ -52,6 +52,7 @@ namespace LANDETRO.Common.Web.FEViews
 		{    
 			((System.ComponentModel.ISupportInitialize)(this.StringsProvider1)).BeginInit();
 			((System.ComponentModel.ISupportInitialize)(this.StringsProvider1)).EndInit();
+			this.ibtn_Image.Click += new System.Web.UI.ImageClickEventHandler(this.ibtn_Image_Click);
 			this.Load += new System.EventHandler(this.Page_Load);
 
 		}
