@@ -27,6 +27,8 @@ namespace SelraNix.ML.SVC.Attendant
 			ChannelServices.RegisterChannel(new TcpChannel(props, new BinaryClientFormatterSinkProvider(), provider), false);
 
 			RemotingServices.Marshal(new ConfigurationService(), "ConfigurationServices", typeof(ConfigurationService));
+			RemotingServices.Marshal(new SelraNix.ML.Configuration.RemotingHelper(), "RemotingHelper", typeof(SelraNix.ML.Configuration.RemotingHelper));
+			RemotingServices.Marshal(new SelraNix.ML.RemoteMonitor.RemotingMonitor(), "SelraNix/RemoteMonitor", typeof(SelraNix.ML.RemoteMonitor.RemotingMonitor));
 
 			Trace.WriteLine("Attendant: listening on port " + props["port"], "Attendant");
 			Console.WriteLine("Attendant: listening on port " + props["port"] + "; Ctrl+C stops it.");

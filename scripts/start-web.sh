@@ -2,10 +2,10 @@
 # Starts the web console: fastcgi-mono-server4 serving WwwConf/ on a local FastCGI socket, and nginx
 # on 127.0.0.1:8080 handing .aspx requests to it and serving the static files itself.
 # Build first (dotnet build BackEnd/BackEnd.csproj copies BackEnd into WwwConf/bin). Stops both on exit.
-# WEB_PORT and FCGI_PORT change the two ports (tests use their own).
+# WEB_PORT and FCGI_PORT change the two ports, WEB_SITE the site folder (tests use their own).
 set -e
 unset MONO_IOMAP  # it turns the Telerik code's path separators into backslashes in URLs
-SITE="$(cd "$(dirname "$0")/../WwwConf" && pwd)"
+SITE="${WEB_SITE:-$(cd "$(dirname "$0")/../WwwConf" && pwd)}"
 WEB_PORT="${WEB_PORT:-8080}"
 FCGI_PORT="${FCGI_PORT:-9000}"
 RUN="$(mktemp -d /tmp/start-web.XXXXXX)"
