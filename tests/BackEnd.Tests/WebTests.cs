@@ -4,54 +4,25 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.Remoting;
-using System.Runtime.Remoting.Channels;
-using System.Runtime.Remoting.Channels.Tcp;
-using System.Runtime.Serialization.Formatters;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using SelraNix.ML.QSS;
 using Xunit;
 
 namespace BackEnd.Tests
 {
   /// <summary>
-  /// A store with two user filters and the built-in "allitems", published by the test as the
-  /// back-end service would (QuarantineStore).
-  /// </summary>
-  public class TestQuarantineStore : MarshalByRefObject, IQuarantineStore, IQuarFilterManager
-  {
-    public IQuarInput getQuarInput() { return null; }
-    public IQuarFilterManager getQuarFilterManager() { return this; }
-
-    public QSSRESULT getFilterDefList(ref Hashtable filterDefList)
-    {
-      filterDefList = new Hashtable();
-      filterDefList["allitems"] = new QuarFilterDef("allitems");
-      filterDefList["f1"] = new QuarFilterDef("f1", "Big senders", false, false, 0, false, 0, 0, false, "", "", "");
-      filterDefList["f2"] = new QuarFilterDef("f2", "Spam & junk", false, false, 0, false, 0, 0, false, "", "", "");
-      return QSSRESULT.QSS_OK;
-    }
-
-    public QSSRESULT getFilterIdList(ref ArrayList filterIdList)
-    {
-      filterIdList = new ArrayList(new string[] { "allitems", "f1", "f2" });
-      return QSSRESULT.QSS_OK;
-    }
-  }
-
-  /// <summary>
-  /// A copy of WwwConf served by scripts/start-web.sh on free ports, its tree and licence service
-  /// pointed at objects this test process publishes.
+  /// A copy of WwwConf served by scripts/start-web.sh on free ports, with the back-end service
+  /// (Attendant) on its own port over a new store holding two user filters.
   /// </summary>
   public class WebSiteFixture : IDisposable
   {
     public readonly string Url;
-    public readonly StringWriter Traced = new StringWriter();
+    private readonly string _temp;
     private readonly string _site;
+    private readonly string _service;
     private readonly Process _script;
-    private readonly TcpChannel _channel;
+    private readonly Process _attendant;
 
     public WebSiteFixture()
     {
@@ -59,23 +30,40 @@ namespace BackEnd.Tests
       while (!File.Exists(Path.Combine(root, "BackEnd.sln")))
         root = Path.GetDirectoryName(root);
       int servicePort = FreePort(), webPort = FreePort(), fcgiPort = FreePort();
+      _temp = Path.Combine(Path.GetTempPath(), "webtests-" + Guid.NewGuid().ToString("N"));
 
-      BinaryServerFormatterSinkProvider provider = new BinaryServerFormatterSinkProvider();
-      provider.TypeFilterLevel = TypeFilterLevel.Full;
-      Hashtable props = new Hashtable();
-      props["port"] = servicePort;
-      props["name"] = "webtests";
-      _channel = new TcpChannel(props, new BinaryClientFormatterSinkProvider(), provider);
-      ChannelServices.RegisterChannel(_channel, false);
-      RemotingServices.Marshal(new TestQuarantineStore(), "QuarantineStore", typeof(IQuarantineStore));
-      RemotingServices.Marshal(new SelraNix.ML.Configuration.RemotingHelper(), "RemotingHelper", typeof(SelraNix.ML.Configuration.RemotingHelper));
-      Trace.Listeners.Add(new TextWriterTraceListener(Traced));
+      // the store, with two user filters beside the built-in ones
+      string output;
+      QSSFBCreateTests.Create(_temp, out output);
+      ProcessStartInfo isql = new ProcessStartInfo("isql-fb", "-q -user SA -password pass \"" + Path.Combine(_temp, "QuarStoreFB", "Filters", "qss2filters.fdb") + "\"");
+      isql.UseShellExecute = false;
+      isql.RedirectStandardInput = true;
+      using (Process p = Process.Start(isql))
+      {
+        p.StandardInput.WriteLine("INSERT INTO quarfilterprops (fltid, fltdisplayname, fltdefstring) VALUES ('f1', 'Big senders', '<xml></xml>');");
+        p.StandardInput.WriteLine("INSERT INTO quarfilterprops (fltid, fltdisplayname, fltdefstring) VALUES ('f2', 'Spam & junk', '<xml></xml>');");
+        p.StandardInput.WriteLine("COMMIT;");
+        p.StandardInput.Close();
+        p.WaitForExit();
+      }
 
-      _site = Path.Combine(Path.GetTempPath(), "webtests-" + Guid.NewGuid().ToString("N"));
+      // the back-end service on its own port, over that store
+      _service = Path.Combine(_temp, "Attendant");
+      Copy(Path.Combine(root, "Attendant", "bin", "Debug", "net48"), _service);
+      string config = Path.Combine(_service, "SelraNix.ML.SVC.Attendant.exe.config");
+      File.WriteAllText(config, File.ReadAllText(config).Replace("/var/lib/backend", _temp).Replace("8013", servicePort.ToString()));
+      ProcessStartInfo service = new ProcessStartInfo("mono", "SelraNix.ML.SVC.Attendant.exe");
+      service.WorkingDirectory = _service;
+      service.UseShellExecute = false;
+      service.RedirectStandardOutput = true;
+      _attendant = Process.Start(service);
+      _attendant.StandardOutput.ReadLine();
+
+      // the site, its tree and licence service pointed at that service
+      _site = Path.Combine(_temp, "WwwConf");
       Copy(Path.Combine(root, "WwwConf"), _site);
       Replace(Path.Combine(_site, "xml", "tree.xml"), "localhost:8013", "localhost:" + servicePort);
       Replace(Path.Combine(_site, "web.config"), "localhost:8013", "localhost:" + servicePort);
-
       ProcessStartInfo psi = new ProcessStartInfo("bash", Path.Combine(root, "scripts", "start-web.sh"));
       psi.UseShellExecute = false;
       psi.EnvironmentVariables["WEB_SITE"] = _site;
@@ -87,6 +75,16 @@ namespace BackEnd.Tests
       {
         try { Get("top.aspx"); return; }
         catch (WebException) { Thread.Sleep(500); }
+      }
+    }
+
+    public string ServiceLog
+    {
+      get
+      {
+        using (FileStream f = new FileStream(Path.Combine(_service, "SelraNix.ML.SVC.Attendant.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+        using (StreamReader r = new StreamReader(f))
+          return r.ReadToEnd();
       }
     }
 
@@ -129,8 +127,9 @@ namespace BackEnd.Tests
     {
       Process.Start("kill", "-TERM " + _script.Id).WaitForExit();
       _script.WaitForExit(10000);
-      ChannelServices.UnregisterChannel(_channel);
-      Directory.Delete(_site, true);
+      _attendant.Kill();
+      _attendant.WaitForExit(10000);
+      Directory.Delete(_temp, true);
     }
 
     private static int FreePort()
@@ -200,7 +199,7 @@ namespace BackEnd.Tests
       string page = _site.Get("example.aspx");
       string after = _site.Post("example.aspx", page, "txtName=hello&btnSend=Send");
       Assert.Contains("<div class=\"masterTitle\">Example</div>", after);
-      Assert.Matches("<div class=\"masterContext\">\\s*<input name=\"txtName\" type=\"text\" value=\"hello\"|<div class=\"masterContext\">\\s*<input type=\"text\" name=\"txtName\" value=\"hello\"", after);
+      Assert.Matches("<div class=\"masterContext\">\\s*<input type=\"text\" value=\"hello\" name=\"txtName\"", after);
       Assert.Contains("<span id=\"lblEcho\">Sent: hello</span>", after);
       Assert.Contains("RadWindowNamespace.AddWindow(\"RadWindowManager1\", { id: \"evalWindow\"", after);
     }
@@ -218,7 +217,7 @@ namespace BackEnd.Tests
       Assert.Contains("To keep using the product, buy a licence.", warning);
 
       _site.Post("warning.aspx?daysleft=0&isextended=False&dtExp=&isNfr=False", warning, "ibtn_Image.x=3&ibtn_Image.y=3");
-      Assert.Contains("callHome(5)", _site.Traced.ToString());
+      Assert.Contains("callHome(5)", _site.ServiceLog);
     }
   }
 }
