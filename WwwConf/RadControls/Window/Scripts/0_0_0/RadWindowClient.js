@@ -111,7 +111,7 @@ RadWindowObject.prototype.SetTitle = function (title) {
 
 RadWindowObject.prototype.Show = function () {
 	if (this.overlay) this.overlay.style.display = 'block';
-	this.element.style.display = 'block';
+	this.element.style.display = '';
 	this.MoveTo(Math.max(0, (window.innerWidth - this.element.offsetWidth) / 2),
 		Math.max(0, (window.innerHeight - this.element.offsetHeight) / 3));
 	this.manager.activeWindow = this;
