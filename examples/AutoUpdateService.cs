@@ -12,14 +12,14 @@ namespace Examples
 	/// (licence first; download and publish only with a valid licence; the administrator mail
 	/// last), and unloads them. Its settings point at this machine only.
 	/// </summary>
-	class AutoUpdateService : IAUCoreContext
+	public class AutoUpdateService : IAUCoreContext
 	{
 		public void UpdateState(string engineId, UPDATESTATE state, object info)
 		{
 			Console.WriteLine("engine " + engineId + ": " + state);
 		}
 
-		static Hashtable Parameters(string licensekey)
+		public static Hashtable Parameters(string licensekey)
 		{
 			string home = AppDomain.CurrentDomain.BaseDirectory;
 			Hashtable parm = new Hashtable();
@@ -30,7 +30,7 @@ namespace Examples
 			parm["MSECPROPERTY_REPID"] = "EED";
 			parm["MSECPROPERTY_NOTIFYNEEDED"] = true;
 			parm["MSECPROPERTY_NOTIFYONSUCCESS"] = true;
-			parm["MSECPROPERTY_SUITEREGISTRYROOT"] = @"SOFTWARE\SelraNix\MailSecurity";
+			parm["MSECPROPERTY_SUITEREGISTRYROOT"] = @"SOFTWARE\LANDETRO\MailSecurity";
 			parm["MSECPROPERTY_DISPLAYNAME"] = "EED engine";
 			parm["MSECPROPERTY_SALESEMAIL"] = "sales@localhost";
 			parm["MSECPROPERTY_PRODUCTSHORTNAME"] = "MailSecurity";
@@ -112,10 +112,16 @@ namespace Examples
 			string pickup = System.Configuration.ConfigurationManager.AppSettings["PickupFolder"];
 			if (pickup == null || pickup.Length == 0)
 				pickup = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Pickup");
+			int mails = 0;
 			if (Directory.Exists(pickup))
 				foreach (string eml in Directory.GetFiles(pickup, "*.eml"))
 					if (File.GetLastWriteTime(eml) >= start)
+					{
 						Console.WriteLine("mail: " + eml);
+						mails++;
+					}
+			if (mails == 0)
+				Console.WriteLine("no mail");
 			return 0;
 		}
 	}
