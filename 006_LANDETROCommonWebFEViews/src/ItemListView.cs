@@ -1337,11 +1337,10 @@ namespace LANDETRO.Common.Web.FEViews
                 }
 
                 //Sorting Command
-                if ((loadString.IndexOf("ctl2") != -1) && (loadString.IndexOf(ID) != -1) && (loadString.IndexOf("rowID") == -1))
+                if ((loadString.IndexOf("ctl2:") != -1) && (loadString.IndexOf(ID) != -1) && (loadString.IndexOf("rowID") == -1))
                 {
-                    // Both sort checks can match the same target. When "ctl02" is present, the
-                    // second check runs later and overwrites the first, taking the text after the
-                    // last "ctl0". For example, "ID$ctl02$ctl05" gives "5".
+                    // The older naming, header "_ctl2:" (not "ctl20".."ctl29" of rows). The newer
+                    // one, "ID$ctl02$ctl05", is the check below and gives "5".
                     sortCommand = loadString.Substring(loadString.LastIndexOf("ctl") + 3);
                 }
 
@@ -1361,7 +1360,7 @@ namespace LANDETRO.Common.Web.FEViews
                 }
 
                 //Context menu selection
-                if ((loadString.IndexOf(ID) != -1) && (loadString.IndexOf(ID + ":cm") != -1))
+                if ((loadString.IndexOf(ID) != -1) && (loadString.IndexOf(ID + "$cm") != -1))
                 {
                     contextCommand = loadArgArray[0];
                 }
@@ -1481,15 +1480,21 @@ namespace LANDETRO.Common.Web.FEViews
             breaker2 = "ctl";
         }
 
+        // Each row's hidden field is taken in posted (row) order by its name, "ID$ctlNN$ctl00$hiddenRowValue"
+        // or "ID:_ctlN:_ctl0:hiddenRowValue"; the generated row counters differ between hosts and after a re-bind.
+        ArrayList rowFields = new ArrayList();
+        foreach (string key in Page.Request.Form.AllKeys)
+        {
+            if (key != null && key.StartsWith(ID + breaker) && key.EndsWith(breaker + "hiddenRowValue"))
+            {
+                rowFields.Add(key);
+            }
+        }
         while (checker == 0)
         {
-        // Each row's hidden field is probed by its generated name, starting at the counter 3 for
-        // the first data row; in the older format row 0 is "ID:_ctl3:_ctl0:hiddenRowValue" and in
-        // the newer one "ID$ctl03$ctl00$hiddenRowValue". The loop stops at the first row whose
-        // field is not posted, so a gap ends the list early.
-        if (Page.Request.Form.GetValues(ID + breaker + breaker2 + getCounterString(i + 3, mod) + breaker + breaker2 + getZeroString(mod) + breaker + "hiddenRowValue") != null)
+        if (i < rowFields.Count)
         {
-        string[] s = Page.Request.Form.GetValues(ID + breaker + breaker2 + getCounterString(i + 3, mod) + breaker + breaker2 + getZeroString(mod) + breaker + "hiddenRowValue");
+        string[] s = Page.Request.Form.GetValues((string)rowFields[i]);
           if (s[0].Equals("1"))
           {
             tempStorage.Add(1);
