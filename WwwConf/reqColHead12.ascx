@@ -1,3 +1,3 @@
 <%@ Control Language="C#" %>
-<%-- ItemListView selection column header, multiple selection: the select-all box (the first checkbox of the grid). --%>
-<input type="checkbox" id="chkAll" onclick="selectAll('chkAll')" />
+<%-- ItemListView selection column header, multiple selection: the select-all box (the grid's first checkbox; its id starts with the grid's). --%>
+<input type="checkbox" id="chkAll" runat="server" />

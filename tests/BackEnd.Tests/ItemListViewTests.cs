@@ -13,7 +13,7 @@ namespace BackEnd.Tests
   // A list page (grid.aspx) with 12 rows, 5 a page, served in-process by ASP.NET with the site's
   // selection-column templates (WwwConf/*.ascx). The grid keeps no view state; the page binds it once a
   // request: in Page_Load, or in the handler of a page change.
-  public class ItemListViewSite
+  public class ItemListViewSite : IDisposable
   {
     const string PageText = @"<%@ Page Language=""C#"" %>
 <%@ Register TagPrefix=""lv"" Namespace=""LANDETRO.Common.Web.FEViews"" Assembly=""BackEnd"" %>
@@ -43,12 +43,12 @@ void Bind() {
 </lv:ItemListView></form></body></html>";
 
     public readonly GridHost Host;
+    readonly string site = Path.Combine(Path.GetTempPath(), "itemlistview-" + Guid.NewGuid().ToString("N"));
 
     static string SourceFile([CallerFilePath] string path = "") { return path; }
 
     public ItemListViewSite()
     {
-      string site = Path.Combine(Path.GetTempPath(), "itemlistview-" + Guid.NewGuid().ToString("N"));
       Directory.CreateDirectory(Path.Combine(site, "bin"));
       foreach (string dll in new string[] { typeof(GridHost).Assembly.Location, typeof(AssemblyMarker).Assembly.Location })
         File.Copy(dll, Path.Combine(site, "bin", Path.GetFileName(dll)));
@@ -59,6 +59,8 @@ void Bind() {
       File.WriteAllText(Path.Combine(site, "web.config"), "<configuration><system.web><pages clientIDMode=\"AutoID\"/><customErrors mode=\"Off\"/></system.web></configuration>");
       Host = (GridHost)ApplicationHost.CreateApplicationHost(typeof(GridHost), "/", site);
     }
+
+    public void Dispose() { Directory.Delete(site, true); }
   }
 
   public class GridHost : MarshalByRefObject
