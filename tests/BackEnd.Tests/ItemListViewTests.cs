@@ -50,7 +50,7 @@ void Bind() {
     public ItemListViewSite()
     {
       Directory.CreateDirectory(Path.Combine(site, "bin"));
-      foreach (string dll in new string[] { typeof(GridHost).Assembly.Location, typeof(AssemblyMarker).Assembly.Location })
+      foreach (string dll in new string[] { typeof(GridHost).Assembly.Location, typeof(LANDETRO.Common.Web.FEViews.ItemListView).Assembly.Location })
         File.Copy(dll, Path.Combine(site, "bin", Path.GetFileName(dll)));
       string wwwConf = Path.Combine(Path.GetDirectoryName(SourceFile()), "../../WwwConf");
       foreach (string ascx in Directory.GetFiles(wwwConf, "reqCol*.ascx"))
