@@ -109,9 +109,7 @@ namespace Examples
 			foreach (IAUPlugin p in plugins)
 				p.Uninit();
 
-			string pickup = System.Configuration.ConfigurationManager.AppSettings["PickupFolder"];
-			if (pickup == null || pickup.Length == 0)
-				pickup = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Pickup");
+			string pickup = SelraNix.ML.NS.Pickup.Folder();
 			int mails = 0;
 			if (Directory.Exists(pickup))
 				foreach (string eml in Directory.GetFiles(pickup, "*.eml"))

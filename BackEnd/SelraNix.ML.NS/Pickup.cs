@@ -12,11 +12,11 @@ namespace SelraNix.ML.NS
 	/// x-sender and x-receiver lines ahead of the message. The folder is the host's appSetting
 	/// PickupFolder, else Pickup beside the program.
 	/// </summary>
-	internal class Pickup
+	public class Pickup
 	{
 		private const string CATEGORY = "Notification";
 
-		internal static string Folder()
+		public static string Folder()
 		{
 			string folder = ConfigurationManager.AppSettings["PickupFolder"];
 			if (folder == null || folder.Length == 0)
