@@ -132,7 +132,15 @@ namespace SelraNix.ML.QSS.Server
 			return null;
 		}
 
+		// one item is stored at a time: concurrent inserts from several callers (QssImport's
+		// workers) left the embedded engine waiting for ever
 		public QSSRESULT addQuarItem(Hashtable itemProps, string rawDataFilePath, ref string errorMessage)
+		{
+			lock (m_ctx)
+				return storeItem(itemProps, rawDataFilePath, ref errorMessage);
+		}
+
+		private QSSRESULT storeItem(Hashtable itemProps, string rawDataFilePath, ref string errorMessage)
 		{
 			string itemId = itemProps[ItemSchema.PROPID_ItemId] == null ? "{" + Guid.NewGuid().ToString().ToUpper() + "}" : itemProps[ItemSchema.PROPID_ItemId].ToString();
 			m_mcx.logDebugInfo("QuarInputImpl::addQuarItem " + itemId + "...");
