@@ -22,15 +22,11 @@ namespace BackEnd.Tests
   {
     public const int Port = 18013;
     public readonly string Root = QSSFBCreateTests.TempRoot();
-    private readonly Process xvfb, attendant;
+    private readonly Process attendant;
 
     public QssImportService()
     {
-      ProcessStartInfo x = new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp -screen 0 1024x768x24");
-      x.UseShellExecute = false;
-      x.RedirectStandardOutput = true;
-      xvfb = Process.Start(x);
-      Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+      SwitchBoardTests.EnsureDisplay();
 
       string output;
       Assert.Equal(0, QSSFBCreateTests.Create(Root, out output));
@@ -69,8 +65,6 @@ namespace BackEnd.Tests
     {
       attendant.Kill();
       attendant.WaitForExit();
-      xvfb.Kill();
-      xvfb.WaitForExit();
       Directory.Delete(Root, true);
     }
   }

@@ -25,7 +25,8 @@ namespace BackEnd.Tests
     readonly string root = Path.Combine(Path.GetTempPath(), "SwitchBoardTests-" + Guid.NewGuid().ToString("N")) + "/";
     readonly ConfigurationService cs;
 
-    public SwitchBoardTests()
+    // One display for the whole test process (Windows Forms stays connected to the first one it opens).
+    internal static void EnsureDisplay()
     {
       lock (MsKey)
       {
@@ -36,6 +37,11 @@ namespace BackEnd.Tests
           Environment.SetEnvironmentVariable("DISPLAY", ":73");
         }
       }
+    }
+
+    public SwitchBoardTests()
+    {
+      EnsureDisplay();
       string repo = AppDomain.CurrentDomain.BaseDirectory;
       while (!File.Exists(Path.Combine(repo, "BackEnd.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
       Copy(Path.Combine(repo, "018_MSecUIMode/product"), root);
