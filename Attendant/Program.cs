@@ -49,6 +49,8 @@ namespace SelraNix.ML.SVC.Attendant
 			RemotingServices.Marshal(new NotificationServices(), "NotificationServices", typeof(NotificationServices));
 			props["store"] = new QuarantineStore();
 			RemotingServices.Marshal((QuarantineStore)props["store"], "QuarantineStore", typeof(QuarantineStore));
+			props["items"] = ((QuarantineStore)props["store"]).CoreCtx.ItemsDal;
+			props["filters"] = ((QuarantineStore)props["store"]).QuarFilters;
 			RemotingServices.Marshal(new SelraNix.ML.Configuration.RemotingHelper(), "RemotingHelper", typeof(SelraNix.ML.Configuration.RemotingHelper));
 			RemotingServices.Marshal(new SelraNix.ML.RemoteMonitor.RemotingMonitor(), "SelraNix/RemoteMonitor", typeof(SelraNix.ML.RemoteMonitor.RemotingMonitor));
 			return props;

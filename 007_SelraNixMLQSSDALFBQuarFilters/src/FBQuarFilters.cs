@@ -269,9 +269,9 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 
 			filterDef = null;
 			DataRow pageRow = null;
-			// pageRow must come back non-null, because every getCheckFilterProp call below indexes
-			// it.
-			m_QuarFilterDefTDG.LoadFilterDef(filterId, out pageRow);
+			QSSRESULT qssRet = m_QuarFilterDefTDG.LoadFilterDef(filterId, out pageRow);
+			if (qssRet != QSSRESULT.qssOK)
+				return qssRet;
 				
 			#region Retrieve filter properties from DB and instantiate filterDef
 			System.Object tmpObj = null;

@@ -75,6 +75,12 @@ namespace SelraNix.ML.QSS.Server
 			return m_manageItem;
 		}
 
+		/// <summary>The filters store it opened.</summary>
+		public IQssDalQuarFilters QuarFilters { get { return m_filters; } }
+
+		/// <summary>The items store and the directory services, as the source-id extensions get them.</summary>
+		public QssCoreCtx CoreCtx { get { return m_ctx; } }
+
 		public void close()
 		{
 			m_ctx.QssDiscardQueueManager.close();

@@ -24,12 +24,6 @@ namespace BackEnd.Tests
       public Hashtable ScanPlugInInfoTable { get { Hashtable t = new Hashtable(); t[7] = new ScanPlugInInfoEntry("AV", false); return t; } }
     }
 
-    class DirSvc : IQssDirectoryServices
-    {
-      public string composedisplaysrc(Hashtable p) { return (string)p[ItemSchema.PROPID_ItemSenderEmailAddress]; }
-      public string composedisplaydst(Hashtable p) { return (string)p[ItemSchema.PROPID_ItemAddrTo]; }
-    }
-
     public DalTests()
     {
       lock (Root)
@@ -83,7 +77,7 @@ namespace BackEnd.Tests
     {
       QuarSortPropsCollection sort = new QuarSortPropsCollection();
       if (sortProp != null) sort.addSortProp(new QuarSortProp(sortProp, SORTDIRECTION.DESCENDING));
-      return items.getSnapShotFromFilter(new PlugIns(), new DirSvc(), def, sort, perPage);
+      return items.getSnapShotFromFilter(new PlugIns(), new SelraNix.ML.QSS.Server.QssDirectoryServices(), def, sort, perPage);
     }
 
     static QuarComplexFilter SubjectHas(string token, IQuarFilterBase also)
@@ -185,6 +179,7 @@ namespace BackEnd.Tests
       Assert.Equal(QSSRESULT.SUCCESS, filters.purgeFilterDef(def.FilterId));
       Assert.Equal(QSSRESULT.SUCCESS, filters.getFilterIdList(out ids));
       Assert.DoesNotContain(def.FilterId, ids.Cast<string>());
+      Assert.Equal(QSSRESULT.qssERROR, filters.loadFilterDef(def.FilterId, out loaded));
       Assert.Contains("today", ids.Cast<string>());
     }
 
