@@ -112,6 +112,27 @@ namespace BackEnd.Tests
     }
 
     [Fact]
+    public void DirectoryMailInCapitalsMatchesRecipient()
+    {
+      File.WriteAllText(Path.Combine(_root, "users.xml"), "<users><user><id>u1</id><mail>Boss@Local.TEST</mail></user></users>");
+
+      string[] result = Process(BlockExclude + "<user>u1</user>", "SMTP:boss@local.test;SMTP:clerk@local.test");
+
+      Assert.Equal(new string[] { "SMTP:clerk@local.test;", "0" }, result);
+    }
+
+    [Fact]
+    public void FailedCopyLeavesRecipientsOnItem()
+    {
+      Directory.Delete(Path.Combine(_root, "Pickup"));
+      File.WriteAllText(Path.Combine(_root, "Pickup"), "");
+
+      string[] result = Process(BlockExclude + "<user>u1</user>", "SMTP:boss@local.test;SMTP:clerk@local.test;SMTP:y@remote.test");
+
+      Assert.Equal(new string[] { "SMTP:boss@local.test;SMTP:clerk@local.test;SMTP:y@remote.test", "0" }, result);
+    }
+
+    [Fact]
     public void EveryRecipientExemptStopsTheChain()
     {
       string[] result = Process(BlockExclude + "<user>u1</user><user>u2</user>", "SMTP:boss@local.test;SMTP:clerk@local.test");

@@ -621,6 +621,7 @@ namespace SelraNix.ML.QAS.Plugins
                     catch (Exception e)
                     {
                         Trace.WriteLine(String.Format("ERROR: Process: failed to create message[{0}]", e.Message), _cat);
+                        return true;
                     }
 
                     Trace.WriteLine("Process: message was routed", _cat);
@@ -700,7 +701,8 @@ namespace SelraNix.ML.QAS.Plugins
 
             // extract the domain part
             string sDomain = sUser.Substring(iPos + 1);
-            return _hashLocalDomains.ContainsKey(sDomain.ToLower());
+            lock (_hashLocalDomains)
+                return _hashLocalDomains.ContainsKey(sDomain.ToLower());
         }
 
         /// <summary>
@@ -921,7 +923,7 @@ namespace SelraNix.ML.QAS.Plugins
                             // this is a not recently migrated directory, exit
                             // with the value of the mail attribute
                             Trace.WriteLine(String.Format("LookupUser: no proxy addresses were found, using mail"), _cat);
-                            string sMail1 = (string)user.GetProp("mail");
+                            string sMail1 = ((string)user.GetProp("mail")).ToLower();
                             Trace.WriteLine(String.Format("LookupUser: result[{0}]", sMail1), _cat);
                             arrRetVal.Add(sMail1);
                             return arrRetVal;
@@ -956,7 +958,7 @@ namespace SelraNix.ML.QAS.Plugins
                             if (arrRetVal.Count == 0)
                             {
                                 Trace.WriteLine(String.Format("LookupUser: no proxy addresses were found, using mail"), _cat);
-                                string sMail1 = (string)user.GetProp("mail");
+                                string sMail1 = ((string)user.GetProp("mail")).ToLower();
                                 Trace.WriteLine(String.Format("LookupUser: result[{0}]", sMail1), _cat);
                                 arrRetVal.Add(sMail1);
                                 return arrRetVal;
@@ -966,7 +968,7 @@ namespace SelraNix.ML.QAS.Plugins
                     else
                     {
                         // just get the mail attribute
-                        string sMail = (string)user.GetProp("mail");
+                        string sMail = ((string)user.GetProp("mail")).ToLower();
                         Trace.WriteLine(String.Format("LookupUser: SMTP result[{0}]", sMail), _cat);
                         arrRetVal.Add(sMail);
                     }
