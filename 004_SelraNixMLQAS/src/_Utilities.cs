@@ -113,7 +113,9 @@ namespace SelraNix.ML.QAS
 				}
 
 				// The cast works only for a DWORD value; a missing value or another kind throws.
-				return (int)relPathKey.GetValue(key);
+				object val = relPathKey.GetValue(key);
+				if (relPathKey != regKey) relPathKey.Close();
+				return (int)val;
 
 			}
 
@@ -131,7 +133,9 @@ namespace SelraNix.ML.QAS
 
 				}
 
-				return relPathKey.GetValue(key).ToString();
+				object val = relPathKey.GetValue(key);
+				if (relPathKey != regKey) relPathKey.Close();
+				return val.ToString();
 
 			}
 		#endregion
