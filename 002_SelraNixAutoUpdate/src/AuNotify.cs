@@ -93,8 +93,8 @@ namespace SelraNix.AutoUpdate
                     // "auate-eval" + id.
                     if ((int)parm[AUPROPERTY.MSECPROPERTY_UPDATEDAYSLEFT] <= 5 && !is_gp_sent(parm, "auate-eval" + (string)parm[AUPROPERTY.MSECPROPERTY_COMPONENTID]))
                     {
-                        _notify(parm, "auate-eval");
-                        set_gp_flag(parm, "auate-eval" + (string)parm[AUPROPERTY.MSECPROPERTY_COMPONENTID]);
+                        if (_notify(parm, "auate-eval"))
+                            set_gp_flag(parm, "auate-eval" + (string)parm[AUPROPERTY.MSECPROPERTY_COMPONENTID]);
                     }
                 }
                 else
@@ -108,8 +108,8 @@ namespace SelraNix.AutoUpdate
                     // own per-component flag, separate from the evaluation one.
                     if ((int)parm[AUPROPERTY.MSECPROPERTY_UPDATEDAYSLEFT] <= 15 && !is_gp_sent(parm, "auate-noneval" + (string)parm[AUPROPERTY.MSECPROPERTY_COMPONENTID]))
                     {
-                        _notify(parm, "auate-noneval");
-                        set_gp_flag(parm, "auate-noneval" + (string)parm[AUPROPERTY.MSECPROPERTY_COMPONENTID]);
+                        if (_notify(parm, "auate-noneval"))
+                            set_gp_flag(parm, "auate-noneval" + (string)parm[AUPROPERTY.MSECPROPERTY_COMPONENTID]);
                     }
                 }
                 else
@@ -219,7 +219,7 @@ namespace SelraNix.AutoUpdate
             }
         }
 
-        private void _notify(Hashtable parm, string strTemplate)
+        private bool _notify(Hashtable parm, string strTemplate)
         {
             Trace.WriteLine("Template: " + strTemplate, CATEGORY);
 
@@ -271,6 +271,7 @@ namespace SelraNix.AutoUpdate
                         env.AddRecipient((string)parm[AUPROPERTY.ADMINISTRATOREMAIL]);
                         notification.ResolveTemplates(notparm);
                         notification.Submit(env);
+                        return true;
                     }
                     catch (Exception e2)
                     {
@@ -287,6 +288,7 @@ namespace SelraNix.AutoUpdate
             {
                 Trace.WriteLine("Failed to create notification object: " + e.Message, CATEGORY);
             }
+            return false;
         }
     }
 }
