@@ -124,6 +124,8 @@ namespace SelraNix.AutoUpdate
 			catch(Exception e)
 			{
 				Trace.WriteLine("Error updating local files: " + e.Message, CATEGORY);
+				if(rep!=null && Marshal.IsComObject(rep))
+					Marshal.ReleaseComObject(rep);
 				// The erp level is read on failure as well, so the caller gets it even when
 				// publishing threw.
 				try
@@ -150,7 +152,7 @@ namespace SelraNix.AutoUpdate
 			finally
 			{
 				// The property bag is released on every path after creation; the repository object
-				// is only released after a successful publish.
+				// is released after the publish, or in the catch when it failed.
 				if(propbag!=null)
 				{
 					try
