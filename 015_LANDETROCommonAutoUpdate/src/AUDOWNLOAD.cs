@@ -688,6 +688,7 @@ namespace LANDETRO.Common.AutoUpdate
 
 				XmlDocument document = new XmlDocument();
 				document.Load(pluginreader);
+				pluginreader.Close();
 
 				XPathDocument doc = new XPathDocument(filename);
 
@@ -1198,10 +1199,10 @@ namespace LANDETRO.Common.AutoUpdate
 					context.last_modified_last_part		= response.LastModified;
 
 					TimeSpan diff = context.last_modified_last_part.Subtract(context.last_modified_first_part);
-					if ( Math.Abs(diff.Hours) > 5 )
+					if ( Math.Abs(diff.TotalHours) > 5 )
 					{
 						Trace.WriteLine("time difference too large (" +
-							Math.Abs(diff.Hours) +
+							Math.Abs(diff.TotalHours) +
 							" hours)",CATEGORY );
 						return false;
 					}
