@@ -135,7 +135,7 @@ namespace SelraNix.ML.QAS
 
 				object val = relPathKey.GetValue(key);
 				if (relPathKey != regKey) relPathKey.Close();
-				return val.ToString();
+				return val == null ? null : val.ToString();
 
 			}
 		#endregion
