@@ -64,6 +64,8 @@ namespace BackEnd.Tests
       Copy(Path.Combine(root, "WwwConf"), _site);
       Replace(Path.Combine(_site, "xml", "tree.xml"), "localhost:8013", "localhost:" + servicePort);
       Replace(Path.Combine(_site, "web.config"), "localhost:8013", "localhost:" + servicePort);
+      Replace(Path.Combine(_site, "RadControls", "Window", "Localization", "en-US", "Main.xml"), "<Localization>",
+        "<Localization>\n  <!-- window buttons -->\n  <String id=\"Restore\">Restore the \"normal\"\nsize</String>");
       ProcessStartInfo psi = new ProcessStartInfo("bash", Path.Combine(root, "scripts", "start-web.sh"));
       psi.UseShellExecute = false;
       psi.EnvironmentVariables["WEB_SITE"] = _site;
@@ -202,6 +204,14 @@ namespace BackEnd.Tests
       Assert.Matches("<div class=\"masterContext\">\\s*<input type=\"text\" value=\"hello\" name=\"txtName\"", after);
       Assert.Contains("<span id=\"lblEcho\">Sent: hello</span>", after);
       Assert.Contains("RadWindowNamespace.AddWindow(\"RadWindowManager1\", { id: \"evalWindow\"", after);
+    }
+
+    [Fact]
+    public void WindowStringsReachTheScriptPastCommentsAndQuotes()
+    {
+      string page = _site.Get("example.aspx");
+      Assert.Contains("loc[\"Close\"] = \"Close\";", page);
+      Assert.Contains("loc[\"Restore\"] = \"Restore the \\\"normal\\\"\\nsize\";", page);
     }
 
     [Fact]

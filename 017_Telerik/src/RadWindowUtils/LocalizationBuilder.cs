@@ -140,15 +140,15 @@ namespace Telerik.RadWindowUtils
 			{
 				node = nodes[i];
 				id = String.Empty;
-				// Nodes without an id attribute, or with an empty one, are skipped. Text is
-				// written as is, so a quote in it ends the JavaScript string.
-				XmlAttribute idAttribute = node.Attributes["id"];
+				// Nodes without an id attribute (comments and text too), or with an empty one,
+				// are skipped. Id and text are escaped for the JavaScript string.
+				XmlAttribute idAttribute = node.Attributes == null ? null : node.Attributes["id"];
 				if (null != idAttribute)
 				{
 					id = idAttribute.Value;
 				}
 				if (String.Empty != id)
-					_jsBuilder.AppendFormat("loc[\"{0}\"] = \"{1}\";\n", id, node.InnerText);
+					_jsBuilder.AppendFormat("loc[\"{0}\"] = \"{1}\";\n", HttpUtility.JavaScriptStringEncode(id), HttpUtility.JavaScriptStringEncode(node.InnerText));
 			}
 		}
 
