@@ -215,6 +215,12 @@ namespace BackEnd.Tests
     }
 
     [Fact]
+    public void WindowVersionFormatsWithoutFormatString()
+    {
+      Assert.Equal(Telerik.RadWindowUtils.RadControl.Version.ToString(), string.Format("{0}", Telerik.RadWindowUtils.RadControl.Version));
+    }
+
+    [Fact]
     public void ReminderSaysEvaluationExpiredAndBuyButtonCallsHome()
     {
       string page = _site.Get("example.aspx");

@@ -54,7 +54,7 @@ namespace Telerik.RadWindowUtils
 
 		public string ToString(string format, IFormatProvider formatProvider)
 		{
-			return _regex.Replace(format, new MatchEvaluator(MatchEval));
+			return _regex.Replace(format == null ? "$m.$n.$b.$r" : format, new MatchEvaluator(MatchEval));
 		}
 
 		#endregion
