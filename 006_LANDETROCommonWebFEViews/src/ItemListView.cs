@@ -1309,7 +1309,7 @@ namespace LANDETRO.Common.Web.FEViews
                 loadString = loadStringArray[0];
 
                 //Page actions.
-                if ((loadString.IndexOf("Pages") != -1) && (loadString.IndexOf(ID) != -1))
+                if ((loadString.IndexOf("Pages") != -1) && (loadString.IndexOf(ID + "$") != -1))
                 {
                     string pageActionString = loadArgArray[0];
                     if (pageActionString.Equals("pp"))
@@ -1337,7 +1337,7 @@ namespace LANDETRO.Common.Web.FEViews
                 }
 
                 //Sorting Command
-                if ((loadString.IndexOf("ctl2:") != -1) && (loadString.IndexOf(ID) != -1) && (loadString.IndexOf("rowID") == -1))
+                if ((loadString.IndexOf("ctl2:") != -1) && (loadString.IndexOf(ID + ":") != -1) && (loadString.IndexOf("rowID") == -1))
                 {
                     // The older naming, header "_ctl2:" (not "ctl20".."ctl29" of rows). The newer
                     // one, "ID$ctl02$ctl05", is the check below and gives "5".
@@ -1345,13 +1345,13 @@ namespace LANDETRO.Common.Web.FEViews
                 }
 
                 //Sorting Command
-                if ((loadString.IndexOf("ctl02") != -1) && (loadString.IndexOf(ID) != -1) && (loadString.IndexOf("rowID") == -1))
+                if ((loadString.IndexOf("ctl02") != -1) && (loadString.IndexOf(ID + "$") != -1) && (loadString.IndexOf("rowID") == -1))
                 {
                     sortCommand = loadString.Substring(loadString.LastIndexOf("ctl0") + 4);
                 }
 
                 //Item Selection Command
-                if ((loadString.IndexOf(ID) != -1) && (loadString.IndexOf("rowID") != -1))
+                if ((loadString.IndexOf(ID + "_") != -1) && (loadString.IndexOf("rowID") != -1))
                 {
                     // This takes the text after the last "ctl" in the target. For a row with
                     // client id "ID__ctl5", posted as "rowIDID__ctl5", the result is "5". That is

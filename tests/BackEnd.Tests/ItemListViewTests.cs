@@ -155,6 +155,15 @@ void Bind() {
     }
 
     [Fact]
+    public void PostBacksOfGridControl2RaiseNothingHere()
+    {
+      string page = host.Request("grid.aspx", null);
+      Assert.Equal("selected:0,0,0,0,0 keys:", Message(PostBack(page, "control2$Pages$", "np")));
+      Assert.Equal("selected:0,0,0,0,0 keys:", Message(PostBack(page, "control2$ctl01$ctl02", "")));
+      Assert.Equal("selected:0,0,0,0,0 keys:", Message(PostBack(page, "rowIDcontrol2_ctl03", "")));
+    }
+
+    [Fact]
     public void PostBackFromRowTwentyIsNoSort()
     {
       string page = host.Request("grid.aspx", null);
