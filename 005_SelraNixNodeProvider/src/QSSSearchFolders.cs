@@ -74,12 +74,12 @@ namespace SelraNix.NodeProvider
 								// Display name is HTML-encoded twice because LoadXml decodes one
 								// layer; the attribute value then still holds entity text such as
 								// "&amp;" for a literal "&", which the console decodes on display.
-								nodes = nodes + "<Node Image=\"tree_quarantine_folders.gif\" Name=\"" + System.Web.HttpUtility.HtmlEncode(System.Web.HttpUtility.HtmlEncode(def.FilterDisplayName))+ "\" Subfolder=\"MailSecurity\" Page=\"quarantine.aspx?folderID=" + def.FilterId + "\" ContextMenuName=\"\">\t\t"
-									+ "<editFilter>" + editFilter + "</editFilter>\t\t"
-									+ "<lstylesheet>" + lstylesheet + "</lstylesheet>\t\t"
-									+ "<stylesheet>" + stylesheet + "</stylesheet>\t"
-									+ "   \t\t<RemotingURI>" + qssRemotingURI + "</RemotingURI>   "
-									+ "  \t<ConfigURI>" + ConfigURI + "</ConfigURI></Node>";
+								nodes = nodes + "<Node Image=\"tree_quarantine_folders.gif\" Name=\"" + System.Web.HttpUtility.HtmlEncode(System.Web.HttpUtility.HtmlEncode(def.FilterDisplayName))+ "\" Subfolder=\"MailSecurity\" Page=\"quarantine.aspx?folderID=" + System.Web.HttpUtility.HtmlEncode(def.FilterId) + "\" ContextMenuName=\"\">\t\t"
+									+ "<editFilter>" + System.Web.HttpUtility.HtmlEncode(editFilter) + "</editFilter>\t\t"
+									+ "<lstylesheet>" + System.Web.HttpUtility.HtmlEncode(lstylesheet) + "</lstylesheet>\t\t"
+									+ "<stylesheet>" + System.Web.HttpUtility.HtmlEncode(stylesheet) + "</stylesheet>\t"
+									+ "   \t\t<RemotingURI>" + System.Web.HttpUtility.HtmlEncode(qssRemotingURI) + "</RemotingURI>   "
+									+ "  \t<ConfigURI>" + System.Web.HttpUtility.HtmlEncode(ConfigURI) + "</ConfigURI></Node>";
 							}
 						}
 					}
@@ -87,8 +87,8 @@ namespace SelraNix.NodeProvider
 
 				nodes = nodes + "</filterCollection>";
 
-				// The string is built by concatenation, so an unescaped "<" or "&" in the settings
-				// or a filter id makes LoadXml throw and the document keeps its prior content.
+				// The settings and filter ids are encoded once, so LoadXml gives them back as they
+				// are.
 				xd.LoadXml(nodes);
 				System.Diagnostics.Trace.WriteLine("XD has childnode count of :: " + xd.ChildNodes[0].ChildNodes.Count.ToString(),"qsssearchfolders");
 			} 

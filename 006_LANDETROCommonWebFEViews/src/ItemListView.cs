@@ -1145,9 +1145,9 @@ namespace LANDETRO.Common.Web.FEViews
       
       
       /// <summary>
-      /// When view state is on, the child controls and the row count are reset, because the count
-      /// is incremented again for each bound item. The style arrays and scripts must be built after
-      /// base.DataBind, since they size themselves from numTableItems.
+      /// When view state is on, the child controls, the row count and the menu scripts are reset,
+      /// because they are built again for each bound item. The style arrays and scripts must be
+      /// built after base.DataBind, since they size themselves from numTableItems.
       /// </summary>
       public override void DataBind()
       {
@@ -1155,6 +1155,8 @@ namespace LANDETRO.Common.Web.FEViews
         {
           Controls.Clear();
          numTableItems = 0;
+         menString = "";
+         arrayString = "";
          
         }
 

@@ -17,8 +17,8 @@ namespace LANDETRO.Common.Web.FEViews
             writer.WriteAttribute("method", Method);
             Attributes.Remove("method");
 
-            Attributes.Render(writer);
             Attributes.Remove("action");
+            Attributes.Render(writer);
 
             if (ID != null)
             {
