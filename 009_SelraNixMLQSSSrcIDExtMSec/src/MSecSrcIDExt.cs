@@ -734,10 +734,10 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 }
             }
 
+            if (null == itemPartData) { return QSSRESULT.QSS_EXT_UNKNOWNERR; }
             QssMonitoredStream monStream = new QssMonitoredStream(mcx, itemPartData, itemId, qssCore.QssDiscardQueueManager);
             itemPartData = monStream;
 
-            if (null == itemPartData) { return QSSRESULT.QSS_EXT_UNKNOWNERR; }
             return QSSRESULT.QSS_EXT_SUCCESS;
         }
 
@@ -759,7 +759,8 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 int itemMultiPartType = 65535;
                 Stream rawData = null;
 
-                manageItem.getItemProps(itemId, out itemProps);
+                result = manageItem.getItemProps(itemId, out itemProps);
+                if (QSSRESULT.QSS_EXT_SUCCESS != result) { return result; }
 
                 if (itemProps.ContainsKey(PROPID_ItemMultiPartType))
                 {
@@ -775,7 +776,8 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 // data.
                 if (MULTIPARTTYPE_SINGLEPART_SINGLEATTACHMENT == itemMultiPartType)
                 {
-                    getItemRawData(qssCore, itemId, out rawData);
+                    result = getItemRawData(qssCore, itemId, out rawData);
+                    if (QSSRESULT.QSS_EXT_SUCCESS != result) { return result; }
                     SponsoredStream contractedRawData = new SponsoredStream(mcx, rawData);
                     partData = contractedRawData;
                     return QSSRESULT.QSS_EXT_SUCCESS;
@@ -815,7 +817,8 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     String partPath = Path.Combine(path, itmFilename);
 
                     // Get data from raw-data-dal
-                    getItemRawData(qssCore, itemId, out rawData);
+                    result = getItemRawData(qssCore, itemId, out rawData);
+                    if (QSSRESULT.QSS_EXT_SUCCESS != result) { return result; }
 
                     // Save image on the local disk.
                     mcx.logDebugInfo("QuarManageItemImpl::getItemPartData,Extracting item data...");
@@ -1589,6 +1592,9 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             catch (Exception ex1)
             {
                 mcx.logDebugInfo("QuarManageItemImpl::returnItemToSource,Writing x-sender...EXCEPTION (" + ex1 + ")");
+                fileStreamResubm.Close();
+                itemDataStream.Close();
+                System.IO.File.Delete(exchPickupDirName);
 
                 try
                 {
@@ -1718,6 +1724,11 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             catch (Exception ex3)
             {
                 mcx.logDebugInfo("QuarManageItemImpl::returnItemToSource,Writing stream...EXCEPTION (" + ex3 + ")");
+                fileStreamResubm.Close();
+                itemDataStream.Close();
+                System.IO.File.Delete(exchPickupDirName);
+                if (null != dsTemp) { System.IO.File.Delete(dsTempFileName); }
+                return QSSRESULT.QSS_EXT_UNKNOWNERR;
             }
 
             // 5.3.4A - get out of here now we are done with the file and itemstream

@@ -54,6 +54,9 @@ namespace BackEnd.Tests
         IQuarInput input = store.getQuarInput();
         foreach (string item in new string[] { "A", "B", "C", "D", "E", "F", "G" })
           Added |= Add(input, item);
+        Added |= Add(input, "H", 10u, 1u, false);
+        Added |= Add(input, "T", 20u);
+        Added |= Add(input, "Z", 10u, 0u);
         AddedAgain = Add(input, "A");
         store.getQuarFilterManager().getFilterIdList(ref FilterIds);
         service.Kill();
@@ -61,7 +64,7 @@ namespace BackEnd.Tests
       }
     }
 
-    QSSRESULT Add(IQuarInput input, string item)
+    QSSRESULT Add(IQuarInput input, string item, uint sourceClass = 10u, uint multiPartType = 1u, bool sender = true)
     {
       string raw = Path.Combine(Root, item + ".eml");
       File.WriteAllText(raw, "From: Alice <alice@example.com>\r\nTo: bob@localhost\r\nSubject: Invoice\r\nMessage-ID: <m1@example.com>\r\n"
@@ -71,12 +74,15 @@ namespace BackEnd.Tests
         + "Content-Transfer-Encoding: base64\r\nX-EC0D2A8E-5CB7-4969-9C36-46D859D137BE-PartID: " + item + "-p2\r\n\r\nTVqQAAMAAAAEAAAA\r\n--BB--\r\n");
       Hashtable props = new Hashtable();
       props[ItemSchema.PROPID_ItemId] = "{" + item + "}";
-      props[ItemSchema.PROPID_ItemSourceClassId] = 10u;
+      props[ItemSchema.PROPID_ItemSourceClassId] = sourceClass;
       props[ItemSchema.PROPID_ItemSourceId] = 1u;
-      props[ItemSchema.PROPID_ItemMultiPartType] = 1u;
-      props[ItemSchema.PROPID_ItemSenderName] = "Alice";
-      props[ItemSchema.PROPID_ItemSenderAddrType] = "SMTP";
-      props[ItemSchema.PROPID_ItemSenderEmailAddress] = "alice@example.com";
+      props[ItemSchema.PROPID_ItemMultiPartType] = multiPartType;
+      if (sender)
+      {
+        props[ItemSchema.PROPID_ItemSenderName] = "Alice";
+        props[ItemSchema.PROPID_ItemSenderAddrType] = "SMTP";
+        props[ItemSchema.PROPID_ItemSenderEmailAddress] = "alice@example.com";
+      }
       props[ItemSchema.PROPID_ItemAddrTo] = "SMTP:bob@localhost;";
       props[ItemSchema.PROPID_ItemSubject] = "Invoice";
       props[ItemSchema.PROPID_ItemThreatReport] = "<ThreatReport><threat><threatid>" + item + "-t1</threatid><partid>" + item + "-p2</partid><threatpluginid>5</threatpluginid>"
@@ -164,6 +170,30 @@ namespace BackEnd.Tests
       Assert.Contains("\r\nX-LANDETRO-METKTSID:", released);
       Assert.Contains("\r\nX-LANDETRO-METKTSIG:", released);
       Assert.Equal(0, Convert.ToInt32(f.Items("SELECT count(*) FROM quaritems WHERE itemid='{B}'")));
+    }
+
+    // A failed x-sender line (an item without a sender) left the unclosed release file in the pickup folder.
+    [Fact]
+    public void ApproveWithoutASenderFailsAndLeavesNoReleaseFile()
+    {
+      string output = f.Example("approve", "H");
+      Assert.Contains("approve {H}: ", output);
+      Assert.DoesNotContain("approve {H}: OK", output);
+      Assert.False(File.Exists(Path.Combine(f.Pickup, "skip-b2b5bce4-6a79-4ec2-a38d-130b5abf61cc-qss-approval-item-{H}.eml")));
+      Assert.Equal(1, Convert.ToInt32(f.Items("SELECT count(*) FROM quaritems WHERE itemid='{H}'")));
+    }
+
+    // A missing display stream (TNEF class) and a single-attachment item's missing raw data came back as OK with no data.
+    [Fact]
+    public void DataMissingFromTheStoreIsAFailure()
+    {
+      string data = f.Example("getitemdata", "T");
+      Assert.Contains("getitemdata {T}: ", data);
+      Assert.DoesNotContain("getitemdata {T}: OK", data);
+      File.Delete(Path.Combine(f.Root, "QuarStoreFB", "RawData", (string)f.Items("SELECT itemrawdatafile FROM quaritems WHERE itemid='{Z}'")));
+      string part = f.Example("getitempartdata", "Z", "0");
+      Assert.Contains("getitempartdata {Z}: ", part);
+      Assert.DoesNotContain("getitempartdata {Z}: OK", part);
     }
 
     // stripBadHeaders renamed nothing: its GetBytes calls threw on unequal lengths.
