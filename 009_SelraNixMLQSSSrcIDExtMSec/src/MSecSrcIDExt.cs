@@ -587,6 +587,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 try
                 {
                     itemMultiPartType = (int)mprtTypeObj;
+                    result = QSSRESULT.QSS_EXT_SUCCESS;
                 }
                 catch (Exception e2)
                 {
@@ -594,7 +595,6 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     mcx.logDebugError("QuarManageItemImpl::getItemData,Failed retrieving item multipart type.");
                     mcx.logDebugError(e2.ToString());
                 }
-                result = QSSRESULT.QSS_EXT_SUCCESS;
             }
             else
             {
@@ -2366,7 +2366,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 mcx.logDebugInfo("QuarManageItemImpl::sendDeleteNotification..filename" + filename);
 
                 strbuilder.Append("<part>");
-                strbuilder.AppendFormat("<partid><![CDATA[{0}]]></partid>", EncodeStringForXML(itemPartPropsHashTable["partid"].ToString()));
+                strbuilder.AppendFormat("<partid><![CDATA[{0}]]></partid>", itemPartPropsHashTable["partid"].ToString());
                 strbuilder.AppendFormat("<filename>{0}</filename>", EncodeStringForXML(filename.ToString()));
                 strbuilder.AppendFormat("<content-type>{0}</content-type>", EncodeStringForXML(itemPartPropsHashTable[PROPNAME_PartContentType].ToString()));
                 strbuilder.Append("</part>");
