@@ -75,7 +75,7 @@ namespace Examples
 				ret = items.approveItem(itemId, addparams);
 			}
 			Console.WriteLine(operation + " " + itemId + ": " + ret);
-			if (data != null)
+			if (data != null && ret == QSSRESULT.SUCCESS)
 			{
 				Stream stdout = Console.OpenStandardOutput();
 				data.CopyTo(stdout);
