@@ -309,11 +309,11 @@ namespace QSSFBCreate
             Console.WriteLine("Ticket Manager Database OK");
           }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-          // Errors from schema checks or upgrades are logged only here and do not change the exit
-          // code.
-          Console.WriteLine("\"Error Checking Schema\"");
+          // A failed upgrade stops the remaining checks and makes the exit code 1.
+          Console.WriteLine("\"Error Checking Schema\" "+ex);
+          returnValue=1;
         }
 
          // Pools are cleared before cleanUP so the database files are released before the tool

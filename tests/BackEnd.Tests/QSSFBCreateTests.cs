@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using FirebirdSql.Data.FirebirdClient;
+using FirebirdSql.Data.Services;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -105,6 +106,25 @@ namespace BackEnd.Tests
       Assert.Equal(0, Create(root, out output));
       Assert.Contains("Filter Database Upgrade...OK", output);
       Assert.Equal(5, Convert.ToInt32(Scalar(filters, "SELECT schemaversion FROM quarfilterstoreinfo")));
+    }
+
+    [Fact]
+    public void AFailedUpgradeEndsWithExitCode1()
+    {
+      root = TempRoot();
+      string output;
+      Create(root, out output);
+      string items = Db(root, "MetaData", "qss2items.fdb");
+      Scalar(items, "UPDATE quaritemstoreinfo SET schemaversion = 12");
+      // a store set read-only (as for a backup): the upgrade's statement fails
+      FbConnectionStringBuilder sb = new FbConnectionStringBuilder();
+      sb.Database = items;
+      sb.UserID = "SA";
+      sb.Password = "pass";
+      sb.ServerType = FbServerType.Embedded;
+      new FbConfiguration(sb.ToString()).SetAccessMode(true);
+      Assert.Equal(1, Create(root, out output));
+      Assert.Contains("attempted update on read-only database", output);
     }
 
     [Fact]
