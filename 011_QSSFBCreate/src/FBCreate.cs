@@ -130,6 +130,7 @@ namespace QSSFBCreate
     /// </summary>
     public static int CheckDBVersion(string dbfilename, string schemaTable, int version)
     {
+      FbConnection cnx = null;
       try
       {
         FbConnectionStringBuilder sb = new FbConnectionStringBuilder();
@@ -140,7 +141,7 @@ namespace QSSFBCreate
 
         sb.ServerType = FbServerType.Embedded; 
         string connectionString = sb.ToString();
-        FbConnection cnx = new FbConnection(connectionString);
+        cnx = new FbConnection(connectionString);
         cnx.Open();
         // * Get Storage Schema Version *
         FbCommand cmd = new FbCommand();
@@ -156,6 +157,11 @@ namespace QSSFBCreate
       {
         Console.WriteLine(ex);
         return -1;
+      }
+      finally
+      {
+        if (cnx != null)
+          cnx.Close();
       }
     }
 

@@ -31,6 +31,7 @@ namespace QSSFBCreate
     private static string DirTickman  = Path.Combine(DirQuarStore,"TicketMan");
     private static string DirRawData  = Path.Combine(DirQuarStore,"RawData");
     private static TextWriter consoleOut;
+    private static string[] Switches = {"/hide","/dbpath","/defaultpath","/debuglog","/?"};
 
     [STAThread]
 		static int Main(string[] args)
@@ -105,7 +106,7 @@ namespace QSSFBCreate
             case "/hide":
               break;
             case "/dbpath":
-              if (args.Length>(i+1))
+              if (args.Length>(i+1) && Array.IndexOf(Switches,args[i+1].ToLower(System.Globalization.CultureInfo.InvariantCulture))<0)
                 rootPath=args[i+1];
               else
               {
@@ -120,7 +121,7 @@ namespace QSSFBCreate
               // A debug log also turns on the error message box shown when the run fails.
               ShowErrorBox = true;
               string logname="";
-              if (args.Length>(i+1))
+              if (args.Length>(i+1) && Array.IndexOf(Switches,args[i+1].ToLower(System.Globalization.CultureInfo.InvariantCulture))<0)
                 logname=args[i+1];
               else
               {
