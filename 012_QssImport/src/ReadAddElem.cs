@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.OleDb;
 using System.Windows.Forms; 
 using System.Collections;
+using System.Diagnostics;
 using SelraNix.ML.QSS;
 using MEC;
 
@@ -45,8 +46,9 @@ namespace QssImport
 				rem_qss = (IQuarantineStore) ractivator.GetObject(typeof(IQuarantineStore));
 				msgOper = rem_qss.getQuarInput();
 			}
-			catch(Exception)
+			catch(Exception ex)
 			{
+				Trace.WriteLine("ReadAddElem: the quarantine store cannot be reached: " + ex.Message, "QssImport");
 				return;
 			}
 			
@@ -95,9 +97,13 @@ namespace QssImport
 									{
 										OutputData="DUPLICATE";
 									}
-									else
+									else if (result == QSSRESULT.RESULT_SUCCESS)
 									{
 										OutputData = "OK";
+									}
+									else
+									{
+										Trace.WriteLine("ReadAddElem: record " + RecordNo + " not added: " + errorMessage, "QssImport");
 									}
 									
 								
@@ -161,8 +167,13 @@ namespace QssImport
 						RowsFilled = da.Fill(ds);
 					}
 				}
-				catch(Exception)
-				{}
+				catch(Exception ex)
+				{
+					// an empty record shows as FAIL
+					Trace.WriteLine("ReadAddElem: record " + recno + " not read: " + ex.Message, "QssImport");
+					itemProps = new Hashtable();
+					return "";
+				}
 
 				if( RowsFilled >= 1)
 				{
@@ -231,9 +242,11 @@ namespace QssImport
 					return messageGUID;
 				}
 			}
-			catch(Exception)
+			catch(Exception ex)
 			{
-				
+				Trace.WriteLine("ReadAddElem: record " + recno + " not read: " + ex.Message, "QssImport");
+				itemProps = new Hashtable();
+				return "";
 			}
 			itemProps=null;
 			return "";

@@ -120,11 +120,16 @@ namespace BackEnd.Tests
           "'rcpt{1}@example.com',10,1,{2},2,1,{3},'2005-03-0{1} 10:15:00','2005-03-0{1} 10:14:00');", ids[i], i + 1, i == 0 ? 1 : 0, i == 0 ? 2 : 1);
         sql.AppendFormat("INSERT INTO quaritemparts VALUES ('{0}',0,'m{1}.eml','message/rfc822','Message {1}',{2});", ids[i], i + 1, i < 3 ? messages[i].Length : 0);
       }
+      Sqlite(dir, sql.ToString());
+      return dir;
+    }
+
+    static void Sqlite(string dir, string sql)
+    {
       ProcessStartInfo psi = new ProcessStartInfo("sqlite3", "\"" + Path.Combine(dir, "quarmdat.mdb") + "\" \"" + sql + "\"");
       psi.UseShellExecute = false;
       using (Process p = Process.Start(psi))
         p.WaitForExit();
-      return dir;
     }
 
     // Picks the .mdb and the raw folder in the window, presses Start and waits until the workers
@@ -228,6 +233,24 @@ namespace BackEnd.Tests
 
       Assert.Equal(new string[] { "DUPLICATE", "DUPLICATE", "DUPLICATE", "FAIL" }, rows.Select(r => r[5]).ToArray());
       Assert.Equal("Ready: 4 of 4 items read; OK 0, DUPLICATE 3, FAIL 1", status);
+    }
+
+    [Fact]
+    public void ItemsTheStoreRefusesOrThatCannotBeReadShowAsFail()
+    {
+      string[] ids = Ids();
+      string dir = OldQuarantine(ids, Messages(ids));
+      // the second item comes from a source that no extension of the store handles
+      Sqlite(dir, "UPDATE quaritemprops SET itemsourceid = 3 WHERE itemidshort = 2");
+      string status;
+      string[][] rows = Import(dir, out status);
+      Assert.Equal(new string[] { "OK", "FAIL", "OK", "FAIL" }, rows.Select(r => r[5]).ToArray());
+
+      // an older quarmdat.mdb without the parts table: the query fails for every item
+      Sqlite(dir, "DROP TABLE quaritemparts");
+      Import(dir, out status);
+      Directory.Delete(dir, true);
+      Assert.Equal("Ready: 4 of 4 items read; OK 0, DUPLICATE 0, FAIL 4", status);
     }
 
     [Fact]
