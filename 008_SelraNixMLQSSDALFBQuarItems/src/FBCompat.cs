@@ -66,7 +66,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
           data_pages = data_pages + Convert.ToInt32(data_pages_str);
         }
       }
-      int estimated_db_used = page_size * data_pages;
+      long estimated_db_used = (long)page_size * data_pages;
       // For example, a 40,000,000-byte file with 4096-byte pages and 3000 data pages uses
       // 12,288,000 bytes, which is 69.3% free, so it returns true.
       double percentFree = 100.0 * ((double)(dbfileinfo.Length - estimated_db_used) / (double)dbfileinfo.Length);
@@ -108,7 +108,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
       }
 
       bool bRetry=true;
-      // Retries every 300 ms with no limit until the delete succeeds.
+      int nTries = 0;
+      // Retries every 300 ms, 20 times at most; then the database stays as it is, uncompacted.
       while (bRetry) {
         try {
           mcx.logDebugInfo("FBCompat...Delete Database File");
@@ -116,6 +117,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
           bRetry = false;
         }
         catch {
+          if (++nTries >= 20)
+            return false;
           Thread.Sleep(300);
         }
       }
@@ -143,11 +146,11 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
     }
 
     private void fbres_ServiceOutput(object sender, ServiceOutputEventArgs e) {
-      mcx.logDebugInfo("FBCompat...Restore " + e.ToString());
+      mcx.logDebugInfo("FBCompat...Restore " + e.Message);
     }
 
     private void fbbak_ServiceOutput(object sender, ServiceOutputEventArgs e) {
-      mcx.logDebugInfo("FBCompat...Backup " + e.ToString());
+      mcx.logDebugInfo("FBCompat...Backup " + e.Message);
     }
   }
 }
