@@ -956,17 +956,17 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 		    String itemthreatsquery = "DELETE FROM quaritemthreats WHERE itemid='" + escapeSql(itemId) + "';";
 
 
-		    QSSRESULT ret;
+		    QSSRESULT ret = QSSRESULT.RESULT_SUCCESS;
 
 		    try
 		    {
-                // Each executeNonQuery overwrites ret, so only the last statement's result reaches
-                // the caller; earlier non-exception failures are lost.
-                ret = dalcore.executeNonQuery(itempropsquery);
-                ret = dalcore.executeNonQuery(itempartsquery);
+                // A statement that fails leaves RESULT_FAIL in ret; the statements after it still
+                // run.
+                if(dalcore.executeNonQuery(itempropsquery) != QSSRESULT.RESULT_SUCCESS) ret = QSSRESULT.RESULT_FAIL;
+                if(dalcore.executeNonQuery(itempartsquery) != QSSRESULT.RESULT_SUCCESS) ret = QSSRESULT.RESULT_FAIL;
 				
-                ret = dalcore.executeNonQuery(itemthreatsquery);
-                ret = dalcore.executeNonQuery(itemthreatpartsquery);
+                if(dalcore.executeNonQuery(itemthreatsquery) != QSSRESULT.RESULT_SUCCESS) ret = QSSRESULT.RESULT_FAIL;
+                if(dalcore.executeNonQuery(itemthreatpartsquery) != QSSRESULT.RESULT_SUCCESS) ret = QSSRESULT.RESULT_FAIL;
 				
                             
 		    }
@@ -994,14 +994,14 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 					    String deleteExtPartsQuery = "DELETE FROM " + plugin.ItemPartsExtPropsTableName + " WHERE itemid = '" + escapeSql(itemId) + "';";
 					    String deleteExtThreatsQuery = "DELETE FROM " + plugin.ItemThreatExtPropsTableName + " WHERE itemid = '" + escapeSql(itemId) + "';";
 
-                        ret = dalcore.executeNonQuery(deleteExtItemsQuery);
+                        if(dalcore.executeNonQuery(deleteExtItemsQuery) != QSSRESULT.RESULT_SUCCESS) ret = QSSRESULT.RESULT_FAIL;
 					    if(plugin.ItemThreatExtPropsTableName != "")
 					    {
-						    ret = dalcore.executeNonQuery(deleteExtThreatsQuery); 
+						    if(dalcore.executeNonQuery(deleteExtThreatsQuery) != QSSRESULT.RESULT_SUCCESS) ret = QSSRESULT.RESULT_FAIL; 
 					    }
 					    if(plugin.ItemPartsExtPropsTableName != "")
 					    {
-						    ret = dalcore.executeNonQuery(deleteExtPartsQuery);
+						    if(dalcore.executeNonQuery(deleteExtPartsQuery) != QSSRESULT.RESULT_SUCCESS) ret = QSSRESULT.RESULT_FAIL;
 					    }
 				    }
 			    }
@@ -1012,7 +1012,9 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 			    }
 		    }
 
-		    //Finally Item record
+		    //Finally Item record, once everything above is gone; else the entry stays queued
+		    if(QSSRESULT.RESULT_SUCCESS != ret)
+			    return ret;
 		    try
 		    {
                 ret = dalcore.executeNonQuery(itemdiscardquery);
@@ -1070,8 +1072,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 
 		    try
 		    {
-			    // If the insert fails, execution still goes on to delete the item. The final ret
-			    // reflects only the delete.
+			    // If the insert fails, the item is not deleted, so its files stay referenced.
 			    ret = dalcore.insertQuarDiscardQueue(discardQueueRecord);
 		    }
 		    catch(Exception e)
@@ -1079,6 +1080,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 			    ret = QSSRESULT.RESULT_FAIL;
 			    mcx.logDebugError("ITEMSDAL::moveItemToDiscard,Persisting QuarDiscardQueue record...EXCEPTION " + e);
 		    }
+		    if(QSSRESULT.RESULT_SUCCESS != ret)
+			    return ret;
 
 
 		    //
@@ -1425,7 +1428,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
                 return "";
             }
 
-            if (filename == null){
+            if (filename == null || filename == DBNull.Value){
                 return "";
             }
 
@@ -1464,10 +1467,9 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
                 addToHt(row, "itemsenderemailaddress", itemProps);
                 addToHt(row, "itemsentrepresentingname", itemProps);
                 addToHt(row, "itemsentrepresentingaddrtype", itemProps);
-                // The database column name is one letter shorter than the hashtable key. Add,
-                // rather than addToHt, keeps DBNull as it is and throws if the key is already
-                // present.
-                itemProps.Add("itemsentrepresentingemailaddress", row["itemsentrepresentingemailaddres"]);
+                // The database column name is one letter shorter than the hashtable key; DBNull
+                // becomes null, as addToHt does.
+                itemProps.Add("itemsentrepresentingemailaddress", row["itemsentrepresentingemailaddres"] == DBNull.Value ? null : row["itemsentrepresentingemailaddres"]);
                 addToHt(row, "itemreceivedbyname", itemProps);
                 addToHt(row, "itemreceivedbyaddrtype", itemProps);
                 addToHt(row, "itemreceivedbyemailaddress", itemProps);

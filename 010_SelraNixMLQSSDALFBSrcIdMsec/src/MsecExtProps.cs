@@ -307,10 +307,9 @@ namespace SelraNix.ML.QSS.DAL.FB.SrcId.Msec
 
                 addToHt(drReturn, "itemsentrepresentingname", itemProps);
                 addToHt(drReturn, "itemsentrepresentingaddrtype", itemProps);
-                // This reads back the short column name into the full key. Add throws if the
-                // caller's hashtable already holds this key, where addToHt would overwrite it. A
-                // DBNull is stored as read rather than turned into null.
-                itemProps.Add("itemsentrepresentingemailaddress", drReturn["itemsentrepresentingemailaddres"]);
+                // This reads back the short column name into the full key, as addToHt would:
+                // overwriting, with DBNull turned into null.
+                itemProps["itemsentrepresentingemailaddress"] = drReturn["itemsentrepresentingemailaddres"] == DBNull.Value ? null : drReturn["itemsentrepresentingemailaddres"];
 
                 addToHt(drReturn, "itemreceivedbyname", itemProps);
                 addToHt(drReturn, "itemreceivedbyaddrtype", itemProps);
