@@ -186,9 +186,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 
 			getDataSetFromQuery(strQueryFilterfields, out dsFilterFields);
 
-			// A failed query leaves the DataSet with no tables, so Tables[0] throws here;
-			// initQssDal catches and logs that.
-			if (dsFilterFields.Tables[0].Rows.Count==0)
+			// A failed query leaves the DataSet with no tables.
+			if (dsFilterFields.Tables.Count==0 || dsFilterFields.Tables[0].Rows.Count==0)
 			{
                 //FAILED TO LOAD DEFAULT FILTERS
 				m_mcx.logDebugError("initFilterFieldInfo....FAILED to load FilterFieldDef");
@@ -477,6 +476,11 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
             {
                 m_mcx.logDebugInfo("Dal::composeQuarFilterCondition...filling filterfields...again");
                 initFilterFieldInfo(out m_FilterFieldsInfo);
+                if (m_FilterFieldsInfo == null)
+                {
+                    strCondition = null;
+                    return QSS.QSSRESULT.UNEXPECTED;
+                }
             }
             // Values starting with '#' are date constants. They are turned into MM/dd/yyyy strings
             // with the invariant culture, so that DateTime.Parse with InvariantInfo below reads
@@ -710,10 +714,9 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
                         else
                         {
                             strParamName = "?";
-                            // CONTAINING takes no wildcards, so no '%' is wrapped around this
-                            // value. The same backslash escaping is still applied before
-                            // upper-casing.
-                            strParamValue = FilterFieldValue.Trim().Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
+                            // CONTAINING takes no wildcards and no escape, so the value is used
+                            // as given, only upper-cased below.
+                            strParamValue = FilterFieldValue.Trim();
                         }
 
                         //Force search value to be uppercase to avoid  Locale mismatch errors
@@ -1029,7 +1032,6 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 		{
 			FbConnection sqlConn;
 			sqlConn = new FbConnection( m_strConnection );
-			sqlConn.Open();
 			FbDataAdapter sqlda = getInsertDataAdapterQuarItemProps(sqlConn);
 
 			//FirebirdADO.NET requires the conversion of DateTimes, as they are not null, but rather the minimum DateTime value, which is not propagated to Db server, as SQLExpress/BDB/MSSQL/etc... do not handle this value
@@ -1066,6 +1068,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
                 }
             }
 
+			// Opened only now, so a bad row above leaves no open connection behind.
+			sqlConn.Open();
 			try
 			{
 				sqlda.Update( dsQuarItemProps );

@@ -119,10 +119,9 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 
                     if(oCondition!=null)
                     {
-                        // The operator is written before every condition except the first, even if
-                        // the condition then fails to produce text. A failing condition can
-                        // therefore leave " AND " with nothing after it. An operator other than
-                        // AND or OR writes nothing, so adjacent conditions run together.
+                        // The operator is written before every condition except the first. An
+                        // operator other than AND or OR writes nothing, so adjacent conditions run
+                        // together.
                         if(i!=0)
                             switch(m_ExpressionOperator)
                             {
@@ -138,8 +137,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 
                         // Conditions fill the same shared parameter, join and table lists, so
                         // their order decides the uniquefield numbering and the parameter order. A
-                        // condition whose call fails adds no text, but the overall result is still
-                        // OK.
+                        // condition whose call fails fails the whole filter.
                         if(
                             QSSRESULT.OK == oCondition.getExpressionQueryString(dal,out strCurrentExpression,ref ParametersCollection,ref JoinsCollection,ref JoinTableNames)
                             && null != strCurrentExpression
@@ -149,6 +147,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
                             strExpression+=strCurrentExpression;
                             strExpression+=")";
                         }
+                        else
+                            return QSSRESULT.ERR_OPERATION_FAILED;
                     }
                     else
                     {

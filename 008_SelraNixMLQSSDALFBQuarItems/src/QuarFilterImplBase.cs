@@ -137,11 +137,13 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
                 OrderByClause="";
 
             // The outer select returns only itemid, but the DISTINCT inner select also carries
-            // every sort column. This lets the outer ORDER BY refer to them as filtertable
+            // every other sort column. This lets the outer ORDER BY refer to them as filtertable
             // columns.
             strFilterQueryString = "SELECT filtertable.itemid FROM ( SELECT DISTINCT fulltable.itemid";
             for(indexCounter = 0;SortFields != null && indexCounter < SortFields.Count;indexCounter++)
             {
+                if (((QuarSortProp)SortFields[indexCounter]).SortProp.ToLower(CultureInfo.InvariantCulture) == "itemid")
+                    continue;
                 strFilterQueryString += ",";
                 strFilterQueryString += "fulltable.";
                 strFilterQueryString += ((QuarSortProp)SortFields[indexCounter]).SortProp;
@@ -156,13 +158,11 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 
             // Construct the sorting subquery
             ArrayList tmpSubqueryFields = new ArrayList();
-            // The innermost select lists each parameter's SourceColumn once, so the filter
-            // expression can refer to those columns through fulltable. The duplicate check
-            // compares the raw name against stored lower-cased names, so a mixed-case name can be
-            // added twice.
+            // The innermost select lists each parameter's SourceColumn once, lower-cased, so the
+            // filter expression can refer to those columns through fulltable.
             foreach (FbParameter param in Parameters)
             {
-                if (!tmpSubqueryFields.Contains(param.SourceColumn))
+                if (!tmpSubqueryFields.Contains(param.SourceColumn.ToLower(CultureInfo.InvariantCulture)))
                     tmpSubqueryFields.Add(param.SourceColumn.ToLower(CultureInfo.InvariantCulture));
             }
             string subquerycolumnlist = "";

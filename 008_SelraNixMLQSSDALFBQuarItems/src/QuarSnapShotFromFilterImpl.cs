@@ -197,7 +197,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 			m_mcx.logDebugInfo("QuarSnapShotImpl::refreshSnapShot::getFilterImplFromFilterDef...ok");
 			
 			//Get Query.
-			filterImpl.getFilterQueryString(m_dalcore,out strQuery,out queryCmdTemp);
+			if (QSSRESULT.OK != filterImpl.getFilterQueryString(m_dalcore,out strQuery,out queryCmdTemp))
+				return resTemp;
 
 			m_mcx.logDebugInfo("QuarSnapShotImpl::refreshSnapShot Query::" + strQuery);
 			m_mcx.logDebugInfo("QuarSnapShotImpl::getDataSetFromCommand...");

@@ -41,13 +41,13 @@ namespace BackEnd.Tests
       }
     }
 
-    static string AddItem(string subject, string server, DateTime delivered, int scanResult, int threatPriority)
+    static string AddItem(string subject, string server, DateTime delivered, int scanResult, int threatPriority, string from = null)
     {
       string id = "{" + Guid.NewGuid().ToString().ToUpper() + "}";
       Hashtable item = new Hashtable { { "itemid", id }, { "itempropsid", id }, { "itemrawbagfile", "" }, { "itemrawdatafile", id + ".eml" }, { "itemrawdataencodetype", 0 } };
       Assert.Equal(QSSRESULT.SUCCESS, items.insertQuarItem(item));
       Hashtable props = new Hashtable {
-        { "itemid", id }, { "itempropsid", id }, { "itemservername", server }, { "itemsubject", subject },
+        { "itemid", id }, { "itempropsid", id }, { "itemservername", server }, { "itemsubject", subject }, { "itemdisplaysrcaddr", from },
         { "itemdeliverytime", delivered }, { "itemdeliverydatepart", delivered.Date }, { "itemdeliverytimepart", delivered },
         { "itemsourceclassid", 1 }, { "itemsourceid", 1 }, { "itemmultiparttype", 0 }, { "itempartcount", 1 }, { "itemthreatreport", "<report/>" },
         { "itemtopthreatparentpluginid", 0 }, { "itemtopthreatpluginid", 7 }, { "itemtopthreaterror", "virus" }, { "itemquarstoretime", 0 },
@@ -253,6 +253,42 @@ namespace BackEnd.Tests
       Assert.Equal(QSSRESULT.SUCCESS, filters.createFilterDefForMEC(out def, new string('m', 300)));
       Assert.Equal(QSSRESULT.SUCCESS, filters.saveFilterDef(def));
       Assert.NotEqual(QSSRESULT.SUCCESS, filters.saveFilterDef(def));
+    }
+
+    // Slip: sorted by item id, the derived table named itemid twice and the database refused it.
+    [Fact]
+    public void SortsByItemId()
+    {
+      string token = "id" + Guid.NewGuid().ToString("N").Substring(0, 8);
+      string[] ids = { AddItem(token, "mail1", DateTime.Now, 0, 1), AddItem(token, "mail1", DateTime.Now, 0, 1) };
+      IQuarSnapShotFromFilter snap = Snap(Def(SubjectHas(token, null)), "itemid", 10);
+      Assert.Equal(2, Count(snap));
+      ArrayList page;
+      Assert.Equal(QSSRESULT.SUCCESS, snap.getPage(1, out page));
+      Assert.Equal(string.CompareOrdinal(ids[0], ids[1]) > 0 ? ids[0] : ids[1], ((Hashtable)page[0])[ItemSchema.PROPNAME_ItemId]);
+    }
+
+    // Slip: a sender search escaped '_' as for LIKE, but runs as CONTAINING, which has no escape.
+    [Fact]
+    public void FindsASenderWithAnUnderscore()
+    {
+      string token = "us" + Guid.NewGuid().ToString("N").Substring(0, 8);
+      AddItem("hello", "mail1", DateTime.Now, 0, 1, token + "_doe@example.com");
+      Assert.Equal(1, Count(Snap(Def(new QuarSimpleFilter("ItemDisplaySrcAddr", FILTEROPERATORS.FILTERFIELD_STARTS_W, token + "_doe")), null, 10)));
+    }
+
+    // Slip: a group whose one condition could not be built was dropped and matched all, a wider list.
+    [Fact]
+    public void FailsAFilterWithAConditionItCannotBuild()
+    {
+      string token = "cf" + Guid.NewGuid().ToString("N").Substring(0, 8);
+      AddItem(token, "mail1", DateTime.Now, 0, 1);
+      QuarComplexFilter group = new QuarComplexFilter(EXPRESSIONOPERATORS.AND);
+      group.addCondition(new QuarSimpleFilter("ItemSenderName", FILTEROPERATORS.FILTERFIELD_EQ, "Someone else"));
+      IQuarFilterDef def = Def(SubjectHas(token, group));
+      IQuarSnapShotFromFilter snap = Snap(def, null, 10);
+      Assert.Equal(0, Count(snap));
+      Assert.NotEqual(QSSRESULT.SUCCESS, snap.refreshSnapShot(def, new QuarSortPropsCollection(), 10));
     }
   }
 }
