@@ -149,7 +149,8 @@ namespace MSecUIMode
 
         /// <summary>
         /// Creates the directory as an application that runs scripts and uses integrated Windows
-        /// authentication. AuthFlags 4 turns on only that method, per the bit list below.
+        /// authentication only. AuthFlags 4 turns on only that method, per the bit list below; on
+        /// IIS 7 Windows authentication is turned on and anonymous authentication off.
         /// </summary>
         internal static bool CreateVirtualDirectory(int websitenum, string virtualdir, string physicalpath, out Exception exc)
         {
@@ -200,14 +201,16 @@ namespace MSecUIMode
                     mgr.Sites[site].Applications.Add("/" + virtualdir, physicalpath);
                     mgr.Sites[site].Applications["/" + virtualdir].ApplicationPoolName = "MailSecurityPool";
                     // The first commit writes the new application, so the location path exists
-                    // before the auth section is looked up for it.
+                    // before the auth section is looked up for it. A committed manager is read
+                    // only, so the auth sections are edited through a new one.
                     mgr.CommitChanges();
+                    mgr = new ServerManager();
                     Configuration config = mgr.GetApplicationHostConfiguration();
                     ConfigurationSection authSection = config.GetSection("system.webServer/security/authentication/windowsAuthentication", site + "/" + virtualdir);
                     authSection.SetAttributeValue("enabled", true);
  
-                    authSection = config.GetSection("system.webServer/security/authentication/windowsAuthentication", site + "/" + virtualdir);
-                    authSection.SetAttributeValue("enabled", true);
+                    authSection = config.GetSection("system.webServer/security/authentication/anonymousAuthentication", site + "/" + virtualdir);
+                    authSection.SetAttributeValue("enabled", false);
                     mgr.CommitChanges();
                     return true;
                 }
@@ -249,8 +252,8 @@ namespace MSecUIMode
 
         /// <summary>
         /// Reports whether virtualdir is taken, ignoring the case where it is the directory's own
-        /// current name and site (oldvirtualdir/oldsite). The two branches disagree: ServerManager
-        /// ignores oldsite, and it returns true when no site has the id.
+        /// current name and site (oldvirtualdir/oldsite). On ServerManager it returns true when no
+        /// site has the id.
         /// </summary>
         internal static bool VirtualDirExists(int websitenum, string virtualdir, string oldvirtualdir, int oldsite)
         {
@@ -278,9 +281,9 @@ namespace MSecUIMode
                 {
                     if (site.Id == websitenum)
                     {
-                        // If the name changed and an application already has it, break out of the
-                        // loop to reach return true; otherwise the name is free.
-                        if ((virtualdir != oldvirtualdir) &&
+                        // If the name or site changed and an application already has it, break out
+                        // of the loop to reach return true; otherwise the name is free.
+                        if ((virtualdir != oldvirtualdir || oldsite != websitenum) &&
                             site.Applications["/" + virtualdir] != null)
                             break;
                         return false;

@@ -1,6 +1,7 @@
 // Stand-in for Microsoft.Web.Administration (the IIS 7+ management API, not available here): only the
 // members 018's IIS.cs calls. Sites, applications and location sections are kept in an XML file in
 // applicationHost.config form: $IIS_APPLICATIONHOST, else applicationHost.config beside this assembly.
+// After CommitChanges a manager is read only, as on IIS.
 using System;
 using System.Collections;
 using System.IO;
@@ -34,6 +35,15 @@ namespace Microsoft.Web.Administration
 		public void CommitChanges()
 		{
 			m_doc.Save(m_file);
+			// As on IIS, a committed manager is read only: a further change needs a new ServerManager.
+			m_doc.NodeChanging += ReadOnly;
+			m_doc.NodeInserting += ReadOnly;
+			m_doc.NodeRemoving += ReadOnly;
+		}
+
+		private static void ReadOnly(object sender, XmlNodeChangedEventArgs e)
+		{
+			throw new InvalidOperationException("The configuration is read only, because it has been committed by ServerManager.CommitChanges(); use a new ServerManager to change it.");
 		}
 	}
 
