@@ -78,9 +78,10 @@ namespace MSecUIMode
         /// <param name="_oldTracingOptions">Current container for tracing options</param>
         public Result(int switchto, RegistryValues _RegValues, RegistryValues _OldRegValues, TracingOptions _tracingOptions, TracingOptions _oldTracingOptions)
 		{
-            // This overload leaves OldRegValues unset and keeps users at its empty default. Steps
-            // that delete old directories read OldRegValues.
+            // This overload keeps users at its empty default. Steps that delete old directories
+            // read OldRegValues.
             this.RegValues = _RegValues;
+            this.OldRegValues = _OldRegValues;
             this.switchingto = switchto;
             this.tracingOptions = _tracingOptions;
             this.oldTracingOptions = _oldTracingOptions;
@@ -216,15 +217,15 @@ namespace MSecUIMode
                 int tracingDifference = tracingOptions.CompareTo(oldTracingOptions);
                 if (tracingDifference != 0)
                 {
-                    LBL_Progress.Text = "Writing tracing settings";
+                    OnFormThread(delegate { LBL_Progress.Text = "Writing tracing settings"; });
                     tracingOptions.Save();
                     // Both branches step once, so the step count does not depend on whether
                     // tracing changed.
-                    SwitchProgress.PerformStep();
+                    OnFormThread(SwitchProgress.PerformStep);
                 }
                 else
                 {
-                    SwitchProgress.PerformStep();
+                    OnFormThread(SwitchProgress.PerformStep);
                 }
                 #endregion
                 // A value other than 0 or 1 matches no case, and only the common settings before
@@ -235,7 +236,7 @@ namespace MSecUIMode
                     case 0:
                         if(switchingfrom == 1)
                         {
-                            LBL_Progress.Text = "Switching config files... ";
+                            OnFormThread(delegate { LBL_Progress.Text = "Switching config files... "; });
 		
                             #region Figuring out destination folders and switching config files
 		
@@ -252,12 +253,12 @@ namespace MSecUIMode
                                 break;
                             }
 			
-                            SwitchProgress.PerformStep();
+                            OnFormThread(SwitchProgress.PerformStep);
                             #endregion
 		
                             #region Virtual dirs
 		
-                            LBL_Progress.Text = "Creating virtual directory...";
+                            OnFormThread(delegate { LBL_Progress.Text = "Creating virtual directory..."; });
 		
                             // Folder properties are joined without a separator, so they must end
                             // in a backslash. For example, "D:\CS\" + "WwwConf" gives
@@ -291,12 +292,12 @@ namespace MSecUIMode
                                 Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                             }
 
-                            SwitchProgress.PerformStep();
+                            OnFormThread(SwitchProgress.PerformStep);
                             #endregion
 		
                             #region Modifying ASettings
 		
-                            LBL_Progress.Text = "Modifying ASettings.xml...";
+                            OnFormThread(delegate { LBL_Progress.Text = "Modifying ASettings.xml..."; });
                             if(Switch.ModifyASettings(RegValues.SelraNixFolder, false, out ex))
                             {
                                 Trace.WriteLine("Modified ASettings", TRACECATEGORY);
@@ -306,12 +307,12 @@ namespace MSecUIMode
                                 Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                             }
 
-                            SwitchProgress.PerformStep();
+                            OnFormThread(SwitchProgress.PerformStep);
                             #endregion
 		
                             #region Modifying shortcut
 		
-                            LBL_Progress.Text = "Modifying start menu shortcut...";
+                            OnFormThread(delegate { LBL_Progress.Text = "Modifying start menu shortcut..."; });
                         }
                         #endregion
 		
@@ -320,7 +321,7 @@ namespace MSecUIMode
                         {
                             #region Deleting VDirs
 		
-                            LBL_Progress.Text = "Deleting old virtual directory...";
+                            OnFormThread(delegate { LBL_Progress.Text = "Deleting old virtual directory..."; });
                             // Deletion uses the old site number and names, and creation uses the
                             // new ones. A change of site or directory name therefore moves the
                             // directories instead of leaving the old ones behind.
@@ -345,8 +346,8 @@ namespace MSecUIMode
                             #endregion
                             #region Creating new VDirs
 		
-                            LBL_Progress.Text = "Creating new virtual directory...";
-                            SwitchProgress.PerformStep();
+                            OnFormThread(delegate { LBL_Progress.Text = "Creating new virtual directory..."; });
+                            OnFormThread(SwitchProgress.PerformStep);
                             if(IIS.CreateVirtualDirectory((int)RegValues.WebSiteNumber, RegValues.VirtualDirectory, RegValues.SelraNixFolder + "WwwConf", out ex))
                             {
                                 Trace.WriteLine("Created virtual directory", TRACECATEGORY);
@@ -368,14 +369,14 @@ namespace MSecUIMode
                             // Two steps here bring this branch to the same count as the branch
                             // switching from mode 1, whose three steps are spread over config,
                             // directories and ASettings.
-                            SwitchProgress.PerformStep();
-                            SwitchProgress.PerformStep();
+                            OnFormThread(SwitchProgress.PerformStep);
+                            OnFormThread(SwitchProgress.PerformStep);
 		
                             #endregion
 		
                             #region Modifying shortcut
 		
-                            LBL_Progress.Text = "Modifying start menu shortcut...";
+                            OnFormThread(delegate { LBL_Progress.Text = "Modifying start menu shortcut..."; });
                         }
                         #endregion
 			
@@ -390,9 +391,9 @@ namespace MSecUIMode
                             Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                         }
 
-                        SwitchProgress.PerformStep();
+                        OnFormThread(SwitchProgress.PerformStep);
 			
-                        LBL_Progress.Text = "Writing user access rules...";
+                        OnFormThread(delegate { LBL_Progress.Text = "Writing user access rules..."; });
                         // Web mode writes rules at both XPaths. Local mode writes only the first
                         // one, through WriteRSSUsers.
                         if(Switch.WriteUsers(users, "//configuration/system.web/authorization", "//configuration/location/system.web/authorization", RegValues.SelraNixFolder, out ex))
@@ -404,11 +405,11 @@ namespace MSecUIMode
                             Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                         }
 
-                        SwitchProgress.PerformStep();
+                        OnFormThread(SwitchProgress.PerformStep);
 			
-                        LBL_Progress.Text = "Setting UI mode in database...";
+                        OnFormThread(delegate { LBL_Progress.Text = "Setting UI mode in database..."; });
                         // The new mode is stored through the owner's m_cs.
-                        if(Switch.SetUIMode(0, ((UiMode)this.Owner).m_cs))
+                        if(Switch.SetUIMode(0, ((UiMode)this.Owner).m_cs, out ex))
                         {
                             Trace.WriteLine("Switched UI mode in database", TRACECATEGORY);
                         }
@@ -417,7 +418,7 @@ namespace MSecUIMode
                             Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                         }
 
-                        SwitchProgress.PerformStep();
+                        OnFormThread(SwitchProgress.PerformStep);
 			
                         // SSL flags are updated only in web mode, after both directories have been
                         // recreated.
@@ -448,7 +449,7 @@ namespace MSecUIMode
                         if(switchingfrom == 0)
                         {
                             #region Different from WebMode
-                            LBL_Progress.Text = "Switching config files...";
+                            OnFormThread(delegate { LBL_Progress.Text = "Switching config files..."; });
                             // Every step for the change from web mode to local mode is nested in
                             // this success branch. If the config files fail to switch, only the
                             // error is logged, no steps are counted, and the common settings below
@@ -456,12 +457,12 @@ namespace MSecUIMode
                             if(Switch.SwitchConfigfiles(RegValues.SelraNixFolder, 1, out ex))
                             {
                                 Trace.WriteLine("Switched config files", TRACECATEGORY);
-                                SwitchProgress.PerformStep();
+                                OnFormThread(SwitchProgress.PerformStep);
 
                                 #endregion
                                 #region Deleting vdirs
 
-                                LBL_Progress.Text = "Deleting virtual directory...";
+                                OnFormThread(delegate { LBL_Progress.Text = "Deleting virtual directory..."; });
                                 if(IIS.DeleteVirtualDirectory((int)OldRegValues.WebSiteNumber, OldRegValues.VirtualDirectory, out ex))
                                 {
                                     Trace.WriteLine("Deleted virtual directory", TRACECATEGORY);
@@ -480,7 +481,7 @@ namespace MSecUIMode
                                     Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                                 }
 			
-                                SwitchProgress.PerformStep();
+                                OnFormThread(SwitchProgress.PerformStep);
                                 #endregion
                                 #region Recreating vdir
 
@@ -495,11 +496,11 @@ namespace MSecUIMode
                                     Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                                 }
 
-                                SwitchProgress.PerformStep();
+                                OnFormThread(SwitchProgress.PerformStep);
                                 #endregion
                                 #region Modifying ASettings
 
-                                LBL_Progress.Text = "Modifying ASettings.xml...";
+                                OnFormThread(delegate { LBL_Progress.Text = "Modifying ASettings.xml..."; });
 
                                 // The boolean is true for local mode and false for web mode.
                                 if(Switch.ModifyASettings(RegValues.SelraNixFolder, true, out ex))
@@ -511,11 +512,11 @@ namespace MSecUIMode
                                     Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                                 }
 
-                                SwitchProgress.PerformStep();
+                                OnFormThread(SwitchProgress.PerformStep);
                                 #endregion
                                 #region Modifying shortcuts
 
-                                LBL_Progress.Text = "Modifying start menu shortcut...";
+                                OnFormThread(delegate { LBL_Progress.Text = "Modifying start menu shortcut..."; });
                                 // In local mode the shortcut points at the launcher under
                                 // SelraNixFolder instead of an address.
                                 if(Switch.EditShortcut(RegValues.SelraNixFolder, RegValues.MailSecurityFolder, RegValues.SelraNixFolder + @"WwwLauncher\SelraNix.ML.Cassini.Launcher.exe", out ex))
@@ -527,7 +528,7 @@ namespace MSecUIMode
                                     Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                                 }
 
-                                SwitchProgress.PerformStep();
+                                OnFormThread(SwitchProgress.PerformStep);
                                 #endregion
                                 #region Modifying web.config
 
@@ -540,10 +541,10 @@ namespace MSecUIMode
                                     Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                                 }
 
-                                SwitchProgress.PerformStep();
+                                OnFormThread(SwitchProgress.PerformStep);
 		
-                                LBL_Progress.Text = "Setting UI mode in database...";
-                                if(Switch.SetUIMode(1, ((UiMode)this.Owner).m_cs))
+                                OnFormThread(delegate { LBL_Progress.Text = "Setting UI mode in database..."; });
+                                if(Switch.SetUIMode(1, ((UiMode)this.Owner).m_cs, out ex))
                                 {
                                     Trace.WriteLine("Switched UI mode in database", TRACECATEGORY);
                                 }
@@ -551,7 +552,7 @@ namespace MSecUIMode
                                 {
                                     Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                                 }
-                                SwitchProgress.PerformStep();
+                                OnFormThread(SwitchProgress.PerformStep);
                                 #endregion
                                 #region setting aspnet_isapi registration
 
@@ -635,7 +636,7 @@ namespace MSecUIMode
                                 Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                             }
 
-                            SwitchProgress.PerformStep();
+                            OnFormThread(SwitchProgress.PerformStep);
 			
                             if(IIS.DeleteVirtualDirectory((int)OldRegValues.WebSiteNumber, OldRegValues.RssVirtualDirectory, out ex))
                             {
@@ -646,7 +647,7 @@ namespace MSecUIMode
                                 Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                             }
 			
-                            SwitchProgress.PerformStep();
+                            OnFormThread(SwitchProgress.PerformStep);
 
                             if(IIS.CreateVirtualDirectory((int)RegValues.WebSiteNumber, RegValues.RssVirtualDirectory, RegValues.MailSecurityFolder + "WwwRss", out ex))
                             {
@@ -659,11 +660,11 @@ namespace MSecUIMode
 
                             // Five padding steps bring this branch to seven steps, the same as the
                             // other case-1 branch, so the bar ends in the same place either way.
-                            SwitchProgress.PerformStep();
-                            SwitchProgress.PerformStep();
-                            SwitchProgress.PerformStep();
-                            SwitchProgress.PerformStep();
-                            SwitchProgress.PerformStep();
+                            OnFormThread(SwitchProgress.PerformStep);
+                            OnFormThread(SwitchProgress.PerformStep);
+                            OnFormThread(SwitchProgress.PerformStep);
+                            OnFormThread(SwitchProgress.PerformStep);
+                            OnFormThread(SwitchProgress.PerformStep);
                             #endregion
                         }
                         break;
@@ -675,7 +676,7 @@ namespace MSecUIMode
 
                 #region Writing registry entries
 			
-                LBL_Progress.Text = "Writing registry entries...";
+                OnFormThread(delegate { LBL_Progress.Text = "Writing registry entries..."; });
 		
                 // Registry entries are written after the mode-specific steps whether or not those
                 // steps succeeded. Only an exception skips them.
@@ -688,45 +689,45 @@ namespace MSecUIMode
                     Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                 }
 
-                SwitchProgress.PerformStep();
+                OnFormThread(SwitchProgress.PerformStep);
                 #endregion
                 #region Restarting services
 		
-                LBL_Progress.Text = "Restarting MailSecurity Attendant service...";
+                OnFormThread(delegate { LBL_Progress.Text = "Restarting MailSecurity Attendant service..."; });
 
                 // The result is not checked and ex is not logged. A failed restart here does not
                 // stop the later steps.
                 Switch.RestartService("msecmlhost", out ex);
 			
-                SwitchProgress.PerformStep();
+                OnFormThread(SwitchProgress.PerformStep);
                 #region Restarting services if logging was changed
 			
                 // The scan engine and updater are restarted only when tracing changed. msecmlhost
                 // is always restarted.
                 if(tracingDifference != 0)
                 {
-                    LBL_Progress.Text = "Restarting LANDETRO Scan Engine service...";
+                    OnFormThread(delegate { LBL_Progress.Text = "Restarting LANDETRO Scan Engine service..."; });
 			
                     Switch.RestartService("gfiscanm", out ex);
 			
-                    SwitchProgress.PerformStep();
+                    OnFormThread(SwitchProgress.PerformStep);
 			
-                    LBL_Progress.Text = "Restarting AutoUpdater service...";
+                    OnFormThread(delegate { LBL_Progress.Text = "Restarting AutoUpdater service..."; });
 			
                     Switch.RestartService("updatersvc", out ex);
 			
-                    SwitchProgress.PerformStep();
+                    OnFormThread(SwitchProgress.PerformStep);
                 }
                 else
                 {
                     // Three steps in place of the two restarts above.
-                    SwitchProgress.PerformStep();
-                    SwitchProgress.PerformStep();
-                    SwitchProgress.PerformStep();
+                    OnFormThread(SwitchProgress.PerformStep);
+                    OnFormThread(SwitchProgress.PerformStep);
+                    OnFormThread(SwitchProgress.PerformStep);
                 }
                 #endregion
 	
-                LBL_Progress.Text = "Restarting SelraNix Attendant service...";
+                OnFormThread(delegate { LBL_Progress.Text = "Restarting SelraNix Attendant service..."; });
                 if(Switch.ServiceRestart(out ex))
                 {
                     Trace.WriteLine("SelraNix Attendant service successfully restarted", TRACECATEGORY);
@@ -736,9 +737,9 @@ namespace MSecUIMode
                     Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                 }
 
-                SwitchProgress.PerformStep();
+                OnFormThread(SwitchProgress.PerformStep);
                 Trace.WriteLine("Finished", TRACECATEGORY);
-                LBL_Progress.Text = "New settings applied successfully.";
+                OnFormThread(delegate { LBL_Progress.Text = "New settings applied successfully."; });
 
                 // MessageBox.Show blocks this thread until it is dismissed, so Close stays
                 // disabled until the notice for local mode is acknowledged.
@@ -753,24 +754,36 @@ namespace MSecUIMode
             #endregion
             catch(Exception e)
             {
-                LBL_Progress.Text = "Failed to apply new settings.";
+                OnFormThread(delegate { LBL_Progress.Text = "Failed to apply new settings."; });
                 // Failure parks the bar at 80 of 120, eight of twelve steps, whatever step was
                 // reached.
-                SwitchProgress.Value = 80;
+                OnFormThread(delegate { SwitchProgress.Value = 80; });
                 Trace.WriteLine("error: " + e.Message, TRACECATEGORY);
             }
             // The Close button is the dialog's only way out, since ControlBox is off. It is
             // enabled only here, after success or after the catch below.
-            BTN_Close.Enabled = true;
+            OnFormThread(delegate { BTN_Close.Enabled = true; });
 		}
                         
+		/// <summary>
+		/// Runs a change to the dialog's controls on the thread that made them; StartSwitch runs on
+		/// a worker thread, which must not touch them itself.
+		/// </summary>
+		private void OnFormThread(MethodInvoker change)
+		{
+			if (InvokeRequired)
+				Invoke(change);
+			else
+				change();
+		}
+
 		private void Result_Load(object sender, System.EventArgs e)
 		{
 			ThreadStart ts = new ThreadStart(StartSwitch);
 			Thread startswitch = new Thread(ts);
 			// The switch runs off the UI thread so Load can return and the dialog can be shown
-			// while the steps run. The thread is a foreground thread, so the process stays alive
-			// until it ends.
+			// while the steps run; its changes to the controls go through OnFormThread. The thread
+			// is a foreground thread, so the process stays alive until it ends.
 			startswitch.Start();
 		}
 

@@ -39,8 +39,10 @@ namespace MSecUIMode
 					//IIS -> CassiniAPI
 					if (File.Exists(selranixfolder + "WwwConf\\web.config.iis"))
 						File.Delete(selranixfolder + "WwwConf\\web.config.iis");
-					// A failure on the second Move leaves no web.config in place, because the
-					// first Move has already renamed it.
+					// Without the Cassini config the switch stops before web.config is renamed, so
+					// web.config stays in place.
+					if (!File.Exists(selranixfolder + "WwwConf\\web.config.cassini"))
+						throw new FileNotFoundException("The local mode config file is missing.", selranixfolder + "WwwConf\\web.config.cassini");
 					File.Move(selranixfolder + "WwwConf\\web.config",
 						selranixfolder + "WwwConf\\web.config.iis");
 					File.Move(selranixfolder + "WwwConf\\web.config.cassini",
@@ -51,6 +53,8 @@ namespace MSecUIMode
 					//CassiniAPI -> IIS
 					if (File.Exists(selranixfolder + "WwwConf\\web.config.cassini"))
 						File.Delete(selranixfolder + "WwwConf\\web.config.cassini");
+					if (!File.Exists(selranixfolder + "WwwConf\\web.config.iis"))
+						throw new FileNotFoundException("The IIS mode config file is missing.", selranixfolder + "WwwConf\\web.config.iis");
 					File.Move(selranixfolder + "WwwConf\\web.config",
 						selranixfolder + "WwwConf\\web.config.cassini");
 					File.Move(selranixfolder + "WwwConf\\web.config.iis",
@@ -100,7 +104,8 @@ namespace MSecUIMode
 				// loading.
 				XmlTextReader objReader = new XmlTextReader(selranixfolder + "Data\\asettings.xml");
 				objReader.XmlResolver = null;
-				objDoc.Load(objReader);
+				using (objReader)
+					objDoc.Load(objReader);
 
 				XmlNodeList plugInNodes = objDoc.SelectNodes("//PlugIn");
 
@@ -110,8 +115,8 @@ namespace MSecUIMode
 					plugInNode.SetAttribute("Enabled", pEnabled.ToString().ToLower());
 				}
 
-				// The reader is closed before Save, since the save writes to the same file it
-				// still holds open.
+				// The reader is closed (once loaded) before Save, since the save writes to the
+				// same file.
 				objReader.Close();
 				objDoc.Save(selranixfolder + "Data\\asettings.xml");
 
@@ -182,18 +187,25 @@ namespace MSecUIMode
 			}
 		}
 
-		/// <summary>
-		/// Exceptions from the configuration service are not caught here and go to the caller; the
-		/// method never returns false.
-		/// </summary>
-		internal static bool SetUIMode(int uimode, ConfigurationService m_cs)
+		internal static bool SetUIMode(int uimode, ConfigurationService m_cs, out Exception exc)
 		{
-			IRule ruleGeneral = m_cs.Read("Rule://general/<General>");
-			ruleGeneral.SetValue("UIMODE", uimode);
-			m_cs.Write(ruleGeneral, false);
-			ruleGeneral.Close();
+			exc = null;
 
-			return true;
+			try
+			{
+				IRule ruleGeneral = m_cs.Read("Rule://general/<General>");
+				ruleGeneral.SetValue("UIMODE", uimode);
+				m_cs.Write(ruleGeneral, false);
+				ruleGeneral.Close();
+
+				return true;
+			}
+			catch (Exception e)
+			{
+				exc = e;
+
+				return false;
+			}
 		}
 
 		internal static bool WriteUsers(Hashtable users, string xpath, string quarxpath, string selranixfolder, out Exception exc)
@@ -205,7 +217,8 @@ namespace MSecUIMode
 				XmlDocument objDoc = new XmlDocument();
 				XmlTextReader objReader = new XmlTextReader(selranixfolder + "WwwConf\\web.config");
 				objReader.XmlResolver = null;
-				objDoc.Load(objReader);
+				using (objReader)
+					objDoc.Load(objReader);
 
 				XmlNodeList authorizeNodes = objDoc.SelectNodes(xpath);
 				// Pass 1 rewrites the nodes matched by xpath from "configUsers" and closes with
@@ -300,7 +313,8 @@ namespace MSecUIMode
 				XmlDocument objDoc = new XmlDocument();
 				XmlTextReader objReader = new XmlTextReader(selranixfolder + "MailSecurity\\WwwRss\\web.config");
 				objReader.XmlResolver = null;
-				objDoc.Load(objReader);
+				using (objReader)
+					objDoc.Load(objReader);
 
 				XmlNodeList authorizeNodes = objDoc.SelectNodes(xpath);
 
