@@ -251,7 +251,8 @@ namespace MSecUIMode
 			// With a null resolver, DTDs and external entities referenced by the file are not
 			// fetched.
 			xTextReader.XmlResolver = null;
-			xDocument.Load(xTextReader);
+			using (xTextReader)
+				xDocument.Load(xTextReader);
 
 			XmlNodeList xNodeList = xDocument.SelectNodes(xpath);
 
@@ -274,7 +275,8 @@ namespace MSecUIMode
 			XmlDocument xDocument = new XmlDocument();
 			XmlTextReader xTextReader = new XmlTextReader(source);
 			xTextReader.XmlResolver = null;
-			xDocument.Load(xTextReader);
+			using (xTextReader)
+				xDocument.Load(xTextReader);
 
 			// Only the first listeners element is changed.
 			XmlNodeList xNodeList = xDocument.SelectNodes(@"//configuration/system.diagnostics/trace/listeners");
@@ -362,8 +364,9 @@ namespace MSecUIMode
 			// The key path is relative to HKEY_LOCAL_MACHINE.
 			RegistryKey rk = Registry.LocalMachine;
 			string Subkey = key;
-			RegistryKey sk1 = rk.OpenSubKey(Subkey);
-			return Convert.ToInt32(sk1.GetValue(rValue));
+			// A missing key reads like a missing value, as 0.
+			using (RegistryKey sk1 = rk.OpenSubKey(Subkey))
+				return sk1 == null ? 0 : Convert.ToInt32(sk1.GetValue(rValue));
 		}
 
 		private void SetDwordRegistryEntry(string key, string rValue, int val)
@@ -371,8 +374,10 @@ namespace MSecUIMode
 			RegistryKey rk = Registry.LocalMachine;
 			string Subkey = key;
 			RegistryKey sk1;
-			sk1 = rk.OpenSubKey(Subkey, true);
-			sk1.SetValue(rValue, val);
+			// Made when missing, as reading took a missing key for 0.
+			sk1 = rk.CreateSubKey(Subkey);
+			using (sk1)
+				sk1.SetValue(rValue, val);
 		}
 		#endregion
 		

@@ -94,7 +94,7 @@ namespace MSecUIMode
 			// one.
 			if(rKey!="")
 				path=path+rKey+"\\";
-			RegistryKey loader2 = loader.OpenSubKey(path);
+			using(RegistryKey loader2 = loader.OpenSubKey(path))
 			// Throws when the key or value is missing (null from OpenSubKey or GetValue); the
 			// caller's catch turns that into a false load result, which the constructor rethrows
 			// as an Exception.
@@ -114,17 +114,17 @@ namespace MSecUIMode
 			if(rKey!="")
 				path=path+rKey+"\\";
 			// Opened writable, so this needs rights to modify HKEY_LOCAL_MACHINE.
-			RegistryKey writer2 = writer.OpenSubKey(path,true);
+			using(RegistryKey writer2 = writer.OpenSubKey(path,true))
 			try
 			{
 				writer2.SetValue(rValueName,rValue);
 			}
 			catch(Exception exc)
 			{
-				// Failures of SetValue are swallowed here, so WriteRegistryEntries still returns
-				// true when a single value could not be stored. Only a missing key (null writer2)
-				// escapes as an exception.
+				// A failure of SetValue, like a missing key (null writer2), goes to
+				// WriteRegistryEntries, which then returns false.
 				string msg = exc.Message;
+				throw;
 			}
 		}
 
