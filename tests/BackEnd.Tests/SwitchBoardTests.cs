@@ -88,14 +88,17 @@ namespace BackEnd.Tests
     }
 
     // What UiMode's Apply does once its checks pass: the Result dialog's switch, run on the one thread that
-    // makes forms here, with the notice box it shows for local mode closed as a user would.
-    void Apply(int switchto, RegistryValues regValues, Hashtable users)
+    // makes forms here, with the notice box it shows for local mode closed as a user would. Without users,
+    // the dialog's constructor that takes none; service: the configuration service the owner reaches.
+    void Apply(int switchto, RegistryValues regValues, Hashtable users, ConfigurationService service = null)
     {
       OnFormsThread(() => {
         using (UiMode owner = new UiMode())
-        using (Result result = new Result(switchto, regValues, new RegistryValues(), users, TracingOptions.GetTracingOptions(regValues), TracingOptions.GetTracingOptions(regValues)))
+        using (Result result = users == null
+          ? new Result(switchto, regValues, new RegistryValues(), TracingOptions.GetTracingOptions(regValues), TracingOptions.GetTracingOptions(regValues))
+          : new Result(switchto, regValues, new RegistryValues(), users, TracingOptions.GetTracingOptions(regValues), TracingOptions.GetTracingOptions(regValues)))
         {
-          typeof(UiMode).GetField("m_cs", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(owner, cs);
+          typeof(UiMode).GetField("m_cs", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(owner, service ?? cs);
           result.Owner = owner;
           // the box's modal loop goes idle on this thread once it is shown
           EventHandler close = (s, e) => { foreach (Form f in new ArrayList(Application.OpenForms)) if (f != owner && f != result) f.Close(); };
@@ -193,6 +196,48 @@ namespace BackEnd.Tests
       // the renamed directory is in the IIS store, the old name is gone
       Assert.NotNull(Site(1).SelectSingleNode("application[@path='/MailSec2']"));
       Assert.Null(Site(1).SelectSingleNode("application[@path='/MailSecurity']"));
+      // it takes Windows authentication only
+      XmlNode auth = Site(1).OwnerDocument.SelectSingleNode("//location[@path='Default Web Site/MailSec2']/system.webServer/security/authentication");
+      Assert.Equal("true", auth?.SelectSingleNode("windowsAuthentication/@enabled")?.Value);
+      Assert.Equal("false", auth?.SelectSingleNode("anonymousAuthentication/@enabled")?.Value);
+    }
+
+    [Fact]
+    public void ApplyWithoutUsersMovesTheDirectory()
+    {
+      RegistryValues rv = new RegistryValues();
+      rv.VirtualDirectory = "MailSec2";
+      Apply(0, rv, null);
+
+      Assert.NotNull(Site(1).SelectSingleNode("application[@path='/MailSec2']"));
+      Assert.Null(Site(1).SelectSingleNode("application[@path='/MailSecurity']"));
+      Assert.Equal("MailSec2", new RegistryValues().VirtualDirectory);
+    }
+
+    [Fact]
+    public void UiModeNotStoredTheOtherStepsStillRun()
+    {
+      ConfigurationService missing = new ConfigurationService(root + "no-rules.xml");
+      RegistryValues rv = new RegistryValues();
+      rv.VirtualDirectory = "MailSec2";
+      Apply(0, rv, Users(0), missing);
+      Assert.Equal("MailSec2", new RegistryValues().VirtualDirectory);
+      Assert.Equal("None", Site(1).OwnerDocument.SelectSingleNode("//location[@path='Default Web Site/MailSec2']/system.webServer/security/access/@sslFlags")?.Value);
+
+      rv = new RegistryValues();
+      rv.WebSiteNumber = 2;
+      Apply(1, rv, Users(0), missing);
+      Assert.Equal(2, new RegistryValues().WebSiteNumber);
+    }
+
+    [Fact]
+    public void SwitchWithoutTheLocalConfigKeepsWebConfig()
+    {
+      string iisConfig = File.ReadAllText(root + "WwwConf/web.config");
+      File.Delete(root + "WwwConf/web.config.cassini");
+      Apply(1, new RegistryValues(), Users(0));
+
+      Assert.Equal(iisConfig, File.ReadAllText(root + "WwwConf/web.config"));
     }
 
     static string Rule(XmlNode n)
@@ -225,6 +270,19 @@ namespace BackEnd.Tests
       options.Save();
       doc.Load(config);
       Assert.Equal(2, doc.SelectNodes("//listeners/add").Count);
+    }
+
+    [Fact]
+    public void TracingKeyMissingReadsOffAndIsMadeOnSave()
+    {
+      string key = @"SOFTWARE\BackEndTests\SwitchBoard\Missing" + Guid.NewGuid().ToString("N");
+      TracingItem item = new TracingItem(new[] { new TracingValue(key, TracingTypes.RegistryKey) }, "Scan engine");
+      Assert.False(item.Enabled);
+
+      item.Enabled = true;
+      new TracingOptions { TracingItems = new ArrayList { item } }.Save();
+      Assert.True(new TracingItem(new[] { new TracingValue(key, TracingTypes.RegistryKey) }, "Scan engine").Enabled);
+      Registry.LocalMachine.DeleteSubKey(key);
     }
 
     static TracingItem Find(TracingOptions options)
