@@ -744,6 +744,9 @@ namespace MSecUIMode
 			RssIIsAddress = RegValues.IISRSSAddress;
 			TXB_IisQuarAddress.Text = RegValues.IISAddress + "/quarantine";
 
+			// Tag is set before the sites are read, so it holds the numbers read so far when the
+			// listing fails.
+			CMB_Sites.Tag = new ArrayList();
 			try
 			{
 				// Each entry is {site number, name, address}. The combo shows "name (address)" and
@@ -751,7 +754,7 @@ namespace MSecUIMode
 				// SelectedIndex = 0 throws when no site is returned, which ends in the warning
 				// below.
 				ArrayList webSites = IIS.EnumWebSites();
-				ArrayList webSiteNumbers = new ArrayList();
+				ArrayList webSiteNumbers = (ArrayList)CMB_Sites.Tag;
 				foreach(string[] item in webSites)
 				{
 					webSiteNumbers.Add(int.Parse(item[0]));
@@ -993,7 +996,10 @@ namespace MSecUIMode
 		{
 			if(BTN_Apply.Enabled)
 				BTN_Apply_Click(null, null);
-			Application.Exit();
+			// Apply turns itself off once the changes are applied; still on, a check stopped it
+			// and the form stays open with the edits.
+			if(!BTN_Apply.Enabled)
+				Application.Exit();
 		}
 
 		private void RB_IIS_CheckedChanged(object sender, System.EventArgs e)
