@@ -3,6 +3,9 @@ using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -238,6 +241,62 @@ namespace BackEnd.Tests
       Apply(1, new RegistryValues(), Users(0));
 
       Assert.Equal(iisConfig, File.ReadAllText(root + "WwwConf/web.config"));
+    }
+
+    [Fact]
+    public void FormLoadsWithoutSitesAndOkKeepsItOpenWhenApplyRefuses()
+    {
+      // the IIS store can't be read, so no sites are listed
+      Environment.SetEnvironmentVariable("IIS_APPLICATIONHOST", root + "missing.config");
+      ServiceChannel.Serve(cs);
+      OnFormsThread(() => {
+        using (UiMode form = new UiMode())
+        {
+          EventHandler close = (s, e) => { foreach (Form f in new ArrayList(Application.OpenForms)) if (f != form) f.Close(); };
+          Application.Idle += close;
+          try
+          {
+            form.Show();
+            Assert.Equal(3, ((Hashtable)typeof(UiMode).GetField("users", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Count);
+
+            // both directories named the same: Apply refuses, OK keeps the edits
+            ((TextBox)typeof(UiMode).GetField("TXB_RssVirtualDir", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text = "MailSecurity";
+            typeof(UiMode).GetMethod("BTN_OK_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+            Assert.True(form.Visible);
+          }
+          finally
+          {
+            Application.Idle -= close;
+          }
+        }
+      });
+    }
+
+    // Serves the configuration service that UiMode reaches at tcp://localhost:8013/ConfigurationServices in
+    // this process, so the test opens no port.
+    class ServiceChannel : IChannelSender, IMessageSink
+    {
+      static ServiceChannel channel;
+      ConfigurationService service;
+
+      internal static void Serve(ConfigurationService service)
+      {
+        lock (MsKey)
+          if (channel == null) ChannelServices.RegisterChannel(channel = new ServiceChannel(), false);
+        channel.service = service;
+      }
+
+      public string ChannelName { get { return "SwitchBoardTests"; } }
+      public int ChannelPriority { get { return 100; } }
+      public string Parse(string url, out string objectURI) { objectURI = null; return null; }
+      public IMessageSink CreateMessageSink(string url, object remoteChannelData, out string objectURI)
+      {
+        objectURI = url;
+        return url == "tcp://localhost:8013/ConfigurationServices" ? this : null;
+      }
+      public IMessageSink NextSink { get { return null; } }
+      public IMessage SyncProcessMessage(IMessage msg) { return RemotingServices.ExecuteMessage(service, (IMethodCallMessage)msg); }
+      public IMessageCtrl AsyncProcessMessage(IMessage msg, IMessageSink replySink) { throw new NotSupportedException(); }
     }
 
     static string Rule(XmlNode n)
