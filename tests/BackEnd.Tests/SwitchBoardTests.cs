@@ -92,8 +92,9 @@ namespace BackEnd.Tests
 
     // What UiMode's Apply does once its checks pass: the Result dialog's switch, run on the one thread that
     // makes forms here, with the notice box it shows for local mode closed as a user would. Without users,
-    // the dialog's constructor that takes none; service: the configuration service the owner reaches.
-    void Apply(int switchto, RegistryValues regValues, Hashtable users, ConfigurationService service = null)
+    // the dialog's constructor that takes none; service: the configuration service the owner reaches; worker:
+    // the switch on a thread of its own, as the dialog's Load runs it, with the dialog's messages handled here.
+    void Apply(int switchto, RegistryValues regValues, Hashtable users, ConfigurationService service = null, bool worker = false)
     {
       OnFormsThread(() => {
         using (UiMode owner = new UiMode())
@@ -106,7 +107,18 @@ namespace BackEnd.Tests
           // the box's modal loop goes idle on this thread once it is shown
           EventHandler close = (s, e) => { foreach (Form f in new ArrayList(Application.OpenForms)) if (f != owner && f != result) f.Close(); };
           Application.Idle += close;
-          typeof(Result).GetMethod("StartSwitch", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(result, null);
+          MethodInfo startSwitch = typeof(Result).GetMethod("StartSwitch", BindingFlags.NonPublic | BindingFlags.Instance);
+          if (worker)
+          {
+            IntPtr handle = result.Handle;
+            Exception error = null;
+            Thread thread = new Thread(() => { try { startSwitch.Invoke(result, null); } catch (TargetInvocationException e) { error = e.InnerException; } });
+            thread.Start();
+            while (!thread.Join(10)) Application.DoEvents();
+            if (error != null) throw error;
+          }
+          else
+            startSwitch.Invoke(result, null);
           Application.Idle -= close;
         }
       });
@@ -214,6 +226,24 @@ namespace BackEnd.Tests
 
       Assert.NotNull(Site(1).SelectSingleNode("application[@path='/MailSec2']"));
       Assert.Null(Site(1).SelectSingleNode("application[@path='/MailSecurity']"));
+      Assert.Equal("MailSec2", new RegistryValues().VirtualDirectory);
+    }
+
+    [Fact]
+    public void ApplyOnTheDialogsWorkerThreadLeavesTheControlsToTheirThread()
+    {
+      RegistryValues rv = new RegistryValues();
+      rv.VirtualDirectory = "MailSec2";
+      bool check = Control.CheckForIllegalCrossThreadCalls;
+      Control.CheckForIllegalCrossThreadCalls = true;
+      try
+      {
+        Apply(0, rv, Users(0), null, true);
+      }
+      finally
+      {
+        Control.CheckForIllegalCrossThreadCalls = check;
+      }
       Assert.Equal("MailSec2", new RegistryValues().VirtualDirectory);
     }
 
