@@ -94,11 +94,11 @@ namespace MSecUIMode
 			// one.
 			if(rKey!="")
 				path=path+rKey+"\\";
-			using(RegistryKey loader2 = loader.OpenSubKey(path))
 			// Throws when the key or value is missing (null from OpenSubKey or GetValue); the
 			// caller's catch turns that into a false load result, which the constructor rethrows
 			// as an Exception.
-			return (loader2.GetValue(rValue).ToString());
+			using(RegistryKey loader2 = loader.OpenSubKey(path))
+				return (loader2.GetValue(rValue).ToString());
 		}
 
 		private void WriteRegistryEntry(bool mSecRelativeKey,string rKey,string rValueName,object rValue)
@@ -114,7 +114,7 @@ namespace MSecUIMode
 			if(rKey!="")
 				path=path+rKey+"\\";
 			// Opened writable, so this needs rights to modify HKEY_LOCAL_MACHINE.
-			using(RegistryKey writer2 = writer.OpenSubKey(path,true))
+			RegistryKey writer2 = writer.OpenSubKey(path,true);
 			try
 			{
 				writer2.SetValue(rValueName,rValue);
@@ -125,6 +125,11 @@ namespace MSecUIMode
 				// WriteRegistryEntries, which then returns false.
 				string msg = exc.Message;
 				throw;
+			}
+			finally
+			{
+				if(writer2 != null)
+					writer2.Close();
 			}
 		}
 

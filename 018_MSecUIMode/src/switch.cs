@@ -290,9 +290,9 @@ namespace MSecUIMode
 				objReader.Close();
 				objDoc.Save(selranixfolder + "WwwConf\\web.config");
 
-				// The result of the RSS write is not checked; exc carries its failure while this
-				// method still returns true.
-				WriteRSSUsers(users, xpath, selranixfolder, out exc);
+				// A failed RSS write fails the whole call; exc carries its failure.
+				if (!WriteRSSUsers(users, xpath, selranixfolder, out exc))
+					return false;
 
 				return true;
 			}
