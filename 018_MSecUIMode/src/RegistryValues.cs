@@ -94,11 +94,11 @@ namespace MSecUIMode
 			// one.
 			if(rKey!="")
 				path=path+rKey+"\\";
-			RegistryKey loader2 = loader.OpenSubKey(path);
 			// Throws when the key or value is missing (null from OpenSubKey or GetValue); the
 			// caller's catch turns that into a false load result, which the constructor rethrows
 			// as an Exception.
-			return (loader2.GetValue(rValue).ToString());
+			using(RegistryKey loader2 = loader.OpenSubKey(path))
+				return (loader2.GetValue(rValue).ToString());
 		}
 
 		private void WriteRegistryEntry(bool mSecRelativeKey,string rKey,string rValueName,object rValue)
@@ -121,10 +121,15 @@ namespace MSecUIMode
 			}
 			catch(Exception exc)
 			{
-				// Failures of SetValue are swallowed here, so WriteRegistryEntries still returns
-				// true when a single value could not be stored. Only a missing key (null writer2)
-				// escapes as an exception.
+				// A failure of SetValue, like a missing key (null writer2), goes to
+				// WriteRegistryEntries, which then returns false.
 				string msg = exc.Message;
+				throw;
+			}
+			finally
+			{
+				if(writer2 != null)
+					writer2.Close();
 			}
 		}
 

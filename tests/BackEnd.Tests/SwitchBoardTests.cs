@@ -3,6 +3,9 @@ using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -88,19 +91,34 @@ namespace BackEnd.Tests
     }
 
     // What UiMode's Apply does once its checks pass: the Result dialog's switch, run on the one thread that
-    // makes forms here, with the notice box it shows for local mode closed as a user would.
-    void Apply(int switchto, RegistryValues regValues, Hashtable users)
+    // makes forms here, with the notice box it shows for local mode closed as a user would. Without users,
+    // the dialog's constructor that takes none; service: the configuration service the owner reaches; worker:
+    // the switch on a thread of its own, as the dialog's Load runs it, with the dialog's messages handled here.
+    void Apply(int switchto, RegistryValues regValues, Hashtable users, ConfigurationService service = null, bool worker = false)
     {
       OnFormsThread(() => {
         using (UiMode owner = new UiMode())
-        using (Result result = new Result(switchto, regValues, new RegistryValues(), users, TracingOptions.GetTracingOptions(regValues), TracingOptions.GetTracingOptions(regValues)))
+        using (Result result = users == null
+          ? new Result(switchto, regValues, new RegistryValues(), TracingOptions.GetTracingOptions(regValues), TracingOptions.GetTracingOptions(regValues))
+          : new Result(switchto, regValues, new RegistryValues(), users, TracingOptions.GetTracingOptions(regValues), TracingOptions.GetTracingOptions(regValues)))
         {
-          typeof(UiMode).GetField("m_cs", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(owner, cs);
+          typeof(UiMode).GetField("m_cs", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(owner, service ?? cs);
           result.Owner = owner;
           // the box's modal loop goes idle on this thread once it is shown
           EventHandler close = (s, e) => { foreach (Form f in new ArrayList(Application.OpenForms)) if (f != owner && f != result) f.Close(); };
           Application.Idle += close;
-          typeof(Result).GetMethod("StartSwitch", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(result, null);
+          MethodInfo startSwitch = typeof(Result).GetMethod("StartSwitch", BindingFlags.NonPublic | BindingFlags.Instance);
+          if (worker)
+          {
+            IntPtr handle = result.Handle;
+            Exception error = null;
+            Thread thread = new Thread(() => { try { startSwitch.Invoke(result, null); } catch (TargetInvocationException e) { error = e.InnerException; } });
+            thread.Start();
+            while (!thread.Join(10)) Application.DoEvents();
+            if (error != null) throw error;
+          }
+          else
+            startSwitch.Invoke(result, null);
           Application.Idle -= close;
         }
       });
@@ -193,6 +211,122 @@ namespace BackEnd.Tests
       // the renamed directory is in the IIS store, the old name is gone
       Assert.NotNull(Site(1).SelectSingleNode("application[@path='/MailSec2']"));
       Assert.Null(Site(1).SelectSingleNode("application[@path='/MailSecurity']"));
+      // it takes Windows authentication only
+      XmlNode auth = Site(1).OwnerDocument.SelectSingleNode("//location[@path='Default Web Site/MailSec2']/system.webServer/security/authentication");
+      Assert.Equal("true", auth?.SelectSingleNode("windowsAuthentication/@enabled")?.Value);
+      Assert.Equal("false", auth?.SelectSingleNode("anonymousAuthentication/@enabled")?.Value);
+    }
+
+    [Fact]
+    public void ApplyWithoutUsersMovesTheDirectory()
+    {
+      RegistryValues rv = new RegistryValues();
+      rv.VirtualDirectory = "MailSec2";
+      Apply(0, rv, null);
+
+      Assert.NotNull(Site(1).SelectSingleNode("application[@path='/MailSec2']"));
+      Assert.Null(Site(1).SelectSingleNode("application[@path='/MailSecurity']"));
+      Assert.Equal("MailSec2", new RegistryValues().VirtualDirectory);
+    }
+
+    [Fact]
+    public void ApplyOnTheDialogsWorkerThreadLeavesTheControlsToTheirThread()
+    {
+      RegistryValues rv = new RegistryValues();
+      rv.VirtualDirectory = "MailSec2";
+      bool check = Control.CheckForIllegalCrossThreadCalls;
+      Control.CheckForIllegalCrossThreadCalls = true;
+      try
+      {
+        Apply(0, rv, Users(0), null, true);
+      }
+      finally
+      {
+        Control.CheckForIllegalCrossThreadCalls = check;
+      }
+      Assert.Equal("MailSec2", new RegistryValues().VirtualDirectory);
+    }
+
+    [Fact]
+    public void UiModeNotStoredTheOtherStepsStillRun()
+    {
+      ConfigurationService missing = new ConfigurationService(root + "no-rules.xml");
+      RegistryValues rv = new RegistryValues();
+      rv.VirtualDirectory = "MailSec2";
+      Apply(0, rv, Users(0), missing);
+      Assert.Equal("MailSec2", new RegistryValues().VirtualDirectory);
+      Assert.Equal("None", Site(1).OwnerDocument.SelectSingleNode("//location[@path='Default Web Site/MailSec2']/system.webServer/security/access/@sslFlags")?.Value);
+
+      rv = new RegistryValues();
+      rv.WebSiteNumber = 2;
+      Apply(1, rv, Users(0), missing);
+      Assert.Equal(2, new RegistryValues().WebSiteNumber);
+    }
+
+    [Fact]
+    public void SwitchWithoutTheLocalConfigKeepsWebConfig()
+    {
+      string iisConfig = File.ReadAllText(root + "WwwConf/web.config");
+      File.Delete(root + "WwwConf/web.config.cassini");
+      Apply(1, new RegistryValues(), Users(0));
+
+      Assert.Equal(iisConfig, File.ReadAllText(root + "WwwConf/web.config"));
+    }
+
+    [Fact]
+    public void FormLoadsWithoutSitesAndOkKeepsItOpenWhenApplyRefuses()
+    {
+      // the IIS store can't be read, so no sites are listed
+      Environment.SetEnvironmentVariable("IIS_APPLICATIONHOST", root + "missing.config");
+      ServiceChannel.Serve(cs);
+      OnFormsThread(() => {
+        using (UiMode form = new UiMode())
+        {
+          EventHandler close = (s, e) => { foreach (Form f in new ArrayList(Application.OpenForms)) if (f != form) f.Close(); };
+          Application.Idle += close;
+          try
+          {
+            form.Show();
+            Assert.Equal(3, ((Hashtable)typeof(UiMode).GetField("users", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Count);
+
+            // both directories named the same: Apply refuses, OK keeps the edits
+            ((TextBox)typeof(UiMode).GetField("TXB_RssVirtualDir", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text = "MailSecurity";
+            typeof(UiMode).GetMethod("BTN_OK_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+            Assert.True(form.Visible);
+          }
+          finally
+          {
+            Application.Idle -= close;
+          }
+        }
+      });
+    }
+
+    // Serves the configuration service that UiMode reaches at tcp://localhost:8013/ConfigurationServices in
+    // this process, so the test opens no port.
+    class ServiceChannel : IChannelSender, IMessageSink
+    {
+      static ServiceChannel channel;
+      ConfigurationService service;
+
+      internal static void Serve(ConfigurationService service)
+      {
+        lock (MsKey)
+          if (channel == null) ChannelServices.RegisterChannel(channel = new ServiceChannel(), false);
+        channel.service = service;
+      }
+
+      public string ChannelName { get { return "SwitchBoardTests"; } }
+      public int ChannelPriority { get { return 100; } }
+      public string Parse(string url, out string objectURI) { objectURI = null; return null; }
+      public IMessageSink CreateMessageSink(string url, object remoteChannelData, out string objectURI)
+      {
+        objectURI = url;
+        return url == "tcp://localhost:8013/ConfigurationServices" ? this : null;
+      }
+      public IMessageSink NextSink { get { return null; } }
+      public IMessage SyncProcessMessage(IMessage msg) { return RemotingServices.ExecuteMessage(service, (IMethodCallMessage)msg); }
+      public IMessageCtrl AsyncProcessMessage(IMessage msg, IMessageSink replySink) { throw new NotSupportedException(); }
     }
 
     static string Rule(XmlNode n)
@@ -225,6 +359,19 @@ namespace BackEnd.Tests
       options.Save();
       doc.Load(config);
       Assert.Equal(2, doc.SelectNodes("//listeners/add").Count);
+    }
+
+    [Fact]
+    public void TracingKeyMissingReadsOffAndIsMadeOnSave()
+    {
+      string key = @"SOFTWARE\BackEndTests\SwitchBoard\Missing" + Guid.NewGuid().ToString("N");
+      TracingItem item = new TracingItem(new[] { new TracingValue(key, TracingTypes.RegistryKey) }, "Scan engine");
+      Assert.False(item.Enabled);
+
+      item.Enabled = true;
+      new TracingOptions { TracingItems = new ArrayList { item } }.Save();
+      Assert.True(new TracingItem(new[] { new TracingValue(key, TracingTypes.RegistryKey) }, "Scan engine").Enabled);
+      Registry.LocalMachine.DeleteSubKey(key);
     }
 
     static TracingItem Find(TracingOptions options)
