@@ -28,7 +28,7 @@ PY
 	done
 }
 
-# --- 018 SwitchBoard (018_MSecUIMode/App.config names the two product keys) ---
+# --- 018 SwitchBoard (MSecUIMode/App.config names the two product keys) ---
 MSKEY='SOFTWARE\LANDETRO\MailSecurity'
 SNKEY='SOFTWARE\LANDETRO\SelraNix'
 key "$MSKEY" Path string "$PRODUCT/MailSecurity/" VirtualDir string MailSecurity RssVirtualDir string MailSecurityRss \
@@ -40,21 +40,21 @@ key "$SNKEY\WwwConf\Config"
 key 'SYSTEM\CurrentControlSet\Services\W3SVC\Parameters' MajorVersion int 7
 # --- 002 AuNotify keeps its licence reminder flags in <suite root>\licsvc (the example service's suite root) ---
 key "$MSKEY\licsvc"
-# the product files SwitchBoard edits (plainest forms in 018_MSecUIMode/product), made only where missing;
+# the product files SwitchBoard edits (plainest forms in MSecUIMode/product), made only where missing;
 # beside an existing WwwConf/web.config only its local-mode copy web.config.cassini is made
 mkdir -p "$PRODUCT/WwwConf" "$PRODUCT/Data" "$PRODUCT/MailSecurity/WwwRss" "$PRODUCT/MiddleLayer"
 if [ ! -f "$PRODUCT/WwwConf/web.config" ] && [ "$PRODUCT" = "$REPO" ]; then
 	echo "WwwConf/web.config (the web console) is missing here: no web.config copies made"
 elif [ ! -f "$PRODUCT/WwwConf/web.config" ]; then
-	cp "$REPO/018_MSecUIMode/product/WwwConf/web.config" "$REPO/018_MSecUIMode/product/WwwConf/web.config.cassini" "$PRODUCT/WwwConf/"
+	cp "$REPO/MSecUIMode/product/WwwConf/web.config" "$REPO/MSecUIMode/product/WwwConf/web.config.cassini" "$PRODUCT/WwwConf/"
 elif [ ! -f "$PRODUCT/WwwConf/web.config.cassini" ] && [ ! -f "$PRODUCT/WwwConf/web.config.iis" ]; then
 	cp "$PRODUCT/WwwConf/web.config" "$PRODUCT/WwwConf/web.config.cassini"
 fi
 for f in Data/asettings.xml MailSecurity/WwwRss/web.config; do
-	[ -f "$PRODUCT/$f" ] || cp "$REPO/018_MSecUIMode/product/$f" "$PRODUCT/$f"
+	[ -f "$PRODUCT/$f" ] || cp "$REPO/MSecUIMode/product/$f" "$PRODUCT/$f"
 done
 # the tracing rows: the installed programs' own .config files
-[ -e "$PRODUCT/MailSecurity/SwitchBoard.exe.config" ] || ln -s "$REPO/018_MSecUIMode/bin/Debug/net48/SwitchBoard.exe.config" "$PRODUCT/MailSecurity/SwitchBoard.exe.config"
+[ -e "$PRODUCT/MailSecurity/SwitchBoard.exe.config" ] || ln -s "$REPO/MSecUIMode/bin/Debug/net48/SwitchBoard.exe.config" "$PRODUCT/MailSecurity/SwitchBoard.exe.config"
 [ -e "$PRODUCT/MiddleLayer/SelraNix.ML.SVC.Attendant.exe.config" ] || ln -s "$REPO/Attendant/bin/Debug/net48/SelraNix.ML.SVC.Attendant.exe.config" "$PRODUCT/MiddleLayer/SelraNix.ML.SVC.Attendant.exe.config"
 # RAPlugin (004): source 1 of the product's key (examples/Product/registrykey.ini) looks users up through
 # the file directory stand-in (stubs/UserLookups), its CLSID registered the way regasm registers a class

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
-  // SwitchBoard (018): the Result dialog's apply run on a product folder made from 018_MSecUIMode/product,
+  // SwitchBoard (018): the Result dialog's apply run on a product folder made from MSecUIMode/product,
   // the registry keys app.config names, an IIS store file and a rules file of its own. Forms need an X
   // display: without DISPLAY an Xvfb is started, which a shell ends when
   // the test process has gone.
@@ -47,7 +47,7 @@ namespace BackEnd.Tests
       EnsureDisplay();
       string repo = AppDomain.CurrentDomain.BaseDirectory;
       while (!File.Exists(Path.Combine(repo, "BackEnd.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
-      Copy(Path.Combine(repo, "018_MSecUIMode/product"), root);
+      Copy(Path.Combine(repo, "MSecUIMode/product"), root);
       File.Copy(Path.Combine(repo, "stubs/Microsoft.Web.Administration/applicationHost.config"), root + "applicationHost.config");
       File.Copy(Path.Combine(repo, "Attendant/ConfigurationRules.xml"), root + "rules.xml");
       Environment.SetEnvironmentVariable("IIS_APPLICATIONHOST", root + "applicationHost.config");
