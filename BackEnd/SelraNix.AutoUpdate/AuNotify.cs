@@ -57,7 +57,7 @@ namespace SelraNix.AutoUpdate
         {
             using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey((string)parm[AUPROPERTY.MSECPROPERTY_SUITEREGISTRYROOT] + @"\licsvc", true))
             {
-                k.SetValue(val, (int)1);
+                k.SetValue(val, 1);
             }
         }
 
@@ -69,7 +69,7 @@ namespace SelraNix.AutoUpdate
         {
             using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey((string)parm[AUPROPERTY.MSECPROPERTY_SUITEREGISTRYROOT] + @"\licsvc", true))
             {
-                k.SetValue(val, (int)0);
+                k.SetValue(val, 0);
             }
         }
 
