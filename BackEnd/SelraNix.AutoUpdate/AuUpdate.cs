@@ -201,8 +201,7 @@ namespace SelraNix.AutoUpdate
 
 			// A counter above Int32.MaxValue makes Convert.ToInt32 throw an OverflowException,
 			// which the caller's outer catch turns into a fatal error.
-			Int32 ierp_counter = Convert.ToInt32(msec_erp_counter);
-			return ierp_counter;
+			return Convert.ToInt32(msec_erp_counter);
 		}
 	}
 }
