@@ -547,11 +547,11 @@ namespace LANDETRO.Common.AutoUpdate
 		{
 			Trace.WriteLine("AuDownload::verify_md5("+MD5Base64+","+file+")",CATEGORY);
 
-			MD5 CryptoPasswd = new MD5CryptoServiceProvider(); 
+			MD5 md5 = new MD5CryptoServiceProvider(); 
             
 			FileStream fs = new FileStream(file, FileMode.Open);
 
-			byte[] result = CryptoPasswd.ComputeHash(fs);
+			byte[] result = md5.ComputeHash(fs);
 
 			Trace.WriteLine("calculated MD5: " + Convert.ToBase64String(result), CATEGORY);
 
