@@ -45,9 +45,7 @@ namespace LANDETRO.Common.AutoUpdate
 			
 			context.serverlist.RemoveAt(iPos);
 			
-			string result = "http://update" + iNumber.ToString("D3") + ".vendor.example";
-
-			return result;
+			return "http://update" + iNumber.ToString("D3") + ".vendor.example";
 		}
 
 
