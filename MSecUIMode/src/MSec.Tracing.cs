@@ -426,7 +426,7 @@ namespace MSecUIMode
 			f.BTN_Apply.Enabled = true;
 			TracingOptions tOptions = (TracingOptions)lv.Tag;
 		
-			ListViewItem lvItem = (ListViewItem)lv.Items[Convert.ToInt32(((CheckBox)sender).Tag)];
+			ListViewItem lvItem = lv.Items[Convert.ToInt32(((CheckBox)sender).Tag)];
 			CheckBox allowBox = (CheckBox)lv.GetEmbeddedControl(1, Convert.ToInt32(((CheckBox)sender).Tag));
 			CheckBox denyBox = (CheckBox)lv.GetEmbeddedControl(2, Convert.ToInt32(((CheckBox)sender).Tag));
 
@@ -472,7 +472,7 @@ namespace MSecUIMode
 			f.BTN_Apply.Enabled = true;
 			TracingOptions tOptions = (TracingOptions)lv.Tag;
 		
-			ListViewItem lvItem = (ListViewItem)lv.Items[Convert.ToInt32(((CheckBox)sender).Tag)];
+			ListViewItem lvItem = lv.Items[Convert.ToInt32(((CheckBox)sender).Tag)];
 			CheckBox allowBox = (CheckBox)lv.GetEmbeddedControl(1, Convert.ToInt32(((CheckBox)sender).Tag));
 			CheckBox denyBox = (CheckBox)lv.GetEmbeddedControl(2, Convert.ToInt32(((CheckBox)sender).Tag));
 

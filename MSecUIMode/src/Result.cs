@@ -263,7 +263,7 @@ namespace MSecUIMode
                             // Folder properties are joined without a separator, so they must end
                             // in a backslash. For example, "D:\CS\" + "WwwConf" gives
                             // "D:\CS\WwwConf".
-                            if(IIS.CreateVirtualDirectory((int)RegValues.WebSiteNumber, RegValues.VirtualDirectory, RegValues.SelraNixFolder + "WwwConf", out ex))
+                            if(IIS.CreateVirtualDirectory(RegValues.WebSiteNumber, RegValues.VirtualDirectory, RegValues.SelraNixFolder + "WwwConf", out ex))
                             {
                                 Trace.WriteLine("Created virtual directory", TRACECATEGORY);
                             }
@@ -274,7 +274,7 @@ namespace MSecUIMode
 
                             // Coming from local mode, only the RSS directory is removed first. The
                             // configuration directory is created without a prior delete.
-                            if(IIS.DeleteVirtualDirectory((int)OldRegValues.WebSiteNumber, OldRegValues.RssVirtualDirectory, out ex))
+                            if(IIS.DeleteVirtualDirectory(OldRegValues.WebSiteNumber, OldRegValues.RssVirtualDirectory, out ex))
                             {
                                 Trace.WriteLine("Deleted RSS virtual directory", TRACECATEGORY);
                             }
@@ -283,7 +283,7 @@ namespace MSecUIMode
                                 Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                             }
 			
-                            if(IIS.CreateVirtualDirectory((int)RegValues.WebSiteNumber, RegValues.RssVirtualDirectory, RegValues.MailSecurityFolder + "WwwRss", out ex))
+                            if(IIS.CreateVirtualDirectory(RegValues.WebSiteNumber, RegValues.RssVirtualDirectory, RegValues.MailSecurityFolder + "WwwRss", out ex))
                             {
                                 Trace.WriteLine("Created RSS virtual directory", TRACECATEGORY);
                             }
@@ -325,7 +325,7 @@ namespace MSecUIMode
                             // Deletion uses the old site number and names, and creation uses the
                             // new ones. A change of site or directory name therefore moves the
                             // directories instead of leaving the old ones behind.
-                            if(IIS.DeleteVirtualDirectory((int)OldRegValues.WebSiteNumber, OldRegValues.VirtualDirectory, out ex))
+                            if(IIS.DeleteVirtualDirectory(OldRegValues.WebSiteNumber, OldRegValues.VirtualDirectory, out ex))
                             {
                                 Trace.WriteLine("Deleted virtual directory", TRACECATEGORY);
                             }
@@ -334,7 +334,7 @@ namespace MSecUIMode
                                 Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                             }
 			
-                            if(IIS.DeleteVirtualDirectory((int)OldRegValues.WebSiteNumber, OldRegValues.RssVirtualDirectory, out ex))
+                            if(IIS.DeleteVirtualDirectory(OldRegValues.WebSiteNumber, OldRegValues.RssVirtualDirectory, out ex))
                             {
                                 Trace.WriteLine("Deleted RSS virtual directory", TRACECATEGORY);
                             }
@@ -348,7 +348,7 @@ namespace MSecUIMode
 		
                             OnFormThread(delegate { LBL_Progress.Text = "Creating new virtual directory..."; });
                             OnFormThread(SwitchProgress.PerformStep);
-                            if(IIS.CreateVirtualDirectory((int)RegValues.WebSiteNumber, RegValues.VirtualDirectory, RegValues.SelraNixFolder + "WwwConf", out ex))
+                            if(IIS.CreateVirtualDirectory(RegValues.WebSiteNumber, RegValues.VirtualDirectory, RegValues.SelraNixFolder + "WwwConf", out ex))
                             {
                                 Trace.WriteLine("Created virtual directory", TRACECATEGORY);
                             }
@@ -357,7 +357,7 @@ namespace MSecUIMode
                                 Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                             }
 			
-                            if(IIS.CreateVirtualDirectory((int)RegValues.WebSiteNumber, RegValues.RssVirtualDirectory, RegValues.MailSecurityFolder + "WwwRss", out ex))
+                            if(IIS.CreateVirtualDirectory(RegValues.WebSiteNumber, RegValues.RssVirtualDirectory, RegValues.MailSecurityFolder + "WwwRss", out ex))
                             {
                                 Trace.WriteLine("Created RSS virtual directory", TRACECATEGORY);
                             }
@@ -422,7 +422,7 @@ namespace MSecUIMode
 			
                         // SSL flags are updated only in web mode, after both directories have been
                         // recreated.
-                        if(IIS.UpdateAccessSSLFlags((int)RegValues.WebSiteNumber, RegValues.VirtualDirectory, out ex))
+                        if(IIS.UpdateAccessSSLFlags(RegValues.WebSiteNumber, RegValues.VirtualDirectory, out ex))
                         {
                             Trace.WriteLine("Updated Virtual Directory's AccessSSLFlags", TRACECATEGORY);
                         }
@@ -431,7 +431,7 @@ namespace MSecUIMode
                             Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                         }
 			
-                        if(IIS.UpdateAccessSSLFlags((int)RegValues.WebSiteNumber, RegValues.RssVirtualDirectory, out ex))
+                        if(IIS.UpdateAccessSSLFlags(RegValues.WebSiteNumber, RegValues.RssVirtualDirectory, out ex))
                         {
                             Trace.WriteLine("Updated RSSVirtual Directory's AccessSSLFlags", TRACECATEGORY);
                         }
@@ -463,7 +463,7 @@ namespace MSecUIMode
                                 #region Deleting vdirs
 
                                 OnFormThread(delegate { LBL_Progress.Text = "Deleting virtual directory..."; });
-                                if(IIS.DeleteVirtualDirectory((int)OldRegValues.WebSiteNumber, OldRegValues.VirtualDirectory, out ex))
+                                if(IIS.DeleteVirtualDirectory(OldRegValues.WebSiteNumber, OldRegValues.VirtualDirectory, out ex))
                                 {
                                     Trace.WriteLine("Deleted virtual directory", TRACECATEGORY);
                                 }
@@ -472,7 +472,7 @@ namespace MSecUIMode
                                     Trace.WriteLine("error:" + ex.Message, TRACECATEGORY);
                                 }
 
-                                if(IIS.DeleteVirtualDirectory((int)OldRegValues.WebSiteNumber, OldRegValues.RssVirtualDirectory, out ex))
+                                if(IIS.DeleteVirtualDirectory(OldRegValues.WebSiteNumber, OldRegValues.RssVirtualDirectory, out ex))
                                 {
                                     Trace.WriteLine("Deleted RSS virtual directory", TRACECATEGORY);
                                 }
@@ -487,7 +487,7 @@ namespace MSecUIMode
 
                                 // The RSS directory is recreated under the new settings in local
                                 // mode as well, so it is hosted by the web server in both modes.
-                                if(IIS.CreateVirtualDirectory((int)RegValues.WebSiteNumber, RegValues.RssVirtualDirectory, RegValues.MailSecurityFolder + "WwwRss", out ex))
+                                if(IIS.CreateVirtualDirectory(RegValues.WebSiteNumber, RegValues.RssVirtualDirectory, RegValues.MailSecurityFolder + "WwwRss", out ex))
                                 {
                                     Trace.WriteLine("Created RSS virtual directory", TRACECATEGORY);
                                 }
@@ -638,7 +638,7 @@ namespace MSecUIMode
 
                             OnFormThread(SwitchProgress.PerformStep);
 			
-                            if(IIS.DeleteVirtualDirectory((int)OldRegValues.WebSiteNumber, OldRegValues.RssVirtualDirectory, out ex))
+                            if(IIS.DeleteVirtualDirectory(OldRegValues.WebSiteNumber, OldRegValues.RssVirtualDirectory, out ex))
                             {
                                 Trace.WriteLine("Deleted RSS virtual directory", TRACECATEGORY);
                             }
@@ -649,7 +649,7 @@ namespace MSecUIMode
 			
                             OnFormThread(SwitchProgress.PerformStep);
 
-                            if(IIS.CreateVirtualDirectory((int)RegValues.WebSiteNumber, RegValues.RssVirtualDirectory, RegValues.MailSecurityFolder + "WwwRss", out ex))
+                            if(IIS.CreateVirtualDirectory(RegValues.WebSiteNumber, RegValues.RssVirtualDirectory, RegValues.MailSecurityFolder + "WwwRss", out ex))
                             {
                                 Trace.WriteLine("Created RSS virtual directory", TRACECATEGORY);
                             }
