@@ -363,19 +363,17 @@ namespace MSecUIMode
 		{
 			// The key path is relative to HKEY_LOCAL_MACHINE.
 			RegistryKey rk = Registry.LocalMachine;
-			string Subkey = key;
 			// A missing key reads like a missing value, as 0.
-			using (RegistryKey sk1 = rk.OpenSubKey(Subkey))
+			using (RegistryKey sk1 = rk.OpenSubKey(key))
 				return sk1 == null ? 0 : Convert.ToInt32(sk1.GetValue(rValue));
 		}
 
 		private void SetDwordRegistryEntry(string key, string rValue, int val)
 		{
 			RegistryKey rk = Registry.LocalMachine;
-			string Subkey = key;
 			RegistryKey sk1;
 			// Made when missing, as reading took a missing key for 0.
-			sk1 = rk.CreateSubKey(Subkey);
+			sk1 = rk.CreateSubKey(key);
 			using (sk1)
 				sk1.SetValue(rValue, val);
 		}

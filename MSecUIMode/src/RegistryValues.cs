@@ -21,8 +21,7 @@ namespace MSecUIMode
 		{
 			// Construction fails outright if any one of the seven values cannot be read or
 			// WebSiteNum is not a number.
-			bool success = GetRegistryEntries();
-			if(!success)
+			if(!GetRegistryEntries())
 			{
 				throw new Exception("Could not load registry entries");
 			}

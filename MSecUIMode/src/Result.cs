@@ -779,8 +779,7 @@ namespace MSecUIMode
 
 		private void Result_Load(object sender, System.EventArgs e)
 		{
-			ThreadStart ts = new ThreadStart(StartSwitch);
-			Thread startswitch = new Thread(ts);
+			Thread startswitch = new Thread(new ThreadStart(StartSwitch));
 			// The switch runs off the UI thread so Load can return and the dialog can be shown
 			// while the steps run; its changes to the controls go through OnFormThread. The thread
 			// is a foreground thread, so the process stays alive until it ends.

@@ -698,10 +698,9 @@ namespace MSecUIMode
 			tracingOptions.BindTo(LV_Tracing);
 			oldTracingOptions = TracingOptions.GetTracingOptions(RegValues); 
 
-			Type cs = typeof(ConfigurationService);
 			// This only builds a remoting proxy. The service is first contacted in
 			// isUIFieldPresent below, where a failure shows up as false.
-			m_cs = (ConfigurationService)Activator.GetObject(cs, "tcp://localhost:8013/ConfigurationServices");
+			m_cs = (ConfigurationService)Activator.GetObject(typeof(ConfigurationService), "tcp://localhost:8013/ConfigurationServices");
 
 			int uimode = 0;
 
