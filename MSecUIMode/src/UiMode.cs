@@ -59,14 +59,14 @@ namespace MSecUIMode
 		private TracingOptions tracingOptions;
 		private TracingOptions oldTracingOptions;
 		string RssIIsAddress;
-		private System.Windows.Forms.Label label3;
+		private System.Windows.Forms.Label LBL_TracingDescription;
 		private System.Windows.Forms.Label label4;
 		private System.Windows.Forms.Label label5;
 		private System.Windows.Forms.ImageList TracingImages;
 		private System.Windows.Forms.GroupBox groupBox1;
 		private System.Windows.Forms.TextBox TXB_RssVirtualDir;
 		private System.Windows.Forms.Label LBL_RssVirtualDirTitle;
-        private Button button1;
+        private Button BTN_RssPermissions;
 		private ListViewEx LV_Tracing;
         private System.ComponentModel.IContainer components;
 
@@ -117,7 +117,7 @@ namespace MSecUIMode
             this.label2 = new System.Windows.Forms.Label();
             this.label1 = new System.Windows.Forms.Label();
             this.GB_IISConfig = new System.Windows.Forms.GroupBox();
-            this.button1 = new System.Windows.Forms.Button();
+            this.BTN_RssPermissions = new System.Windows.Forms.Button();
             this.TXB_RssVirtualDir = new System.Windows.Forms.TextBox();
             this.LBL_RssVirtualDirTitle = new System.Windows.Forms.Label();
             this.TXB_IisQuarAddress = new System.Windows.Forms.TextBox();
@@ -132,7 +132,7 @@ namespace MSecUIMode
             this.groupBox1 = new System.Windows.Forms.GroupBox();
             this.label5 = new System.Windows.Forms.Label();
             this.label4 = new System.Windows.Forms.Label();
-            this.label3 = new System.Windows.Forms.Label();
+            this.LBL_TracingDescription = new System.Windows.Forms.Label();
             this.TracingImages = new System.Windows.Forms.ImageList(this.components);
             ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).BeginInit();
             this.GB_UIAccess.SuspendLayout();
@@ -268,7 +268,7 @@ namespace MSecUIMode
             // 
             // GB_IISConfig
             // 
-            this.GB_IISConfig.Controls.Add(this.button1);
+            this.GB_IISConfig.Controls.Add(this.BTN_RssPermissions);
             this.GB_IISConfig.Controls.Add(this.TXB_RssVirtualDir);
             this.GB_IISConfig.Controls.Add(this.LBL_RssVirtualDirTitle);
             this.GB_IISConfig.Controls.Add(this.TXB_IisQuarAddress);
@@ -288,14 +288,14 @@ namespace MSecUIMode
             this.GB_IISConfig.Text = " IIS user interface mode options";
             this.GB_IISConfig.Enter += new System.EventHandler(this.GB_IISConfig_Enter);
             // 
-            // button1
+            // BTN_RssPermissions
             // 
-            this.button1.Location = new System.Drawing.Point(296, 72);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(100, 23);
-            this.button1.TabIndex = 8;
-            this.button1.Text = "&RSS Security...";
-            this.button1.Click += new System.EventHandler(this.button1_Click_1);
+            this.BTN_RssPermissions.Location = new System.Drawing.Point(296, 72);
+            this.BTN_RssPermissions.Name = "BTN_RssPermissions";
+            this.BTN_RssPermissions.Size = new System.Drawing.Size(100, 23);
+            this.BTN_RssPermissions.TabIndex = 8;
+            this.BTN_RssPermissions.Text = "&RSS Security...";
+            this.BTN_RssPermissions.Click += new System.EventHandler(this.BTN_RssPermissions_Click);
             // 
             // TXB_RssVirtualDir
             // 
@@ -406,7 +406,7 @@ namespace MSecUIMode
             // 
             this.groupBox1.Controls.Add(this.label5);
             this.groupBox1.Controls.Add(this.label4);
-            this.groupBox1.Controls.Add(this.label3);
+            this.groupBox1.Controls.Add(this.LBL_TracingDescription);
             this.groupBox1.Location = new System.Drawing.Point(4, 8);
             this.groupBox1.Name = "groupBox1";
             this.groupBox1.Size = new System.Drawing.Size(404, 306);
@@ -432,13 +432,13 @@ namespace MSecUIMode
             this.label4.Text = "Description:";
             this.label4.Visible = false;
             // 
-            // label3
+            // LBL_TracingDescription
             // 
-            this.label3.Location = new System.Drawing.Point(76, 280);
-            this.label3.Name = "label3";
-            this.label3.Size = new System.Drawing.Size(316, 56);
-            this.label3.TabIndex = 36;
-            this.label3.Visible = false;
+            this.LBL_TracingDescription.Location = new System.Drawing.Point(76, 280);
+            this.LBL_TracingDescription.Name = "LBL_TracingDescription";
+            this.LBL_TracingDescription.Size = new System.Drawing.Size(316, 56);
+            this.LBL_TracingDescription.TabIndex = 36;
+            this.LBL_TracingDescription.Visible = false;
             // 
             // TracingImages
             // 
@@ -1081,11 +1081,11 @@ namespace MSecUIMode
 
 		private void LV_Tracing_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
-			// Each item's Tag holds the description shown in label3.
+			// Each item's Tag holds the description shown in LBL_TracingDescription.
 			if (LV_Tracing.SelectedItems.Count > 0)
-				label3.Text = LV_Tracing.SelectedItems[0].Tag.ToString();
+				LBL_TracingDescription.Text = LV_Tracing.SelectedItems[0].Tag.ToString();
 			else
-				label3.Text = "";
+				LBL_TracingDescription.Text = "";
 		}
 
 		private void GB_IISConfig_Enter(object sender, System.EventArgs e)
@@ -1106,7 +1106,7 @@ namespace MSecUIMode
 			}
 		}
 
-		private void button1_Click_1(object sender, System.EventArgs e)
+		private void BTN_RssPermissions_Click(object sender, System.EventArgs e)
 		{
 			using(UsersAndGroupsRss securityForm = new UsersAndGroupsRss(RegValues, ref users))
 			{
