@@ -246,40 +246,40 @@ namespace MSecUIMode
 						// returns false and nothing is saved.
 						foreach (UserObject uo in (ArrayList)users[users_type])
 						{
-							XmlNode andNode;
+							XmlNode ruleNode;
 							if (uo.Access)
 							{
-								andNode = objDoc.CreateNode(XmlNodeType.Element, "allow", "");
+								ruleNode = objDoc.CreateNode(XmlNodeType.Element, "allow", "");
 							}
 							else
 							{
-								andNode = objDoc.CreateNode(XmlNodeType.Element, "deny", "");
+								ruleNode = objDoc.CreateNode(XmlNodeType.Element, "deny", "");
 							}
 							// uo.Type becomes the attribute name (such as "users" or "roles"), so
 							// it must be a name that authorization element accepts.
 							XmlAttribute auAttr = objDoc.CreateAttribute(uo.Type);
 							auAttr.Value = uo.Name;
-							andNode.Attributes.Append(auAttr);
+							ruleNode.Attributes.Append(auAttr);
 
-							authorizeNode.AppendChild(andNode);
+							authorizeNode.AppendChild(ruleNode);
 						}
 
 						// The catch-all deny is appended after the user entries because ASP.NET
 						// authorization stops at the first matching rule, so the listed users must
 						// come first.
-						XmlNode ornode = objDoc.CreateNode(XmlNodeType.Element, "deny", "");
-						XmlAttribute orAttr = objDoc.CreateAttribute("users");
+						XmlNode catchAllNode = objDoc.CreateNode(XmlNodeType.Element, "deny", "");
+						XmlAttribute catchAllAttr = objDoc.CreateAttribute("users");
 						if (i == 1)
 						{
-							orAttr.Value = "*";
+							catchAllAttr.Value = "*";
 						}
 						if (i == 2)
 						{
-							orAttr.Value = "?";
+							catchAllAttr.Value = "?";
 						}
 
-						ornode.Attributes.Append(orAttr);
-						authorizeNode.AppendChild(ornode);
+						catchAllNode.Attributes.Append(catchAllAttr);
+						authorizeNode.AppendChild(catchAllNode);
 					}
 
 					// Pass 2 gets its node list from here, so quarxpath must be chosen before the
@@ -326,29 +326,29 @@ namespace MSecUIMode
 					authorizeNode.RemoveAll();
 					foreach (UserObject uo in (ArrayList)users[users_type])
 					{
-						XmlNode andNode;
+						XmlNode ruleNode;
 						if (uo.Access)
 						{
-							andNode = objDoc.CreateNode(XmlNodeType.Element, "allow", "");
+							ruleNode = objDoc.CreateNode(XmlNodeType.Element, "allow", "");
 						}
 						else
 						{
-							andNode = objDoc.CreateNode(XmlNodeType.Element, "deny", "");
+							ruleNode = objDoc.CreateNode(XmlNodeType.Element, "deny", "");
 						}
 						XmlAttribute auAttr = objDoc.CreateAttribute(uo.Type);
 						auAttr.Value = uo.Name;
-						andNode.Attributes.Append(auAttr);
+						ruleNode.Attributes.Append(auAttr);
 
-						authorizeNode.AppendChild(andNode);
+						authorizeNode.AppendChild(ruleNode);
 					}
 
-					XmlNode ornode = objDoc.CreateNode(XmlNodeType.Element, "deny", "");
-					XmlAttribute orAttr = objDoc.CreateAttribute("users");
+					XmlNode catchAllNode = objDoc.CreateNode(XmlNodeType.Element, "deny", "");
+					XmlAttribute catchAllAttr = objDoc.CreateAttribute("users");
 
-					orAttr.Value = "?";
+					catchAllAttr.Value = "?";
 
-					ornode.Attributes.Append(orAttr);
-					authorizeNode.AppendChild(ornode);
+					catchAllNode.Attributes.Append(catchAllAttr);
+					authorizeNode.AppendChild(catchAllNode);
 				}
 
 				objReader.Close();
