@@ -309,9 +309,9 @@ namespace MSecUIMode
 								XmlDocument nDoc = new XmlDocument();
 								nDoc.XmlResolver = null;
 								nDoc.LoadXml(xNode.Value.Trim());
-								XmlNode delNode = nDoc.ChildNodes[0];
+								XmlNode addNode = nDoc.ChildNodes[0];
 								xNodeList[0].RemoveChild(xNode);
-								xNodeList[0].AppendChild(xDocument.ImportNode(delNode, true));
+								xNodeList[0].AppendChild(xDocument.ImportNode(addNode, true));
 								this._enabled = true;
 							}
 						}

@@ -14,7 +14,7 @@ namespace MSecUIMode
 		private int _webSiteNum;
 		private RegistryValues _old = null;
 
-		private string iIsVersion;
+		private string iisVersion;
 
 		//the empty constructor
 		public RegistryValues()
@@ -152,13 +152,13 @@ namespace MSecUIMode
 				{
 					// The version is read once and cached. A failed read returns "" without
 					// caching, so the next call tries again.
-					if(iIsVersion==null)
+					if(iisVersion==null)
 					{
 						RegistryKey reg = Registry.LocalMachine;
 						RegistryKey reg2 = reg.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\W3SVC\Parameters");
-						iIsVersion = reg2.GetValue("MajorVersion").ToString();
+						iisVersion = reg2.GetValue("MajorVersion").ToString();
 					}
-					return iIsVersion;
+					return iisVersion;
 				}
 				catch
 				{
