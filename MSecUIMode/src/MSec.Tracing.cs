@@ -139,7 +139,7 @@ namespace MSecUIMode
 		/// </summary>
 		public int CompareTo(object obj)
 		{
-			bool bFound = false; ;
+			bool bFound = false;
 			TracingItem tItem;
 
 			if (obj.GetType() != typeof(TracingOptions))
