@@ -200,7 +200,7 @@ namespace MSecUIMode
                     // pool must already exist by this name.
                     mgr.Sites[site].Applications.Add("/" + virtualdir, physicalpath);
                     mgr.Sites[site].Applications["/" + virtualdir].ApplicationPoolName = "MailSecurityPool";
-                    // The first commit writes the new application, so the location path exists
+                    // The first CommitChanges writes the new application, so the location path exists
                     // before the auth section is looked up for it. A committed manager is read
                     // only, so the auth sections are edited through a new one.
                     mgr.CommitChanges();
