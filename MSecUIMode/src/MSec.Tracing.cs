@@ -139,7 +139,7 @@ namespace MSecUIMode
 		/// </summary>
 		public int CompareTo(object obj)
 		{
-			bool bFound = false; ;
+			bool bFound = false;
 			TracingItem tItem;
 
 			if (obj.GetType() != typeof(TracingOptions))
@@ -309,9 +309,9 @@ namespace MSecUIMode
 								XmlDocument nDoc = new XmlDocument();
 								nDoc.XmlResolver = null;
 								nDoc.LoadXml(xNode.Value.Trim());
-								XmlNode delNode = nDoc.ChildNodes[0];
+								XmlNode addNode = nDoc.ChildNodes[0];
 								xNodeList[0].RemoveChild(xNode);
-								xNodeList[0].AppendChild(xDocument.ImportNode(delNode, true));
+								xNodeList[0].AppendChild(xDocument.ImportNode(addNode, true));
 								this._enabled = true;
 							}
 						}
@@ -363,19 +363,17 @@ namespace MSecUIMode
 		{
 			// The key path is relative to HKEY_LOCAL_MACHINE.
 			RegistryKey rk = Registry.LocalMachine;
-			string Subkey = key;
 			// A missing key reads like a missing value, as 0.
-			using (RegistryKey sk1 = rk.OpenSubKey(Subkey))
+			using (RegistryKey sk1 = rk.OpenSubKey(key))
 				return sk1 == null ? 0 : Convert.ToInt32(sk1.GetValue(rValue));
 		}
 
 		private void SetDwordRegistryEntry(string key, string rValue, int val)
 		{
 			RegistryKey rk = Registry.LocalMachine;
-			string Subkey = key;
 			RegistryKey sk1;
 			// Made when missing, as reading took a missing key for 0.
-			sk1 = rk.CreateSubKey(Subkey);
+			sk1 = rk.CreateSubKey(key);
 			using (sk1)
 				sk1.SetValue(rValue, val);
 		}
@@ -426,7 +424,7 @@ namespace MSecUIMode
 			f.BTN_Apply.Enabled = true;
 			TracingOptions tOptions = (TracingOptions)lv.Tag;
 		
-			ListViewItem lvItem = (ListViewItem)lv.Items[Convert.ToInt32(((CheckBox)sender).Tag)];
+			ListViewItem lvItem = lv.Items[Convert.ToInt32(((CheckBox)sender).Tag)];
 			CheckBox allowBox = (CheckBox)lv.GetEmbeddedControl(1, Convert.ToInt32(((CheckBox)sender).Tag));
 			CheckBox denyBox = (CheckBox)lv.GetEmbeddedControl(2, Convert.ToInt32(((CheckBox)sender).Tag));
 
@@ -472,7 +470,7 @@ namespace MSecUIMode
 			f.BTN_Apply.Enabled = true;
 			TracingOptions tOptions = (TracingOptions)lv.Tag;
 		
-			ListViewItem lvItem = (ListViewItem)lv.Items[Convert.ToInt32(((CheckBox)sender).Tag)];
+			ListViewItem lvItem = lv.Items[Convert.ToInt32(((CheckBox)sender).Tag)];
 			CheckBox allowBox = (CheckBox)lv.GetEmbeddedControl(1, Convert.ToInt32(((CheckBox)sender).Tag));
 			CheckBox denyBox = (CheckBox)lv.GetEmbeddedControl(2, Convert.ToInt32(((CheckBox)sender).Tag));
 

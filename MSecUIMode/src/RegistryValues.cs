@@ -14,15 +14,14 @@ namespace MSecUIMode
 		private int _webSiteNum;
 		private RegistryValues _old = null;
 
-		private string iIsVersion;
+		private string iisVersion;
 
 		//the empty constructor
 		public RegistryValues()
 		{
 			// Construction fails outright if any one of the seven values cannot be read or
 			// WebSiteNum is not a number.
-			bool success = GetRegistryEntries();
-			if(!success)
+			if(!GetRegistryEntries())
 			{
 				throw new Exception("Could not load registry entries");
 			}
@@ -153,13 +152,13 @@ namespace MSecUIMode
 				{
 					// The version is read once and cached. A failed read returns "" without
 					// caching, so the next call tries again.
-					if(iIsVersion==null)
+					if(iisVersion==null)
 					{
 						RegistryKey reg = Registry.LocalMachine;
 						RegistryKey reg2 = reg.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\W3SVC\Parameters");
-						iIsVersion = reg2.GetValue("MajorVersion").ToString();
+						iisVersion = reg2.GetValue("MajorVersion").ToString();
 					}
-					return iIsVersion;
+					return iisVersion;
 				}
 				catch
 				{
