@@ -52,12 +52,12 @@ namespace LANDETRO.Common.Web.FEViews
     public ItemListView()
     {
 
-          ItemDataBound +=new DataGridItemEventHandler(this.ItemListView3_ItemDataBound);
-          DataBinding +=new EventHandler(this.ItemListView3_DataBinding);
-          ItemCreated +=new DataGridItemEventHandler(this.ItemListView3_ItemCreated);
-          Load +=new EventHandler(this.ItemListView3_Load);
-          PreRender +=new EventHandler(this.ItemListView3_PreRender);
-          Init += new EventHandler(ItemListView3_Init);
+          ItemDataBound +=new DataGridItemEventHandler(this.ItemListView_ItemDataBound);
+          DataBinding +=new EventHandler(this.ItemListView_DataBinding);
+          ItemCreated +=new DataGridItemEventHandler(this.ItemListView_ItemCreated);
+          Load +=new EventHandler(this.ItemListView_Load);
+          PreRender +=new EventHandler(this.ItemListView_PreRender);
+          Init += new EventHandler(ItemListView_Init);
           this.AllowSorting = false;
           tempRowIdList = new ArrayList();
           tempItemList = new ArrayList();
@@ -853,7 +853,7 @@ namespace LANDETRO.Common.Web.FEViews
     /// This counts every bound item, header included, so numTableItems is one more than the number
     /// of data rows. The scripts rely on this: table row i matches style index i-1.
     /// </summary>
-    private void ItemListView3_ItemDataBound(object sender, DataGridItemEventArgs e)
+    private void ItemListView_ItemDataBound(object sender, DataGridItemEventArgs e)
     {
         if (rdm == null)
         {
@@ -1052,7 +1052,7 @@ namespace LANDETRO.Common.Web.FEViews
       }
     }
 
-    private void ItemListView3_DataBinding(object sender, EventArgs e)
+    private void ItemListView_DataBinding(object sender, EventArgs e)
     {
     }
 
@@ -1170,7 +1170,7 @@ namespace LANDETRO.Common.Web.FEViews
           generatePaging();
       }
 
-    private void ItemListView3_ItemCreated(object sender, DataGridItemEventArgs e)
+    private void ItemListView_ItemCreated(object sender, DataGridItemEventArgs e)
     {
         if (rdm == null)
         {
@@ -1231,7 +1231,7 @@ namespace LANDETRO.Common.Web.FEViews
     /// The events are raised in a fixed order: page, sort, item, then context. More than one can
     /// fire on the same request if the target matched several checks.
     /// </summary>
-    public void ItemListView3_Load(Object sender, EventArgs e)
+    public void ItemListView_Load(Object sender, EventArgs e)
     {
         if (pageCommand.Length > 0)
         {
@@ -1264,7 +1264,7 @@ namespace LANDETRO.Common.Web.FEViews
 
     }
 
-    private void ItemListView3_PreRender(Object sender, EventArgs e)
+    private void ItemListView_PreRender(Object sender, EventArgs e)
     {
     }
 
@@ -1292,7 +1292,7 @@ namespace LANDETRO.Common.Web.FEViews
     /// The commands are reset on every request, so a command only stays set for the postback that
     /// carried it. Load then raises the matching events.
     /// </summary>
-    private void ItemListView3_Init(object sender, EventArgs e)
+    private void ItemListView_Init(object sender, EventArgs e)
     {
         pageCommand = "";
         sortCommand = "";
