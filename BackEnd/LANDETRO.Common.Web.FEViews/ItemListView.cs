@@ -1082,7 +1082,7 @@ namespace LANDETRO.Common.Web.FEViews
           lastPageString = "disabled";
           nextPageString = "disabled";
         }
-        string hg = "";
+        string jumpPageString = "";
         string pageLinkString = "<table class= \"optiontable\"><tr><td class=\"optiontable_cell_pagenavigator\">" + pageString + "&nbsp;<A id=" + ID + "_prevPageLink " + prevPageString + ">&lt;</A>&nbsp;<A id=" + ID + "_firstPage " + firstPageString + ">1</A>&nbsp;";
 
           // With only one page, only "<" and "1" are rendered, and the last and next links are
@@ -1107,13 +1107,13 @@ namespace LANDETRO.Common.Web.FEViews
               {
                 if (initNum == pageNumber)
                 {
-                hg = "disabled";
+                jumpPageString = "disabled";
                 }
                 else
                 {
-                hg = "href=\"javascript:__doPostBack('" + ID + "$Pages$','jp" + initNum.ToString() + "')\"";
+                jumpPageString = "href=\"javascript:__doPostBack('" + ID + "$Pages$','jp" + initNum.ToString() + "')\"";
                 }
-                pageLinkString += "<A " + hg + ">" + initNum.ToString() + "</A>&nbsp;";
+                pageLinkString += "<A " + jumpPageString + ">" + initNum.ToString() + "</A>&nbsp;";
               }
             initNum ++;
             }
@@ -1130,9 +1130,9 @@ namespace LANDETRO.Common.Web.FEViews
           }
 
         pageLinkString += "</td></tr></table>";
-        Label l1 = new Label();
-        l1.Text = "<br>" + pageLinkString;
-        Controls.Add(l1);
+        Label navigatorLabel = new Label();
+        navigatorLabel.Text = "<br>" + pageLinkString;
+        Controls.Add(navigatorLabel);
 
         string javascript = "<b></b>";
         
