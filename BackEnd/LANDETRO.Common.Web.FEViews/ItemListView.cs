@@ -1134,11 +1134,9 @@ namespace LANDETRO.Common.Web.FEViews
         navigatorLabel.Text = "<br>" + pageLinkString;
         Controls.Add(navigatorLabel);
 
-        string javascript = "<b></b>";
-        
         // This startup block exists only to register the "paging" key, which the check above uses
         // to render the navigator once.
-        this.Page.ClientScript.RegisterStartupScript(this.GetType(), "paging", javascript);
+        this.Page.ClientScript.RegisterStartupScript(this.GetType(), "paging", "<b></b>");
       }
     }
 
