@@ -1462,8 +1462,8 @@ namespace LANDETRO.Common.Web.FEViews
         int checker = 0;
         //0 is no  1 is yes
         int mod = 0;
-        string breaker = "";
-        string breaker2 = "";
+        string separator = "";
+        string counterPrefix = "";
 
        
         // The posted names show which naming format the page used. If the colon form "_ctl3:_ctl0"
@@ -1471,13 +1471,13 @@ namespace LANDETRO.Common.Web.FEViews
         // and "ctl" with two-digit counters (mode 1).
         if (Page.Request.Form.GetValues(ID + ":_ctl3:_ctl0:hiddenRowValue") != null) {
             mod = 0;  
-            breaker = ":";
-            breaker2 = "_ctl";
+            separator = ":";
+            counterPrefix = "_ctl";
         }
         else {
             mod = 1;
-            breaker = "$";
-            breaker2 = "ctl";
+            separator = "$";
+            counterPrefix = "ctl";
         }
 
         // Each row's hidden field is taken in posted (row) order by its name, "ID$ctlNN$ctl00$hiddenRowValue"
@@ -1485,7 +1485,7 @@ namespace LANDETRO.Common.Web.FEViews
         ArrayList rowFields = new ArrayList();
         foreach (string key in Page.Request.Form.AllKeys)
         {
-            if (key != null && key.StartsWith(ID + breaker) && key.EndsWith(breaker + "hiddenRowValue"))
+            if (key != null && key.StartsWith(ID + separator) && key.EndsWith(separator + "hiddenRowValue"))
             {
                 rowFields.Add(key);
             }
