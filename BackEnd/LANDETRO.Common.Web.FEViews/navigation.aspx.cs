@@ -140,11 +140,11 @@ namespace LANDETRO.Common.Web.FEViews
 				case "RemoveFilter":
 				{
 					string strURL = e.NodeClicked.Href;
-					string strBasePathToNewFilter = strURL.Substring(0, strURL.LastIndexOf(".aspx") + 5);
-					strBasePathToNewFilter = strBasePathToNewFilter.Substring(0, strBasePathToNewFilter.LastIndexOf('/'));
+					string strBasePath = strURL.Substring(0, strURL.LastIndexOf(".aspx") + 5);
+					strBasePath = strBasePath.Substring(0, strBasePath.LastIndexOf('/'));
 					// The part after the folder and slash, e.g. "list.aspx?id=3", is passed with
 					// the node text to identify the node to remove.
-					string strRequest = strURL.Remove(0, strBasePathToNewFilter.Length + 1);
+					string strRequest = strURL.Remove(0, strBasePath.Length + 1);
 
 					//Remove the user node
 					_host = (FEHost)this.Context.Items["FEHost"];
