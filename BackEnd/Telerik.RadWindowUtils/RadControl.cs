@@ -239,8 +239,6 @@ namespace Telerik.RadWindowUtils
             IProjectItem item = ser.GetProjectItemFromUrl(path);
             if (item != null)
             {
-                string physPath = item.PhysicalPath;
-
                 if (!item.PhysicalPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                 {
                     return item.PhysicalPath + System.IO.Path.DirectorySeparatorChar;
