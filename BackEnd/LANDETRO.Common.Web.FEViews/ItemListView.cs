@@ -52,12 +52,12 @@ namespace LANDETRO.Common.Web.FEViews
     public ItemListView()
     {
 
-          ItemDataBound +=new DataGridItemEventHandler(this.ItemListView3_ItemDataBound);
-          DataBinding +=new EventHandler(this.ItemListView3_DataBinding);
-          ItemCreated +=new DataGridItemEventHandler(this.ItemListView3_ItemCreated);
-          Load +=new EventHandler(this.ItemListView3_Load);
-          PreRender +=new EventHandler(this.ItemListView3_PreRender);
-          Init += new EventHandler(ItemListView3_Init);
+          ItemDataBound +=new DataGridItemEventHandler(this.ItemListView_ItemDataBound);
+          DataBinding +=new EventHandler(this.ItemListView_DataBinding);
+          ItemCreated +=new DataGridItemEventHandler(this.ItemListView_ItemCreated);
+          Load +=new EventHandler(this.ItemListView_Load);
+          PreRender +=new EventHandler(this.ItemListView_PreRender);
+          Init += new EventHandler(ItemListView_Init);
           this.AllowSorting = false;
           tempRowIdList = new ArrayList();
           tempItemList = new ArrayList();
@@ -853,7 +853,7 @@ namespace LANDETRO.Common.Web.FEViews
     /// This counts every bound item, header included, so numTableItems is one more than the number
     /// of data rows. The scripts rely on this: table row i matches style index i-1.
     /// </summary>
-    private void ItemListView3_ItemDataBound(object sender, DataGridItemEventArgs e)
+    private void ItemListView_ItemDataBound(object sender, DataGridItemEventArgs e)
     {
         if (rdm == null)
         {
@@ -1052,7 +1052,7 @@ namespace LANDETRO.Common.Web.FEViews
       }
     }
 
-    private void ItemListView3_DataBinding(object sender, EventArgs e)
+    private void ItemListView_DataBinding(object sender, EventArgs e)
     {
     }
 
@@ -1082,7 +1082,7 @@ namespace LANDETRO.Common.Web.FEViews
           lastPageString = "disabled";
           nextPageString = "disabled";
         }
-        string hg = "";
+        string jumpPageString = "";
         string pageLinkString = "<table class= \"optiontable\"><tr><td class=\"optiontable_cell_pagenavigator\">" + pageString + "&nbsp;<A id=" + ID + "_prevPageLink " + prevPageString + ">&lt;</A>&nbsp;<A id=" + ID + "_firstPage " + firstPageString + ">1</A>&nbsp;";
 
           // With only one page, only "<" and "1" are rendered, and the last and next links are
@@ -1107,13 +1107,13 @@ namespace LANDETRO.Common.Web.FEViews
               {
                 if (initNum == pageNumber)
                 {
-                hg = "disabled";
+                jumpPageString = "disabled";
                 }
                 else
                 {
-                hg = "href=\"javascript:__doPostBack('" + ID + "$Pages$','jp" + initNum.ToString() + "')\"";
+                jumpPageString = "href=\"javascript:__doPostBack('" + ID + "$Pages$','jp" + initNum.ToString() + "')\"";
                 }
-                pageLinkString += "<A " + hg + ">" + initNum.ToString() + "</A>&nbsp;";
+                pageLinkString += "<A " + jumpPageString + ">" + initNum.ToString() + "</A>&nbsp;";
               }
             initNum ++;
             }
@@ -1130,15 +1130,13 @@ namespace LANDETRO.Common.Web.FEViews
           }
 
         pageLinkString += "</td></tr></table>";
-        Label l1 = new Label();
-        l1.Text = "<br>" + pageLinkString;
-        Controls.Add(l1);
+        Label navigatorLabel = new Label();
+        navigatorLabel.Text = "<br>" + pageLinkString;
+        Controls.Add(navigatorLabel);
 
-        string javascript = "<b></b>";
-        
         // This startup block exists only to register the "paging" key, which the check above uses
         // to render the navigator once.
-        this.Page.ClientScript.RegisterStartupScript(this.GetType(), "paging", javascript);
+        this.Page.ClientScript.RegisterStartupScript(this.GetType(), "paging", "<b></b>");
       }
     }
 
@@ -1170,7 +1168,7 @@ namespace LANDETRO.Common.Web.FEViews
           generatePaging();
       }
 
-    private void ItemListView3_ItemCreated(object sender, DataGridItemEventArgs e)
+    private void ItemListView_ItemCreated(object sender, DataGridItemEventArgs e)
     {
         if (rdm == null)
         {
@@ -1231,7 +1229,7 @@ namespace LANDETRO.Common.Web.FEViews
     /// The events are raised in a fixed order: page, sort, item, then context. More than one can
     /// fire on the same request if the target matched several checks.
     /// </summary>
-    public void ItemListView3_Load(Object sender, EventArgs e)
+    public void ItemListView_Load(Object sender, EventArgs e)
     {
         if (pageCommand.Length > 0)
         {
@@ -1264,7 +1262,7 @@ namespace LANDETRO.Common.Web.FEViews
 
     }
 
-    private void ItemListView3_PreRender(Object sender, EventArgs e)
+    private void ItemListView_PreRender(Object sender, EventArgs e)
     {
     }
 
@@ -1292,7 +1290,7 @@ namespace LANDETRO.Common.Web.FEViews
     /// The commands are reset on every request, so a command only stays set for the postback that
     /// carried it. Load then raises the matching events.
     /// </summary>
-    private void ItemListView3_Init(object sender, EventArgs e)
+    private void ItemListView_Init(object sender, EventArgs e)
     {
         pageCommand = "";
         sortCommand = "";
@@ -1464,8 +1462,8 @@ namespace LANDETRO.Common.Web.FEViews
         int checker = 0;
         //0 is no  1 is yes
         int mod = 0;
-        string breaker = "";
-        string breaker2 = "";
+        string separator = "";
+        string counterPrefix = "";
 
        
         // The posted names show which naming format the page used. If the colon form "_ctl3:_ctl0"
@@ -1473,13 +1471,13 @@ namespace LANDETRO.Common.Web.FEViews
         // and "ctl" with two-digit counters (mode 1).
         if (Page.Request.Form.GetValues(ID + ":_ctl3:_ctl0:hiddenRowValue") != null) {
             mod = 0;  
-            breaker = ":";
-            breaker2 = "_ctl";
+            separator = ":";
+            counterPrefix = "_ctl";
         }
         else {
             mod = 1;
-            breaker = "$";
-            breaker2 = "ctl";
+            separator = "$";
+            counterPrefix = "ctl";
         }
 
         // Each row's hidden field is taken in posted (row) order by its name, "ID$ctlNN$ctl00$hiddenRowValue"
@@ -1487,7 +1485,7 @@ namespace LANDETRO.Common.Web.FEViews
         ArrayList rowFields = new ArrayList();
         foreach (string key in Page.Request.Form.AllKeys)
         {
-            if (key != null && key.StartsWith(ID + breaker) && key.EndsWith(breaker + "hiddenRowValue"))
+            if (key != null && key.StartsWith(ID + separator) && key.EndsWith(separator + "hiddenRowValue"))
             {
                 rowFields.Add(key);
             }
