@@ -42,8 +42,7 @@ namespace SelraNix.NodeProvider
 			{
 				System.Diagnostics.Trace.WriteLine("Starting invoked method...","qsssearchfolders");
 				System.Diagnostics.Trace.WriteLine("Connecting to remote QSS on " + qssRemotingURI,"qsssearchfolders");
-				Type qs1type = typeof(SelraNix.ML.QSS.IQuarantineStore);
-				QSSserverClass = (SelraNix.ML.QSS.IQuarantineStore)Activator.GetObject(qs1type, qssRemotingURI);
+				QSSserverClass = (SelraNix.ML.QSS.IQuarantineStore)Activator.GetObject(typeof(SelraNix.ML.QSS.IQuarantineStore), qssRemotingURI);
 				System.Diagnostics.Trace.WriteLine("QSSserverClass created ok.","qsssearchfolders");
 				System.Diagnostics.Trace.WriteLine("Enumerating folders from QSS..","qsssearchfolders");
 				SelraNix.ML.QSS.IQuarFilterManager filterManager = QSSserverClass.getQuarFilterManager();
