@@ -142,7 +142,7 @@ namespace SelraNix.ML.QAS.Plugins
                             // Query localdomains and save it
                             try
                             {
-                                clsidlist = (CS.IRuleValueList)rootRule.GetValueEx("LOCALDOMAIN");
+                                clsidlist = rootRule.GetValueEx("LOCALDOMAIN");
                                 for (int i = 0; i < clsidlist.Count; i++)
                                 {
                                     string str = clsidlist.GetValue("LOCALDOMAIN", i).ToString();
