@@ -115,7 +115,7 @@ namespace SelraNix.ML.QAS.Plugins
             try
             {
                 CS.IRule rootRule = null;
-                CS.IRuleValueList clsidlist = null;
+                CS.IRuleValueList domainList = null;
                 try
                 {
                     // retrieve information from the config and determine if someone was updated in the meantime
@@ -142,10 +142,10 @@ namespace SelraNix.ML.QAS.Plugins
                             // Query localdomains and save it
                             try
                             {
-                                clsidlist = rootRule.GetValueEx("LOCALDOMAIN");
-                                for (int i = 0; i < clsidlist.Count; i++)
+                                domainList = rootRule.GetValueEx("LOCALDOMAIN");
+                                for (int i = 0; i < domainList.Count; i++)
                                 {
-                                    string str = clsidlist.GetValue("LOCALDOMAIN", i).ToString();
+                                    string str = domainList.GetValue("LOCALDOMAIN", i).ToString();
                                     _hashLocalDomains[str.ToLower()] = true;
                                 }
                             }
@@ -170,8 +170,8 @@ namespace SelraNix.ML.QAS.Plugins
                 {
                     // Both COM objects are closed whether the reload succeeded, failed or was
                     // skipped. They stay null when no reload was needed.
-                    if (clsidlist != null)
-                        clsidlist.Close();
+                    if (domainList != null)
+                        domainList.Close();
                     if (rootRule != null)
                         rootRule.Close();
                 }
