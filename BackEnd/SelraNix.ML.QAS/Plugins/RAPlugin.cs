@@ -35,7 +35,7 @@ namespace SelraNix.ML.QAS.Plugins
         /// <summary>
         /// Lock object guarding the enumeration of rule users
         /// </summary>
-        private object _tempFix = new object();
+        private object _usersLock = new object();
 
         /// <summary>
         /// Defines active directory ul
@@ -199,7 +199,7 @@ namespace SelraNix.ML.QAS.Plugins
                         // Only one user needs to be seen to know the list is not empty, so the
                         // loop breaks on the first MoveNext. Reset runs first so the check does
                         // not depend on where an earlier pass left the shared enumerator.
-                        lock (_tempFix)
+                        lock (_usersLock)
                         {
                             users.Reset();
                             while (users.MoveNext())
@@ -299,7 +299,7 @@ namespace SelraNix.ML.QAS.Plugins
                     ArrayList arrUsers = new ArrayList();
 
                     // resolve each rule user to its SMTP addresses
-                    lock (_tempFix)
+                    lock (_usersLock)
                     {
                         users.Reset();
                         while (users.MoveNext())
