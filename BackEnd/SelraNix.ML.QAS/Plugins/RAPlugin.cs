@@ -745,7 +745,7 @@ namespace SelraNix.ML.QAS.Plugins
             }
 
             // we have an old-style address - need to resolve it
-            string sFreddie = sLower;
+            string sResolved = sLower;
             if (bOldSchool)
             {
                 try
@@ -770,39 +770,39 @@ namespace SelraNix.ML.QAS.Plugins
                         {
                             // The fallback order is mail, then displayName, then cn. If cn also
                             // fails, the stripped legacy address is returned.
-                            sFreddie = u.GetProp("mail").ToString();
+                            sResolved = u.GetProp("mail").ToString();
                         }
                         catch (Exception e)
                         {
                             Trace.WriteLine(String.Format("ERROR: failed to retrieve mail for[{0}] with error[{1}]", sLower, e.Message), _cat);
-                            sFreddie = string.Empty;
+                            sResolved = string.Empty;
                         }
 
                         // second
-                        if (sFreddie == string.Empty)
+                        if (sResolved == string.Empty)
                         {
                             try
                             {
-                                sFreddie = u.GetProp("displayName").ToString();
+                                sResolved = u.GetProp("displayName").ToString();
                             }
                             catch (Exception e)
                             {
                                 Trace.WriteLine(String.Format("ERROR: failed to retrieve displayName for[{0}] with error[{1}]", sLower, e.Message), _cat);
-                                sFreddie = string.Empty;
+                                sResolved = string.Empty;
                             }
                         }
 
                         // third
-                        if (sFreddie == string.Empty)
+                        if (sResolved == string.Empty)
                         {
                             try
                             {
-                                sFreddie = u.GetProp("cn").ToString();
+                                sResolved = u.GetProp("cn").ToString();
                             }
                             catch (Exception e)
                             {
                                 Trace.WriteLine(String.Format("ERROR: failed to retrieve cn for[{0}] with error[{1}]", sLower, e.Message), _cat);
-                                sFreddie = sLower;
+                                sResolved = sLower;
                             }
                         }
                     }
@@ -813,7 +813,7 @@ namespace SelraNix.ML.QAS.Plugins
                 }
             }
 
-            return sFreddie;
+            return sResolved;
         }
 
         /// <summary>
