@@ -527,18 +527,18 @@ namespace SelraNix.ML.QAS.Plugins
                                                     System.Runtime.InteropServices.UCOMIStream μICOSTREAM = (System.Runtime.InteropServices.UCOMIStream)IEChild.GetData();
                                                     while (true)
                                                     {
-                                                        int iBuffner = 0;
+                                                        int iBytesRead = 0;
                                                         μICOSTREAM.Read(buffer, buffer.Length, pnsize);
-                                                        iBuffner = System.Runtime.InteropServices.Marshal.ReadInt32(pnsize);
+                                                        iBytesRead = System.Runtime.InteropServices.Marshal.ReadInt32(pnsize);
 
-                                                        if (iBuffner == 0)
+                                                        if (iBytesRead == 0)
                                                         {
                                                             break;
                                                         }
-                                                        else if (iBuffner < buffer.Length)
+                                                        else if (iBytesRead < buffer.Length)
                                                         {
-                                                            byte[] tBuffer = new byte[iBuffner];
-                                                            System.Array.Copy(buffer, 0, tBuffer, 0, iBuffner);
+                                                            byte[] tBuffer = new byte[iBytesRead];
+                                                            System.Array.Copy(buffer, 0, tBuffer, 0, iBytesRead);
                                                             pln.Write(tBuffer);
                                                         }
                                                         else
