@@ -355,20 +355,20 @@ namespace SelraNix.ML.QAS.Plugins
                         else
                         {
                             // normal filter
-                            bool bFound = true;
+                            bool bExempt = true;
                             foreach (string s in (ArrayList)arrUserLists[j])
                             {
                                 if (s == sSender)
                                 {
                                     Trace.WriteLine(String.Format("Process: sender [{0}] was included", sSender), _cat);
-                                    bFound = false;
+                                    bExempt = false;
                                     break;
                                 }
                             }
 
                             // if we didn't find an include and we know it's min = 1
                             // means we CAN verify the user, we should exempt him
-                            if (bFound)
+                            if (bExempt)
                                 iCount++;
                         }
                     }
@@ -417,20 +417,20 @@ namespace SelraNix.ML.QAS.Plugins
                         else
                         {
                             // normal filter
-                            bool bFound = true;
+                            bool bExempt = true;
                             foreach (string s1 in (ArrayList)arrUserLists[j])
                             {
                                 if (s1 == s)
                                 {
                                     Trace.WriteLine(String.Format("Process: user [{0}] was included", s), _cat);
-                                    bFound = false;
+                                    bExempt = false;
                                     break;
                                 }
                             }
 
                             // if we didn't find an include and we know it's min = 1
                             // means we CAN verify the user, we should exempt him
-                            if (bFound)
+                            if (bExempt)
                                 iVerified++;
                         }
                     }
