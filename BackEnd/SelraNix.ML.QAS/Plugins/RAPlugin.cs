@@ -849,12 +849,12 @@ namespace SelraNix.ML.QAS.Plugins
                     Trace.WriteLine(String.Format("LookupUser: locator for source[{0}] is not yet loaded", iSrcID), _cat);
 
                     // Now instantiate the source manager and load the rules
-                    LANDETRORegistry guireg = new LANDETRORegistry(_sRegistryPath);
+                    LANDETRORegistry reg = new LANDETRORegistry(_sRegistryPath);
                     string sKey = String.Format("sources\\{0}", iSrcID);
                     // The registry value under sources\<id> holds the locator's CLSID as a GUID
                     // string. An empty value means the source has no user lookup, and null is
                     // returned.
-                    string sDSName = guireg.GetStringVal(sKey, "ul");
+                    string sDSName = reg.GetStringVal(sKey, "ul");
 
                     if (sDSName == null || sDSName.Length == 0)
                     {
@@ -871,7 +871,7 @@ namespace SelraNix.ML.QAS.Plugins
                         IGFIDB ds = (IGFIDB)Activator.CreateInstance(t);
 
                         // Determine if there is a config string
-                        string sConfig = guireg.GetStringVal(sKey, "connectionstring");
+                        string sConfig = reg.GetStringVal(sKey, "connectionstring");
 
                         // The source is opened with the optional connection string from the same
                         // registry key. Only a successfully opened source is cached.
