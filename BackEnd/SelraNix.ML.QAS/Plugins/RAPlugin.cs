@@ -524,11 +524,11 @@ namespace SelraNix.ML.QAS.Plugins
                                                     // pnsize receives the count of bytes read by the COM
                                                     // Read call. A count of 0 ends the loop.
                                                     IntPtr pnsize = Marshal.AllocHGlobal(IntPtr.Size);
-                                                    System.Runtime.InteropServices.UCOMIStream μICOSTREAM = (System.Runtime.InteropServices.UCOMIStream)IEChild.GetData();
+                                                    System.Runtime.InteropServices.UCOMIStream dataStream = (System.Runtime.InteropServices.UCOMIStream)IEChild.GetData();
                                                     while (true)
                                                     {
                                                         int iBytesRead = 0;
-                                                        μICOSTREAM.Read(buffer, buffer.Length, pnsize);
+                                                        dataStream.Read(buffer, buffer.Length, pnsize);
                                                         iBytesRead = System.Runtime.InteropServices.Marshal.ReadInt32(pnsize);
 
                                                         if (iBytesRead == 0)
@@ -548,7 +548,7 @@ namespace SelraNix.ML.QAS.Plugins
                                                     }
                                                     // Free our memory
                                                     System.Runtime.InteropServices.Marshal.FreeHGlobal(pnsize);
-                                                    if (Marshal.IsComObject(μICOSTREAM)) System.Runtime.InteropServices.Marshal.ReleaseComObject(μICOSTREAM);
+                                                    if (Marshal.IsComObject(dataStream)) System.Runtime.InteropServices.Marshal.ReleaseComObject(dataStream);
                                                     // Breaking here leaves the header loop after the
                                                     // original stream is copied. The release calls below
                                                     // run only for headers that did not match.
