@@ -35,7 +35,7 @@ namespace SelraNix.ML.QAS.Plugins
         /// <summary>
         /// Lock object guarding the enumeration of rule users
         /// </summary>
-        private object _tempFix = new object();
+        private object _usersLock = new object();
 
         /// <summary>
         /// Defines active directory ul
@@ -115,7 +115,7 @@ namespace SelraNix.ML.QAS.Plugins
             try
             {
                 CS.IRule rootRule = null;
-                CS.IRuleValueList clsidlist = null;
+                CS.IRuleValueList domainList = null;
                 try
                 {
                     // retrieve information from the config and determine if someone was updated in the meantime
@@ -142,10 +142,10 @@ namespace SelraNix.ML.QAS.Plugins
                             // Query localdomains and save it
                             try
                             {
-                                clsidlist = (CS.IRuleValueList)rootRule.GetValueEx("LOCALDOMAIN");
-                                for (int i = 0; i < clsidlist.Count; i++)
+                                domainList = rootRule.GetValueEx("LOCALDOMAIN");
+                                for (int i = 0; i < domainList.Count; i++)
                                 {
-                                    string str = clsidlist.GetValue("LOCALDOMAIN", i).ToString();
+                                    string str = domainList.GetValue("LOCALDOMAIN", i).ToString();
                                     _hashLocalDomains[str.ToLower()] = true;
                                 }
                             }
@@ -170,8 +170,8 @@ namespace SelraNix.ML.QAS.Plugins
                 {
                     // Both COM objects are closed whether the reload succeeded, failed or was
                     // skipped. They stay null when no reload was needed.
-                    if (clsidlist != null)
-                        clsidlist.Close();
+                    if (domainList != null)
+                        domainList.Close();
                     if (rootRule != null)
                         rootRule.Close();
                 }
@@ -199,7 +199,7 @@ namespace SelraNix.ML.QAS.Plugins
                         // Only one user needs to be seen to know the list is not empty, so the
                         // loop breaks on the first MoveNext. Reset runs first so the check does
                         // not depend on where an earlier pass left the shared enumerator.
-                        lock (_tempFix)
+                        lock (_usersLock)
                         {
                             users.Reset();
                             while (users.MoveNext())
@@ -299,7 +299,7 @@ namespace SelraNix.ML.QAS.Plugins
                     ArrayList arrUsers = new ArrayList();
 
                     // resolve each rule user to its SMTP addresses
-                    lock (_tempFix)
+                    lock (_usersLock)
                     {
                         users.Reset();
                         while (users.MoveNext())
@@ -355,20 +355,20 @@ namespace SelraNix.ML.QAS.Plugins
                         else
                         {
                             // normal filter
-                            bool bFound = true;
+                            bool bExempt = true;
                             foreach (string s in (ArrayList)arrUserLists[j])
                             {
                                 if (s == sSender)
                                 {
                                     Trace.WriteLine(String.Format("Process: sender [{0}] was included", sSender), _cat);
-                                    bFound = false;
+                                    bExempt = false;
                                     break;
                                 }
                             }
 
                             // if we didn't find an include and we know it's min = 1
                             // means we CAN verify the user, we should exempt him
-                            if (bFound)
+                            if (bExempt)
                                 iCount++;
                         }
                     }
@@ -417,20 +417,20 @@ namespace SelraNix.ML.QAS.Plugins
                         else
                         {
                             // normal filter
-                            bool bFound = true;
+                            bool bExempt = true;
                             foreach (string s1 in (ArrayList)arrUserLists[j])
                             {
                                 if (s1 == s)
                                 {
                                     Trace.WriteLine(String.Format("Process: user [{0}] was included", s), _cat);
-                                    bFound = false;
+                                    bExempt = false;
                                     break;
                                 }
                             }
 
                             // if we didn't find an include and we know it's min = 1
                             // means we CAN verify the user, we should exempt him
-                            if (bFound)
+                            if (bExempt)
                                 iVerified++;
                         }
                     }
@@ -524,21 +524,21 @@ namespace SelraNix.ML.QAS.Plugins
                                                     // pnsize receives the count of bytes read by the COM
                                                     // Read call. A count of 0 ends the loop.
                                                     IntPtr pnsize = Marshal.AllocHGlobal(IntPtr.Size);
-                                                    System.Runtime.InteropServices.UCOMIStream μICOSTREAM = (System.Runtime.InteropServices.UCOMIStream)IEChild.GetData();
+                                                    System.Runtime.InteropServices.UCOMIStream dataStream = (System.Runtime.InteropServices.UCOMIStream)IEChild.GetData();
                                                     while (true)
                                                     {
-                                                        int iBuffner = 0;
-                                                        μICOSTREAM.Read(buffer, buffer.Length, pnsize);
-                                                        iBuffner = System.Runtime.InteropServices.Marshal.ReadInt32(pnsize);
+                                                        int iBytesRead = 0;
+                                                        dataStream.Read(buffer, buffer.Length, pnsize);
+                                                        iBytesRead = System.Runtime.InteropServices.Marshal.ReadInt32(pnsize);
 
-                                                        if (iBuffner == 0)
+                                                        if (iBytesRead == 0)
                                                         {
                                                             break;
                                                         }
-                                                        else if (iBuffner < buffer.Length)
+                                                        else if (iBytesRead < buffer.Length)
                                                         {
-                                                            byte[] tBuffer = new byte[iBuffner];
-                                                            System.Array.Copy(buffer, 0, tBuffer, 0, iBuffner);
+                                                            byte[] tBuffer = new byte[iBytesRead];
+                                                            System.Array.Copy(buffer, 0, tBuffer, 0, iBytesRead);
                                                             pln.Write(tBuffer);
                                                         }
                                                         else
@@ -548,7 +548,7 @@ namespace SelraNix.ML.QAS.Plugins
                                                     }
                                                     // Free our memory
                                                     System.Runtime.InteropServices.Marshal.FreeHGlobal(pnsize);
-                                                    if (Marshal.IsComObject(μICOSTREAM)) System.Runtime.InteropServices.Marshal.ReleaseComObject(μICOSTREAM);
+                                                    if (Marshal.IsComObject(dataStream)) System.Runtime.InteropServices.Marshal.ReleaseComObject(dataStream);
                                                     // Breaking here leaves the header loop after the
                                                     // original stream is copied. The release calls below
                                                     // run only for headers that did not match.
@@ -745,7 +745,7 @@ namespace SelraNix.ML.QAS.Plugins
             }
 
             // we have an old-style address - need to resolve it
-            string sFreddie = sLower;
+            string sResolved = sLower;
             if (bOldSchool)
             {
                 try
@@ -770,39 +770,39 @@ namespace SelraNix.ML.QAS.Plugins
                         {
                             // The fallback order is mail, then displayName, then cn. If cn also
                             // fails, the stripped legacy address is returned.
-                            sFreddie = u.GetProp("mail").ToString();
+                            sResolved = u.GetProp("mail").ToString();
                         }
                         catch (Exception e)
                         {
                             Trace.WriteLine(String.Format("ERROR: failed to retrieve mail for[{0}] with error[{1}]", sLower, e.Message), _cat);
-                            sFreddie = string.Empty;
+                            sResolved = string.Empty;
                         }
 
                         // second
-                        if (sFreddie == string.Empty)
+                        if (sResolved == string.Empty)
                         {
                             try
                             {
-                                sFreddie = u.GetProp("displayName").ToString();
+                                sResolved = u.GetProp("displayName").ToString();
                             }
                             catch (Exception e)
                             {
                                 Trace.WriteLine(String.Format("ERROR: failed to retrieve displayName for[{0}] with error[{1}]", sLower, e.Message), _cat);
-                                sFreddie = string.Empty;
+                                sResolved = string.Empty;
                             }
                         }
 
                         // third
-                        if (sFreddie == string.Empty)
+                        if (sResolved == string.Empty)
                         {
                             try
                             {
-                                sFreddie = u.GetProp("cn").ToString();
+                                sResolved = u.GetProp("cn").ToString();
                             }
                             catch (Exception e)
                             {
                                 Trace.WriteLine(String.Format("ERROR: failed to retrieve cn for[{0}] with error[{1}]", sLower, e.Message), _cat);
-                                sFreddie = sLower;
+                                sResolved = sLower;
                             }
                         }
                     }
@@ -813,7 +813,7 @@ namespace SelraNix.ML.QAS.Plugins
                 }
             }
 
-            return sFreddie;
+            return sResolved;
         }
 
         /// <summary>
@@ -849,12 +849,12 @@ namespace SelraNix.ML.QAS.Plugins
                     Trace.WriteLine(String.Format("LookupUser: locator for source[{0}] is not yet loaded", iSrcID), _cat);
 
                     // Now instantiate the source manager and load the rules
-                    LANDETRORegistry guireg = new LANDETRORegistry(_sRegistryPath);
+                    LANDETRORegistry reg = new LANDETRORegistry(_sRegistryPath);
                     string sKey = String.Format("sources\\{0}", iSrcID);
                     // The registry value under sources\<id> holds the locator's CLSID as a GUID
                     // string. An empty value means the source has no user lookup, and null is
                     // returned.
-                    string sDSName = guireg.GetStringVal(sKey, "ul");
+                    string sDSName = reg.GetStringVal(sKey, "ul");
 
                     if (sDSName == null || sDSName.Length == 0)
                     {
@@ -871,7 +871,7 @@ namespace SelraNix.ML.QAS.Plugins
                         IGFIDB ds = (IGFIDB)Activator.CreateInstance(t);
 
                         // Determine if there is a config string
-                        string sConfig = guireg.GetStringVal(sKey, "connectionstring");
+                        string sConfig = reg.GetStringVal(sKey, "connectionstring");
 
                         // The source is opened with the optional connection string from the same
                         // registry key. Only a successfully opened source is cached.
