@@ -475,8 +475,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 
 			// Bit 0x1 selects the user-defined filters, per the mask table on
 			// getFilterDefListByMask.
-			ulong Part1PA = 0x1;  //USERDEFINED
-			return getFilterDefListByMask(Part1PA, out filterDefList);
+			ulong userDefinedMask = 0x1;  //USERDEFINED
+			return getFilterDefListByMask(userDefinedMask, out filterDefList);
 		}//~getFilterDefList
 
 		/// <summary>
@@ -659,8 +659,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
         {
 			System.Threading.Thread.CurrentThread.CurrentCulture = cultureInfo;
 
-			ulong Part1PA = 0x1;  //USERDEFINED
-			return getFilterIdListByMask(Part1PA, out filterIdList);
+			ulong userDefinedMask = 0x1;  //USERDEFINED
+			return getFilterIdListByMask(userDefinedMask, out filterIdList);
 		}//~getFilterIdList
 
 		/// <summary>

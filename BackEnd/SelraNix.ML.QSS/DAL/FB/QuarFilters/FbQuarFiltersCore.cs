@@ -378,13 +378,13 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 			FbConnection fbconnection = new FbConnection ( m_strConnection );
 			fbconnection.Open();
 
-			FbDataAdapter fbdaQuarFilterPropso = getUpdateDataAdapterQuarFilterProps ( fbconnection );
+			FbDataAdapter fbdaQuarFilterProps = getUpdateDataAdapterQuarFilterProps ( fbconnection );
 			
 			try
 			{	
 				// An UPDATE that matches no fltid affects zero rows. DataAdapter.Update raises
 				// this as a concurrency exception, which is logged and returned as qssERROR.
-				fbdaQuarFilterPropso.Update ( dsQuarFilterProps );
+				fbdaQuarFilterProps.Update ( dsQuarFilterProps );
 			}
 			catch ( Exception ex )
 			{
@@ -394,7 +394,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 			}
 			finally
 			{
-				fbdaQuarFilterPropso.Dispose();
+				fbdaQuarFilterProps.Dispose();
 				fbconnection.Close();
 			}
 
