@@ -268,8 +268,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 			System.Threading.Thread.CurrentThread.CurrentCulture = cultureInfo;
 
 			filterDef = null;
-			DataRow pageRow = null;
-			QSSRESULT qssRet = m_QuarFilterDefTDG.LoadFilterDef(filterId, out pageRow);
+			DataRow filterRow = null;
+			QSSRESULT qssRet = m_QuarFilterDefTDG.LoadFilterDef(filterId, out filterRow);
 			if (qssRet != QSSRESULT.qssOK)
 				return qssRet;
 				
@@ -279,35 +279,35 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 			string fltID = "";
 			// A NULL column falls back to the default set just above ("", false or 0). A column
 			// missing from the row throws in getCheckFilterProp.
-			tmpObj = getCheckFilterProp(pageRow, "fltid");
+			tmpObj = getCheckFilterProp(filterRow, "fltid");
 			if (tmpObj != null)
 			{
 				fltID = (string)tmpObj;
 			}
 
 			string fltDisplayName = "";
-			tmpObj = getCheckFilterProp(pageRow, "fltdisplayname");
+			tmpObj = getCheckFilterProp(filterRow, "fltdisplayname");
 			if (tmpObj != null)
 			{
 				fltDisplayName = (string)tmpObj;
 			}
 
 			bool fltSysFlag = false;
-			tmpObj = getCheckFilterProp(pageRow, "fltsysflag");
+			tmpObj = getCheckFilterProp(filterRow, "fltsysflag");
 			if (tmpObj != null)
 			{
 				fltSysFlag = Convert.ToBoolean(tmpObj);
 			}
 			
 			bool fltAutPgFlag = false;
-			tmpObj = getCheckFilterProp(pageRow, "fltautprgflag");
+			tmpObj = getCheckFilterProp(filterRow, "fltautprgflag");
 			if (tmpObj != null)
 			{
 				fltAutPgFlag = Convert.ToBoolean(tmpObj);
 			}
 
 			int fltAutPgInterval = 0;
-			tmpObj = getCheckFilterProp(pageRow, "fltautprginterval");
+			tmpObj = getCheckFilterProp(filterRow, "fltautprginterval");
 			if (tmpObj != null)
 			{
 				// This is an unboxing cast, so the column value must be exactly an Int32. Any
@@ -317,49 +317,49 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 			}
 				
 			bool fltRssFlag = false;
-			tmpObj = getCheckFilterProp(pageRow, "fltrssflag");
+			tmpObj = getCheckFilterProp(filterRow, "fltrssflag");
 			if (tmpObj != null)
 			{
 				fltRssFlag = Convert.ToBoolean(tmpObj);
 			}
 
 			int fltRssUpdateInterval = 0;
-			tmpObj = getCheckFilterProp(pageRow, "fltrssupdateinterval");
+			tmpObj = getCheckFilterProp(filterRow, "fltrssupdateinterval");
 			if (tmpObj != null)
 			{
 				fltRssUpdateInterval = (int)tmpObj;
 			}
 
 			int fltRssMaxItems = 0;
-			tmpObj = getCheckFilterProp(pageRow, "fltrssmaxitems");
+			tmpObj = getCheckFilterProp(filterRow, "fltrssmaxitems");
 			if (tmpObj != null)
 			{
 				fltRssMaxItems = (int)tmpObj;
 			}
 
 			bool fltRssPrivGuidFlag = false;
-			tmpObj = getCheckFilterProp(pageRow, "fltrssprivguidflag");
+			tmpObj = getCheckFilterProp(filterRow, "fltrssprivguidflag");
 			if (tmpObj != null)
 			{
 				fltRssPrivGuidFlag = Convert.ToBoolean(tmpObj);
 			}
 
 			string fltRssPrivGuid = "";
-			tmpObj = getCheckFilterProp(pageRow, "fltrssprivguid");
+			tmpObj = getCheckFilterProp(filterRow, "fltrssprivguid");
 			if (tmpObj != null)
 			{
 				fltRssPrivGuid = (string)tmpObj;
 			}
 
 			string fltDefString = "";
-			tmpObj = getCheckFilterProp(pageRow, "fltdefstring");
+			tmpObj = getCheckFilterProp(filterRow, "fltdefstring");
 			if (tmpObj != null)
 			{
 				fltDefString = (string)tmpObj;
 			}
 								
 			string fltSpamDefString = "";
-			tmpObj = getCheckFilterProp(pageRow, "fltspamdefstring");
+			tmpObj = getCheckFilterProp(filterRow, "fltspamdefstring");
 			if (tmpObj != null)
 			{
 				fltSpamDefString = (string)tmpObj;
@@ -482,7 +482,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 		/// <summary>
 		/// Load a filter definition property value from a data row.
 		/// </summary>
-		/// <param name="pageRow">
+		/// <param name="filterRow">
 		///		The row to retrieve the value from.
 		/// </param>
 		/// <param name="fieldName">
@@ -491,9 +491,9 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 		/// <returns>
 		/// The property value.
 		/// </returns>
-		private System.Object getCheckFilterProp(DataRow pageRow, string fieldName)
+		private System.Object getCheckFilterProp(DataRow filterRow, string fieldName)
 		{
-			System.Object obj = pageRow[fieldName];
+			System.Object obj = filterRow[fieldName];
 			if ((obj != null) && (obj != System.DBNull.Value))
 				return obj;
 			return null;
@@ -533,91 +533,91 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 			filterDefList = new Hashtable(coll.Count);
 			#endregion
 
-			foreach (DataRow pageRow in coll)
+			foreach (DataRow filterRow in coll)
 			{
 				#region Retrieve filter properties from DB and instantiate filterDef
 				System.Diagnostics.Trace.WriteLine("getFilterDefListByMask::Instantiating FilterDef...", "QSS");
 				System.Object tmpObj = null;
 
 				string fltID = "";
-				tmpObj = getCheckFilterProp(pageRow, "fltid");
+				tmpObj = getCheckFilterProp(filterRow, "fltid");
 				if (tmpObj != null)
 				{
 					fltID = (string)tmpObj;
 				}
 
 				string fltDisplayName = "";
-				tmpObj = getCheckFilterProp(pageRow, "fltdisplayname");
+				tmpObj = getCheckFilterProp(filterRow, "fltdisplayname");
 				if (tmpObj != null)
 				{
 					fltDisplayName = (string)tmpObj;
 				}
 
 				bool fltSysFlag = false;
-				tmpObj = getCheckFilterProp(pageRow, "fltsysflag");
+				tmpObj = getCheckFilterProp(filterRow, "fltsysflag");
 				if (tmpObj != null)
 				{
 					fltSysFlag = Convert.ToBoolean(tmpObj);
 				}
 
 				bool fltAutPgFlag = false;
-				tmpObj = getCheckFilterProp(pageRow, "fltautprgflag");
+				tmpObj = getCheckFilterProp(filterRow, "fltautprgflag");
 				if (tmpObj != null)
 				{
 					fltAutPgFlag = Convert.ToBoolean(tmpObj);
 				}
 
 				int fltAutPgInterval = 0;
-				tmpObj = getCheckFilterProp(pageRow, "fltautprginterval");
+				tmpObj = getCheckFilterProp(filterRow, "fltautprginterval");
 				if (tmpObj != null)
 				{
 					fltAutPgInterval = (int)tmpObj;
 				}
 
 				bool fltRssFlag = false;
-				tmpObj = getCheckFilterProp(pageRow, "fltrssflag");
+				tmpObj = getCheckFilterProp(filterRow, "fltrssflag");
 				if (tmpObj != null)
 				{
 					fltRssFlag = Convert.ToBoolean(tmpObj);
 				}
 
 				int fltRssUpdateInterval = 0;
-				tmpObj = getCheckFilterProp(pageRow, "fltrssupdateinterval");
+				tmpObj = getCheckFilterProp(filterRow, "fltrssupdateinterval");
 				if (tmpObj != null)
 				{
 					fltRssUpdateInterval = (int)tmpObj;
 				}
 
 				int fltRssMaxItems = 0;
-				tmpObj = getCheckFilterProp(pageRow, "fltrssmaxitems");
+				tmpObj = getCheckFilterProp(filterRow, "fltrssmaxitems");
 				if (tmpObj != null)
 				{
 					fltRssMaxItems = (int)tmpObj;
 				}
 
 				bool fltRssPrivGuidFlag = false;
-				tmpObj = getCheckFilterProp(pageRow, "fltrssprivguidflag");
+				tmpObj = getCheckFilterProp(filterRow, "fltrssprivguidflag");
 				if (tmpObj != null)
 				{
 					fltRssPrivGuidFlag = Convert.ToBoolean(tmpObj);
 				}
 
 				string fltRssPrivGuid = "";
-				tmpObj = getCheckFilterProp(pageRow, "fltrssprivguid");
+				tmpObj = getCheckFilterProp(filterRow, "fltrssprivguid");
 				if (tmpObj != null)
 				{
 					fltRssPrivGuid = (string)tmpObj;
 				}
 
 				string fltDefString = "";
-				tmpObj = getCheckFilterProp(pageRow, "fltdefstring");
+				tmpObj = getCheckFilterProp(filterRow, "fltdefstring");
 				if (tmpObj != null)
 				{
 					fltDefString = (string)tmpObj;
 				}
 								
 				string fltSpamDefString = "";
-				tmpObj = getCheckFilterProp(pageRow, "fltspamdefstring");
+				tmpObj = getCheckFilterProp(filterRow, "fltspamdefstring");
 				if (tmpObj != null)
 				{
 					fltSpamDefString = (string)tmpObj;
@@ -642,7 +642,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 				// The key is read straight from the row, so a NULL fltid throws
 				// InvalidCastException here even though fltID above fell back to "". A duplicate
 				// fltid makes Hashtable.Add throw ArgumentException.
-				filterDefList.Add((string)pageRow["fltid"], filterDef);
+				filterDefList.Add((string)filterRow["fltid"], filterDef);
 			}//~foreach
 
 			System.Diagnostics.Trace.WriteLine("getFilterDefListByMask...ok", "QSS");
@@ -695,10 +695,10 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 			filterIdList = new System.Collections.ArrayList(coll.Count);
 			#endregion
 
-			foreach (DataRow pageRow in coll)
+			foreach (DataRow filterRow in coll)
 			{
 				// The cast requires a non-null fltid; DBNull throws InvalidCastException.
-				filterIdList.Add((string)pageRow["fltid"]);
+				filterIdList.Add((string)filterRow["fltid"]);
 			}//~foreach
 
 			return QSSRESULT.QSS_E_SUCCESS;
