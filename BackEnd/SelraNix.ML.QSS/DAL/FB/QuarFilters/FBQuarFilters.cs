@@ -67,8 +67,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 
 			// Instance of connection class
 			m_FbDbCore = new FbQuarFiltersCore();
-			// The dalProps keys ("DBUID", "DBPWD", "DBDSN", "WorkingDir") are read by
-			// FbQuarFiltersCore, not here.
+			// FbQuarFiltersCore does not read dalProps either: the connection string comes
+			// from the application settings.
 			m_FbDbCore.initQssDal(dalProps);
 
 			// The TDG shares this core instance, so its calls use the session opened above.
