@@ -140,12 +140,12 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 		    //  
 		    //  Load table entries to core (after the plugins set the ext property tables mapping)
 		    //
-		    ArrayList myList = srcidPluginManager.getPlugins();
+		    ArrayList plugins = srcidPluginManager.getPlugins();
 		    // Mapping property names to their extension tables lets DalCore send each property to
 		    // the right table. Hashtable.Add throws on a duplicate key, so two plugins, or an item
 		    // property and a threat property, sharing a name will throw here and abort
 		    // initialisation.
-		    foreach(IQuarItemsDALSrcIDExt plugin in myList)
+		    foreach(IQuarItemsDALSrcIDExt plugin in plugins)
 		    {
 			    foreach(String propname in plugin.ItemExtPropNames.Keys)
 			    {
@@ -204,9 +204,9 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 	    /// DBNull is turned into a real null so callers only need to check for null. The key is
 	    /// always written, even when the value is empty.
 	    /// </summary>
-	    void addToHt(DataRow pageRow, String fieldName, Hashtable itemProps)
+	    void addToHt(DataRow row, String fieldName, Hashtable itemProps)
 	    {
-		    Object dbValue = pageRow[fieldName];
+		    Object dbValue = row[fieldName];
 		    if(dbValue != null && dbValue != DBNull.Value)
 		    {
 			    itemProps[fieldName] = dbValue;
