@@ -88,7 +88,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 				IQuarSimpleFilter filterTemp = (IQuarSimpleFilter)filter;
 				QuarSimpleFilterImpl filterNew = new QuarSimpleFilterImpl(filterTemp.FilterProp,filterTemp.FilterOperator,filterTemp.FilterPropValue,sortPropsOverride);
 				
-				filterImplTemp.addCondition((IQuarFilterImpl)filterNew);
+				filterImplTemp.addCondition(filterNew);
 			}
 			else if (filter is IQuarComplexFilter)
 			{
@@ -96,8 +96,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 				IQuarComplexFilter filterTemp = (IQuarComplexFilter)filter;
 				QuarComplexFilterImpl filterImplChild = new QuarComplexFilterImpl(filterTemp.ExpressionOperator,sortPropsOverride);
 
-				IQuarFilterImpl filterNew = (IQuarFilterImpl)filterImplChild;
-				filterImplTemp.addCondition((IQuarFilterImpl)filterImplChild);
+				IQuarFilterImpl filterNew = filterImplChild;
+				filterImplTemp.addCondition(filterImplChild);
 
 				IEnumerator ie2 = filterTemp.getConditions();
 				
@@ -153,7 +153,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 			{
 				IQuarComplexFilter filterTemp = (IQuarComplexFilter)filter;
 				QuarComplexFilterImpl cfi = new QuarComplexFilterImpl(filterTemp.ExpressionOperator,sortPropsNow);
-				IQuarFilterImpl imp = (IQuarFilterImpl)cfi;
+				IQuarFilterImpl imp = cfi;
 				
 				IEnumerator ie = filterTemp.getConditions();
 				
