@@ -69,7 +69,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
       long estimated_db_used = (long)page_size * data_pages;
       // For example, a 40,000,000-byte file with 4096-byte pages and 3000 data pages uses
       // 12,288,000 bytes, which is 69.3% free, so it returns true.
-      double percentFree = 100.0 * ((double)(dbfileinfo.Length - estimated_db_used) / (double)dbfileinfo.Length);
+      double percentFree = 100.0 * ((double)(dbfileinfo.Length - estimated_db_used) / dbfileinfo.Length);
       mcx.logDebugInfo("FBCompat... %age free space = " + percentFree.ToString());
       if (percentFree > 50 )
         return true;
