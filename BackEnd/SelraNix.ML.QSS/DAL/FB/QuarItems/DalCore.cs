@@ -1371,8 +1371,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
                         {
                             while (reader.Read())
                             {
-                                string data = Convert.ToString(reader["SERVERNAME"]);
-                                reVal.Add(data);
+                                reVal.Add(Convert.ToString(reader["SERVERNAME"]));
                             }
                         }
                     }

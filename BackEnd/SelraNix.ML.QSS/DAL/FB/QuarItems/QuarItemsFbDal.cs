@@ -233,9 +233,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 		    {
 		    	// The threat report is stored as UTF-8 bytes. ToString throws if the hashtable has
 		    	// no entry for this key.
-		    	String reportString = itemProps[fieldName].ToString();
-			    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(reportString);
-			    val = bytes;
+			    val = System.Text.Encoding.UTF8.GetBytes(itemProps[fieldName].ToString());
 		    	
 
 		    } else {
@@ -485,13 +483,11 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 	    {
 
             Thread.CurrentThread.CurrentCulture = cultureInfo;
-		    IQuarSnapShotFromFilter ret = new QuarSnapShotFromFilterImpl(
+		    return new QuarSnapShotFromFilterImpl(
 				    mcx,scanplugininfomanager,
 				    dalcore,dirsvc, 
 				    quarFilterDef,sortPropsOverride,
 				    itemsPerPage);
-
-		    return ret;
 	    }
 
         /// <summary>
@@ -1115,8 +1111,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 	    public QSSRESULT getQssTime(out int qssTime)
 	    {
             Thread.CurrentThread.CurrentCulture = cultureInfo; 
-		    QSSRESULT ret = dalcore.getQssTime(out qssTime);
-		    return ret;
+		    return dalcore.getQssTime(out qssTime);
 	    }
 
 
@@ -1190,8 +1185,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 
             // Every insert also records the server name. ToString throws when itemservername is
             // missing.
-            String serverName = itemProps["itemservername"].ToString();
-            insertServername(serverName); 
+            insertServername(itemProps["itemservername"].ToString());
 
             mcx.logDebugInfo("ITEMSDAL::insertItemProps...ok");
 		    return ret;
@@ -1268,10 +1262,6 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 				addToDR(row,"partencoding",part);
 				addToDR(row,"partindex",part);
 
-			    if(row["partid"] != null)
-            	{
-            		String partId = row["partid"].ToString();        	
-            	}
 			    
 			    rows.Rows.Add(row);	
 			    

@@ -145,8 +145,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 				m_mcx.logDebugInfo("QuarFilterManagerImpl::getFilterImplFromFilter::SimpleFilter::Property::" + filterTemp.FilterProp);
 				m_mcx.logDebugInfo("QuarFilterManagerImpl::getFilterImplFromFilter::SimpleFilter::Value::" + filterTemp.FilterPropValue);
 
-				QuarSimpleFilterImpl qsfi = new QuarSimpleFilterImpl(filterTemp.FilterProp,filterTemp.FilterOperator,filterTemp.FilterPropValue,sortPropsNow);
-				filterImpl = qsfi;
+				filterImpl = new QuarSimpleFilterImpl(filterTemp.FilterProp,filterTemp.FilterOperator,filterTemp.FilterPropValue,sortPropsNow);
 				return QSSRESULT.SS_OK;
 			}
 			else if (filter is IQuarComplexFilter)
@@ -216,13 +215,11 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 
 				m_itemsPerPage = itemsPerPage;
 
-				string itemIdTemp;
 				foreach(DataRow row in  dsTemp.Tables[0].Rows)
 				{
 					// Only the item ids are kept. Page details are fetched again on each getPage
 					// call.
-					itemIdTemp = row["itemid"].ToString();
-					m_snapshot.Add(itemIdTemp);
+					m_snapshot.Add(row["itemid"].ToString());
 				}
 
 				if (sortPropsOverride != null)
