@@ -139,7 +139,6 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarFilters
 			{
 				DateTime d = System.DateTime.Now;
 				String currDateStr = d.ToString("MM/dd/yyyy", System.Globalization.DateTimeFormatInfo.InvariantInfo);
-				DayOfWeek currDayOfWeek = System.DateTime.Today.DayOfWeek;
 
 				DateTime firstDayOfWeek = System.DateTime.Now;
 
