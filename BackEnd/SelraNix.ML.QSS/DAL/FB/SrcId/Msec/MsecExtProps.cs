@@ -367,7 +367,7 @@ namespace SelraNix.ML.QSS.DAL.FB.SrcId.Msec
         {
             // param must hold a "dalcore" entry implementing IQssDalPluginsView, or the cast
             // throws InvalidCastException. A missing key passes null to the constructor.
-            return (ISrcIDExtBase)new MsecExtProps((IQssDalPluginsView)param["dalcore"]);
+            return new MsecExtProps((IQssDalPluginsView)param["dalcore"]);
         }
 
         /// <summary>
