@@ -348,9 +348,9 @@ namespace SelraNix.ML.QSS.DAL.FB.SrcId.Msec
         /// DBNull from the database becomes null in the hashtable, so callers only ever test for
         /// null. Existing keys are overwritten.
         /// </summary>
-        private void addToHt(DataRow pageRow,string fieldName, Hashtable itemProps)
+        private void addToHt(DataRow row,string fieldName, Hashtable itemProps)
         {
-            object o = pageRow[fieldName];
+            object o = row[fieldName];
             if (o != null && o != DBNull.Value)
             {
                 itemProps[fieldName] = o;
