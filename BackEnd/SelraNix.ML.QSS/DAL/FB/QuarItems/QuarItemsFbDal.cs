@@ -140,12 +140,12 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 		    //  
 		    //  Load table entries to core (after the plugins set the ext property tables mapping)
 		    //
-		    ArrayList myList = srcidPluginManager.getPlugins();
+		    ArrayList plugins = srcidPluginManager.getPlugins();
 		    // Mapping property names to their extension tables lets DalCore send each property to
 		    // the right table. Hashtable.Add throws on a duplicate key, so two plugins, or an item
 		    // property and a threat property, sharing a name will throw here and abort
 		    // initialisation.
-		    foreach(IQuarItemsDALSrcIDExt plugin in myList)
+		    foreach(IQuarItemsDALSrcIDExt plugin in plugins)
 		    {
 			    foreach(String propname in plugin.ItemExtPropNames.Keys)
 			    {
@@ -204,9 +204,9 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 	    /// DBNull is turned into a real null so callers only need to check for null. The key is
 	    /// always written, even when the value is empty.
 	    /// </summary>
-	    void addToHt(DataRow pageRow, String fieldName, Hashtable itemProps)
+	    void addToHt(DataRow row, String fieldName, Hashtable itemProps)
 	    {
-		    Object dbValue = pageRow[fieldName];
+		    Object dbValue = row[fieldName];
 		    if(dbValue != null && dbValue != DBNull.Value)
 		    {
 			    itemProps[fieldName] = dbValue;
@@ -233,9 +233,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 		    {
 		    	// The threat report is stored as UTF-8 bytes. ToString throws if the hashtable has
 		    	// no entry for this key.
-		    	String reportString = itemProps[fieldName].ToString();
-			    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(reportString);
-			    val = bytes;
+			    val = System.Text.Encoding.UTF8.GetBytes(itemProps[fieldName].ToString());
 		    	
 
 		    } else {
@@ -485,13 +483,11 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 	    {
 
             Thread.CurrentThread.CurrentCulture = cultureInfo;
-		    IQuarSnapShotFromFilter ret = new QuarSnapShotFromFilterImpl(
+		    return new QuarSnapShotFromFilterImpl(
 				    mcx,scanplugininfomanager,
 				    dalcore,dirsvc, 
 				    quarFilterDef,sortPropsOverride,
 				    itemsPerPage);
-
-		    return ret;
 	    }
 
         /// <summary>
@@ -1115,8 +1111,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 	    public QSSRESULT getQssTime(out int qssTime)
 	    {
             Thread.CurrentThread.CurrentCulture = cultureInfo; 
-		    QSSRESULT ret = dalcore.getQssTime(out qssTime);
-		    return ret;
+		    return dalcore.getQssTime(out qssTime);
 	    }
 
 
@@ -1190,8 +1185,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 
             // Every insert also records the server name. ToString throws when itemservername is
             // missing.
-            String serverName = itemProps["itemservername"].ToString();
-            insertServername(serverName); 
+            insertServername(itemProps["itemservername"].ToString());
 
             mcx.logDebugInfo("ITEMSDAL::insertItemProps...ok");
 		    return ret;
@@ -1268,10 +1262,6 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 				addToDR(row,"partencoding",part);
 				addToDR(row,"partindex",part);
 
-			    if(row["partid"] != null)
-            	{
-            		String partId = row["partid"].ToString();        	
-            	}
 			    
 			    rows.Rows.Add(row);	
 			    

@@ -88,7 +88,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 				IQuarSimpleFilter filterTemp = (IQuarSimpleFilter)filter;
 				QuarSimpleFilterImpl filterNew = new QuarSimpleFilterImpl(filterTemp.FilterProp,filterTemp.FilterOperator,filterTemp.FilterPropValue,sortPropsOverride);
 				
-				filterImplTemp.addCondition((IQuarFilterImpl)filterNew);
+				filterImplTemp.addCondition(filterNew);
 			}
 			else if (filter is IQuarComplexFilter)
 			{
@@ -96,8 +96,8 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 				IQuarComplexFilter filterTemp = (IQuarComplexFilter)filter;
 				QuarComplexFilterImpl filterImplChild = new QuarComplexFilterImpl(filterTemp.ExpressionOperator,sortPropsOverride);
 
-				IQuarFilterImpl filterNew = (IQuarFilterImpl)filterImplChild;
-				filterImplTemp.addCondition((IQuarFilterImpl)filterImplChild);
+				IQuarFilterImpl filterNew = filterImplChild;
+				filterImplTemp.addCondition(filterImplChild);
 
 				IEnumerator ie2 = filterTemp.getConditions();
 				
@@ -145,15 +145,14 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 				m_mcx.logDebugInfo("QuarFilterManagerImpl::getFilterImplFromFilter::SimpleFilter::Property::" + filterTemp.FilterProp);
 				m_mcx.logDebugInfo("QuarFilterManagerImpl::getFilterImplFromFilter::SimpleFilter::Value::" + filterTemp.FilterPropValue);
 
-				QuarSimpleFilterImpl qsfi = new QuarSimpleFilterImpl(filterTemp.FilterProp,filterTemp.FilterOperator,filterTemp.FilterPropValue,sortPropsNow);
-				filterImpl = qsfi;
+				filterImpl = new QuarSimpleFilterImpl(filterTemp.FilterProp,filterTemp.FilterOperator,filterTemp.FilterPropValue,sortPropsNow);
 				return QSSRESULT.SS_OK;
 			}
 			else if (filter is IQuarComplexFilter)
 			{
 				IQuarComplexFilter filterTemp = (IQuarComplexFilter)filter;
 				QuarComplexFilterImpl cfi = new QuarComplexFilterImpl(filterTemp.ExpressionOperator,sortPropsNow);
-				IQuarFilterImpl imp = (IQuarFilterImpl)cfi;
+				IQuarFilterImpl imp = cfi;
 				
 				IEnumerator ie = filterTemp.getConditions();
 				
@@ -216,13 +215,11 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 
 				m_itemsPerPage = itemsPerPage;
 
-				string itemIdTemp;
 				foreach(DataRow row in  dsTemp.Tables[0].Rows)
 				{
 					// Only the item ids are kept. Page details are fetched again on each getPage
 					// call.
-					itemIdTemp = row["itemid"].ToString();
-					m_snapshot.Add(itemIdTemp);
+					m_snapshot.Add(row["itemid"].ToString());
 				}
 
 				if (sortPropsOverride != null)
