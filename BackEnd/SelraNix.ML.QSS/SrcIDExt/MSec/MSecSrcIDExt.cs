@@ -829,15 +829,15 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     itmFileStream.Position = 0;
                     try
                     {
-                        int temp0 = (int)rawData.Length; // 51200, as defined in RawDataDAL
-                        int temp1 = 0;
-                        int temp2;
+                        int bytesLeft = (int)rawData.Length;
+                        int bytesCopied = 0;
+                        int bytesRead;
 
-                        while ((temp2 = rawData.Read(RWBuf, 0, RWBuf.Length)) > 0)
+                        while ((bytesRead = rawData.Read(RWBuf, 0, RWBuf.Length)) > 0)
                         {
-                            itmFileStream.Write(RWBuf, 0, temp2);
-                            temp0 = temp0 - temp2;
-                            temp1 = temp1 + temp2;
+                            itmFileStream.Write(RWBuf, 0, bytesRead);
+                            bytesLeft = bytesLeft - bytesRead;
+                            bytesCopied = bytesCopied + bytesRead;
                         }
                         itmFileStream.Flush();
                         itmFileStream.Close();
@@ -1813,16 +1813,16 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
 
                 fileStreamOut = new FileStream(tempStreamItm, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, DAL_READWRITEBUFFER, false);					
                 fileStreamOut.Position = 0;
-                int temp0 = (int)rawData.Length;	// 51200 as defined in RawDataDal
-                int temp1 = 0;
+                int bytesLeft = (int)rawData.Length;
+                int bytesCopied = 0;
                 while (true)
                 {
-                    int temp2 = rawData.Read(RWBuf, 0, RWBuf.Length);
-                    if (0 >= temp2)
+                    int bytesRead = rawData.Read(RWBuf, 0, RWBuf.Length);
+                    if (0 >= bytesRead)
                         break;
-                    fileStreamOut.Write(RWBuf, 0, temp2);
-                    temp0 = temp0 - temp2;
-                    temp1 = temp1 + temp2;
+                    fileStreamOut.Write(RWBuf, 0, bytesRead);
+                    bytesLeft = bytesLeft - bytesRead;
+                    bytesCopied = bytesCopied + bytesRead;
                 }
                 fileStreamOut.Flush();
                 fileStreamOut.Close();
