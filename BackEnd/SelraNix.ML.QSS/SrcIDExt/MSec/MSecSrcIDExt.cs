@@ -64,7 +64,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
         const int           MULTIPARTTYPE_SINGLEPART = 1;
         const int           MULTIPARTTYPE_INTERNET_MEF822_UUENCODE = 2;
 
-        IRuleDb             gfidb;
+        IRuleDb             ruleDb;
         INotificationServices notServices;
         IRuleDb             confServices;
 
@@ -987,13 +987,13 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
 
                 RemotingActivator ra = new RemotingActivator();
                 
-                if (null == gfidb)
+                if (null == ruleDb)
                 {
-                    gfidb = (IRuleDb)ra.GetObject(typeof(IRuleDb));
+                    ruleDb = (IRuleDb)ra.GetObject(typeof(IRuleDb));
                 }
 
-                IRule gfirule = gfidb.Read("Rule://general/<General>");
-                IRuleValueList rvlist = gfirule.GetValueEx("LOCALDOMAIN");
+                IRule generalRule = ruleDb.Read("Rule://general/<General>");
+                IRuleValueList rvlist = generalRule.GetValueEx("LOCALDOMAIN");
                 for (int i = 0; i < rvlist.Count; i++)
                 {
                     Object localDomainObj = rvlist.GetValue("LOCALDOMAIN", i);
@@ -1135,17 +1135,17 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     // The mode and pickup path are read from the rules once and cached in the
                     // plugin. modeexch stays below 0 until a read succeeds.
                     RemotingActivator ra=new RemotingActivator();
-                    gfidb = (IRuleDb)ra.GetObject(typeof(IRuleDb));
+                    ruleDb = (IRuleDb)ra.GetObject(typeof(IRuleDb));
                     
                     // get mode
-                    IRule landetroRule = gfidb.Read("Rule://exchenv/exchenv");
+                    IRule landetroRule = ruleDb.Read("Rule://exchenv/exchenv");
                     modeexch = (int)landetroRule.GetValue("MODEXCH");
                     // The replay directory is needed only for modes 3 and above. Lower modes ask
                     // the SMTP service metabase for its pickup folder.
                     if (modeexch >= 3)
                     {
-                        IRule qsiRule = gfidb.Read("Rule://general/<General>");
-                        pathToPickup = (String)qsiRule.GetValue("REPLAYDIRECTORYPATH");
+                        IRule generalRule = ruleDb.Read("Rule://general/<General>");
+                        pathToPickup = (String)generalRule.GetValue("REPLAYDIRECTORYPATH");
                     }
 
                 }
