@@ -62,7 +62,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
         /// </summary>
         const int           MULTIPARTTYPE_SINGLEPART_SINGLEATTACHMENT = 0;
         const int           MULTIPARTTYPE_SINGLEPART = 1;
-        const int           MULTIPARTTYPE_INTERNET_MEF822_UUENCODE = 2;
+        const int           MULTIPARTTYPE_INTERNET_RFC822_UUENCODE = 2;
 
         IRuleDb             ruleDb;
         INotificationServices notServices;
@@ -633,7 +633,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     }
 
                     // NORMAL TEXT-ATTACHMENT BEHAVIOUR
-                    else if (itemMultiPartType == MULTIPARTTYPE_INTERNET_MEF822_UUENCODE)
+                    else if (itemMultiPartType == MULTIPARTTYPE_INTERNET_RFC822_UUENCODE)
                     {
                         mcx.logDebugInfo("QuarManageItemImpl::getItemData,ItemMultiPartType[" + itemMultiPartType + "] -> getItemMultiPartRfc822UuencodeData...");
                         result = getItemMultiPartRfc822UuencodeData(qssCore, itemId, out mStrm);
@@ -785,7 +785,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 
                 // 04SP1 start
                 else if ((itemMultiPartType == MULTIPARTTYPE_SINGLEPART) 
-                        || (itemMultiPartType == MULTIPARTTYPE_INTERNET_MEF822_UUENCODE))
+                        || (itemMultiPartType == MULTIPARTTYPE_INTERNET_RFC822_UUENCODE))
                 {
                     mcx.logDebugInfo("QuarManageItemImpl::getItemPartData...multiPartType 1 or 2");
 
