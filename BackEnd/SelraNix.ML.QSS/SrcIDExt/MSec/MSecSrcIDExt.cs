@@ -133,7 +133,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
 
                 // Only multipart types 1 and 2 produce part records. For type 0, itemPartsRecords
                 // is left as the caller passed it.
-                if ((multiparttype == 1) || (multiparttype == 2))		// 1 and 2
+                if ((multiparttype == MULTIPARTTYPE_SINGLEPART) || (multiparttype == MULTIPARTTYPE_INTERNET_RFC822_UUENCODE))
                 {
                     // gather all item parts in one place
                     itemPartsRecords = new ArrayList();
