@@ -144,7 +144,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     itemRawData.Position = 0;
                     itemRawData.Flush();
                     ManagedIStream istm = new ManagedIStream(itemRawData);
-                    msgFromStream.Load((UCOMIStream)istm);
+                    msgFromStream.Load(istm);
 
                     IMimeEntity m = (IMimeEntity)msgFromStream;
 
@@ -694,7 +694,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             mStrm.Position = 0;
             mStrm.Flush();
             ManagedIStream istm = new ManagedIStream(mStrm);
-            msgFromStream.Load((UCOMIStream)istm);
+            msgFromStream.Load(istm);
 
             IMimeEntity m = (IMimeEntity)msgFromStream;
 
@@ -865,7 +865,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                         msg1 = MimeFactory.CreateMimeMessage(m_ctxmime);
                         ManagedIStream istm = new ManagedIStream(itmFileStream2);
                         istm.Seek(0, 0, IntPtr.Zero);
-                        msg1.Load((UCOMIStream)istm);
+                        msg1.Load(istm);
                     }
                     catch (Exception e2)
                     {
@@ -930,7 +930,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                             FileStream extPartFileStream = new FileStream(extPartPath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read, DAL_READWRITEBUFFER, false);
                             ManagedIStream extPartIStream = new ManagedIStream(extPartFileStream);
                             // The whole part stream is copied, using the size reported by Stat.
-                            comStream.CopyTo((UCOMIStream)extPartIStream,dSize,IntPtr.Zero, IntPtr.Zero);
+                            comStream.CopyTo(extPartIStream,dSize,IntPtr.Zero, IntPtr.Zero);
                             extPartIStream.Commit(1);
                             SponsoredStream contractedPartData = new SponsoredStream(mcx, extPartFileStream);
                             QssMonitoredStream monStreamPart = new QssMonitoredStream(mcx, contractedPartData, tempPartId, qssCore.QssDiscardQueueManager);
@@ -1267,7 +1267,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             {
                 IMimeMessage msgFromStream = MimeFactory.CreateMimeMessage(m_ctxmime);
                 ManagedIStream istm = new ManagedIStream(itemDataStream);
-                msgFromStream.Load((UCOMIStream)istm);
+                msgFromStream.Load(istm);
 
                 IMimeEntity m = (IMimeEntity)msgFromStream;
 
@@ -1836,7 +1836,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 ManagedIStream istm = new ManagedIStream(fileStreamIn);
                 IMimeMessage msg = MimeFactory.CreateMimeMessage(m_ctxmime);
                 istm.Seek(0, 0, IntPtr.Zero);
-                msg.Load((UCOMIStream)istm);
+                msg.Load(istm);
                 // Clearing MimeFormatted makes Save write the message as RFC822 with UUEncoded
                 // attachments. The file is truncated and overwritten in place with that form.
                 msg.MimeFormatted = false;
@@ -2268,7 +2268,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             }
             IRule rule = confServices.Read("Rule://general/<General>");
             // The manager address from the general rule becomes the sender of the notification.
-            String manageremail = ((Object)rule.GetValue("MANAGEREMAIL")).ToString();
+            String manageremail = rule.GetValue("MANAGEREMAIL").ToString();
 
 
             StringBuilder strbuilder = new StringBuilder();
