@@ -143,8 +143,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     // it from the start.
                     itemRawData.Position = 0;
                     itemRawData.Flush();
-                    ManagedIStream istm = new ManagedIStream(itemRawData);
-                    msgFromStream.Load(istm);
+                    msgFromStream.Load(new ManagedIStream(itemRawData));
 
                     IMimeEntity m = (IMimeEntity)msgFromStream;
 
@@ -286,8 +285,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 || (itemPropsRecord["itemdisplaysrcaddr"].ToString().Contains("X-DN:")))
             {
                 Regex regx = new Regex(@"((?<=(\[EX:))|(?<=(\[SMTP:))|(?<=(\[X-UPN:))|(?<=(\[X-ML:))|(?<=(\[X-DN:)))(.*?)((?=\]\s*?;?\s*?\Z)|(?=\]\s*?;?\s*?\[EX:)|(?=\]\s*?;?\s*?\[SMTP:)|(?=\]\s*?;?\s*?\[X-UPN:)|(?=\]\s*?;?\s*?\[X-ML:)|(?=\]\s*?;?\s*?\[X-DN:))");
-                Match addrMtch = regx.Match(itemPropsRecord["itemdisplaysrcaddr"].ToString());
-                tempdisplaysrcaddr = addrMtch.Value;
+                tempdisplaysrcaddr = regx.Match(itemPropsRecord["itemdisplaysrcaddr"].ToString()).Value;
 
             }
             else
@@ -537,9 +535,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             qssCore.RawDataDal.getRawData(itemId, out dataStream);
 
             // 5.3.4A - must transfer lease and discard-queue to out stream
-            QssMonitoredStream monStream = new QssMonitoredStream(mcx, dataStream, itemId, qssCore.QssDiscardQueueManager);
-
-            itemData = monStream;
+            itemData = new QssMonitoredStream(mcx, dataStream, itemId, qssCore.QssDiscardQueueManager);
 
             // 5.3.4B, QVW sometimes complained about "Data is empty" or
             // "No policies set in quarantine item" when space in quarantine
@@ -693,8 +689,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             IMimeMessage msgFromStream = MimeFactory.CreateMimeMessage(m_ctxmime);
             mStrm.Position = 0;
             mStrm.Flush();
-            ManagedIStream istm = new ManagedIStream(mStrm);
-            msgFromStream.Load(istm);
+            msgFromStream.Load(new ManagedIStream(mStrm));
 
             IMimeEntity m = (IMimeEntity)msgFromStream;
 
@@ -709,9 +704,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     IHeaderField p = (IHeaderField)e.Current;
                     if (p.Value.Trim() == streamName)
                     {
-                        UCOMIStream stream = (UCOMIStream)(c.GetData());
-                        COMStreamW stm = new COMStreamW(stream);
-                        itemPartData = stm;
+                        itemPartData = new COMStreamW((UCOMIStream)(c.GetData()));
                         break;
                     }
                 }
@@ -726,17 +719,14 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     IHeaderField p2 = (IHeaderField)e2.Current;
                     if (p2.Value.Trim() == streamName)
                     {
-                        UCOMIStream stream = (UCOMIStream)(c.GetData());
-                        COMStreamW stm = new COMStreamW(stream);
-                        itemPartData = stm;
+                        itemPartData = new COMStreamW((UCOMIStream)(c.GetData()));
                         break;
                     }
                 }
             }
 
             if (null == itemPartData) { return QSSRESULT.QSS_EXT_UNKNOWNERR; }
-            QssMonitoredStream monStream = new QssMonitoredStream(mcx, itemPartData, itemId, qssCore.QssDiscardQueueManager);
-            itemPartData = monStream;
+            itemPartData = new QssMonitoredStream(mcx, itemPartData, itemId, qssCore.QssDiscardQueueManager);
 
             return QSSRESULT.QSS_EXT_SUCCESS;
         }
@@ -778,8 +768,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 {
                     result = getItemRawData(qssCore, itemId, out rawData);
                     if (QSSRESULT.QSS_EXT_SUCCESS != result) { return result; }
-                    SponsoredStream contractedRawData = new SponsoredStream(mcx, rawData);
-                    partData = contractedRawData;
+                    partData = new SponsoredStream(mcx, rawData);
                     return QSSRESULT.QSS_EXT_SUCCESS;
                 }
                 
@@ -1266,8 +1255,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             try
             {
                 IMimeMessage msgFromStream = MimeFactory.CreateMimeMessage(m_ctxmime);
-                ManagedIStream istm = new ManagedIStream(itemDataStream);
-                msgFromStream.Load(istm);
+                msgFromStream.Load(new ManagedIStream(itemDataStream));
 
                 IMimeEntity m = (IMimeEntity)msgFromStream;
 
@@ -1333,8 +1321,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                         partIDEnumerator.Reset();
                         while (partIDEnumerator.MoveNext())
                         {
-                            String strKeyValue = (String)partIDEnumerator.Current;
-                            removedEntities.Add(new SAThreatReport("Item-level Threats", 100, strKeyValue));
+                            removedEntities.Add(new SAThreatReport("Item-level Threats", 100, (String)partIDEnumerator.Current));
                         }
 
                         // clobber parts
@@ -2299,9 +2286,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
 
             if (oItemThreatReport is byte[])
             {
-                Byte[] arrItemThreatReport = (byte[])(oItemThreatReport);
-                string itemThreatReportStr = Encoding.UTF8.GetString(arrItemThreatReport);
-                strbuilder.AppendFormat("<itemthreatreport>{0}</itemthreatreport>", itemThreatReportStr);
+                strbuilder.AppendFormat("<itemthreatreport>{0}</itemthreatreport>", Encoding.UTF8.GetString((byte[])oItemThreatReport));
             }
             else
             {
