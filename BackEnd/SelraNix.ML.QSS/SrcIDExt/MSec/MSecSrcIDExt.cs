@@ -2505,14 +2505,14 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
 
                 // A removed part is reported by its file name, or by its content type when it has
                 // no file name.
-                String mimetype = childEntity.FileName;
-                if (null == mimetype) { mimetype = ""; }
-                if (mimetype == "")
+                String partName = childEntity.FileName;
+                if (null == partName) { partName = ""; }
+                if (partName == "")
                 {
-                    mimetype = childEntity.ContentType;
+                    partName = childEntity.ContentType;
                 }
 
-                output.Add(new SAThreatReport(mimetype, 10, (String)partIDsToRemove[foundPartId]));
+                output.Add(new SAThreatReport(partName, 10, (String)partIDsToRemove[foundPartId]));
                 partIDsToRemove.Remove(foundPartId);
                 mimeEntity.RemoveBodyPart(i);
             }
