@@ -2352,7 +2352,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
 
                 strbuilder.Append("<part>");
                 strbuilder.AppendFormat("<partid><![CDATA[{0}]]></partid>", itemPartPropsHashTable["partid"].ToString());
-                strbuilder.AppendFormat("<filename>{0}</filename>", EncodeStringForXML(filename.ToString()));
+                strbuilder.AppendFormat("<filename>{0}</filename>", EncodeStringForXML(filename));
                 strbuilder.AppendFormat("<content-type>{0}</content-type>", EncodeStringForXML(itemPartPropsHashTable[PROPNAME_PartContentType].ToString()));
                 strbuilder.Append("</part>");
             }
@@ -2418,7 +2418,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
         {
             // '&' is replaced first so that the entities added by the later replacements are not
             // escaped again.
-            return value.ToString().Replace("&", "&amp;")
+            return value.Replace("&", "&amp;")
                                    .Replace("\"", "&quot;")
                                    .Replace("'", "&apos;")
                                    .Replace("<", "&lt;")
