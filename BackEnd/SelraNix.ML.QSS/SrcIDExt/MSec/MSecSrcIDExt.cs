@@ -62,9 +62,9 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
         /// </summary>
         const int           MULTIPARTTYPE_SINGLEPART_SINGLEATTACHMENT = 0;
         const int           MULTIPARTTYPE_SINGLEPART = 1;
-        const int           MULTIPARTTYPE_INTERNET_MEF822_UUENCODE = 2;
+        const int           MULTIPARTTYPE_INTERNET_RFC822_UUENCODE = 2;
 
-        IRuleDb             gfidb;
+        IRuleDb             ruleDb;
         INotificationServices notServices;
         IRuleDb             confServices;
 
@@ -133,7 +133,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
 
                 // Only multipart types 1 and 2 produce part records. For type 0, itemPartsRecords
                 // is left as the caller passed it.
-                if ((multiparttype == 1) || (multiparttype == 2))		// 1 and 2
+                if ((multiparttype == MULTIPARTTYPE_SINGLEPART) || (multiparttype == MULTIPARTTYPE_INTERNET_RFC822_UUENCODE))
                 {
                     // gather all item parts in one place
                     itemPartsRecords = new ArrayList();
@@ -143,8 +143,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     // it from the start.
                     itemRawData.Position = 0;
                     itemRawData.Flush();
-                    ManagedIStream istm = new ManagedIStream(itemRawData);
-                    msgFromStream.Load((UCOMIStream)istm);
+                    msgFromStream.Load(new ManagedIStream(itemRawData));
 
                     IMimeEntity m = (IMimeEntity)msgFromStream;
 
@@ -286,8 +285,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 || (itemPropsRecord["itemdisplaysrcaddr"].ToString().Contains("X-DN:")))
             {
                 Regex regx = new Regex(@"((?<=(\[EX:))|(?<=(\[SMTP:))|(?<=(\[X-UPN:))|(?<=(\[X-ML:))|(?<=(\[X-DN:)))(.*?)((?=\]\s*?;?\s*?\Z)|(?=\]\s*?;?\s*?\[EX:)|(?=\]\s*?;?\s*?\[SMTP:)|(?=\]\s*?;?\s*?\[X-UPN:)|(?=\]\s*?;?\s*?\[X-ML:)|(?=\]\s*?;?\s*?\[X-DN:))");
-                Match addrMtch = regx.Match(itemPropsRecord["itemdisplaysrcaddr"].ToString());
-                tempdisplaysrcaddr = addrMtch.Value;
+                tempdisplaysrcaddr = regx.Match(itemPropsRecord["itemdisplaysrcaddr"].ToString()).Value;
 
             }
             else
@@ -537,9 +535,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             qssCore.RawDataDal.getRawData(itemId, out dataStream);
 
             // 5.3.4A - must transfer lease and discard-queue to out stream
-            QssMonitoredStream monStream = new QssMonitoredStream(mcx, dataStream, itemId, qssCore.QssDiscardQueueManager);
-
-            itemData = monStream;
+            itemData = new QssMonitoredStream(mcx, dataStream, itemId, qssCore.QssDiscardQueueManager);
 
             // 5.3.4B, QVW sometimes complained about "Data is empty" or
             // "No policies set in quarantine item" when space in quarantine
@@ -633,7 +629,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     }
 
                     // NORMAL TEXT-ATTACHMENT BEHAVIOUR
-                    else if (itemMultiPartType == MULTIPARTTYPE_INTERNET_MEF822_UUENCODE)
+                    else if (itemMultiPartType == MULTIPARTTYPE_INTERNET_RFC822_UUENCODE)
                     {
                         mcx.logDebugInfo("QuarManageItemImpl::getItemData,ItemMultiPartType[" + itemMultiPartType + "] -> getItemMultiPartRfc822UuencodeData...");
                         result = getItemMultiPartRfc822UuencodeData(qssCore, itemId, out mStrm);
@@ -693,8 +689,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             IMimeMessage msgFromStream = MimeFactory.CreateMimeMessage(m_ctxmime);
             mStrm.Position = 0;
             mStrm.Flush();
-            ManagedIStream istm = new ManagedIStream(mStrm);
-            msgFromStream.Load((UCOMIStream)istm);
+            msgFromStream.Load(new ManagedIStream(mStrm));
 
             IMimeEntity m = (IMimeEntity)msgFromStream;
 
@@ -709,9 +704,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     IHeaderField p = (IHeaderField)e.Current;
                     if (p.Value.Trim() == streamName)
                     {
-                        UCOMIStream stream = (UCOMIStream)(c.GetData());
-                        COMStreamW stm = new COMStreamW(stream);
-                        itemPartData = stm;
+                        itemPartData = new COMStreamW((UCOMIStream)(c.GetData()));
                         break;
                     }
                 }
@@ -726,17 +719,14 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     IHeaderField p2 = (IHeaderField)e2.Current;
                     if (p2.Value.Trim() == streamName)
                     {
-                        UCOMIStream stream = (UCOMIStream)(c.GetData());
-                        COMStreamW stm = new COMStreamW(stream);
-                        itemPartData = stm;
+                        itemPartData = new COMStreamW((UCOMIStream)(c.GetData()));
                         break;
                     }
                 }
             }
 
             if (null == itemPartData) { return QSSRESULT.QSS_EXT_UNKNOWNERR; }
-            QssMonitoredStream monStream = new QssMonitoredStream(mcx, itemPartData, itemId, qssCore.QssDiscardQueueManager);
-            itemPartData = monStream;
+            itemPartData = new QssMonitoredStream(mcx, itemPartData, itemId, qssCore.QssDiscardQueueManager);
 
             return QSSRESULT.QSS_EXT_SUCCESS;
         }
@@ -778,14 +768,13 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 {
                     result = getItemRawData(qssCore, itemId, out rawData);
                     if (QSSRESULT.QSS_EXT_SUCCESS != result) { return result; }
-                    SponsoredStream contractedRawData = new SponsoredStream(mcx, rawData);
-                    partData = contractedRawData;
+                    partData = new SponsoredStream(mcx, rawData);
                     return QSSRESULT.QSS_EXT_SUCCESS;
                 }
                 
                 // 04SP1 start
                 else if ((itemMultiPartType == MULTIPARTTYPE_SINGLEPART) 
-                        || (itemMultiPartType == MULTIPARTTYPE_INTERNET_MEF822_UUENCODE))
+                        || (itemMultiPartType == MULTIPARTTYPE_INTERNET_RFC822_UUENCODE))
                 {
                     mcx.logDebugInfo("QuarManageItemImpl::getItemPartData...multiPartType 1 or 2");
 
@@ -829,15 +818,15 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     itmFileStream.Position = 0;
                     try
                     {
-                        int temp0 = (int)rawData.Length; // 51200, as defined in RawDataDAL
-                        int temp1 = 0;
-                        int temp2;
+                        int bytesLeft = (int)rawData.Length;
+                        int bytesCopied = 0;
+                        int bytesRead;
 
-                        while ((temp2 = rawData.Read(RWBuf, 0, RWBuf.Length)) > 0)
+                        while ((bytesRead = rawData.Read(RWBuf, 0, RWBuf.Length)) > 0)
                         {
-                            itmFileStream.Write(RWBuf, 0, temp2);
-                            temp0 = temp0 - temp2;
-                            temp1 = temp1 + temp2;
+                            itmFileStream.Write(RWBuf, 0, bytesRead);
+                            bytesLeft = bytesLeft - bytesRead;
+                            bytesCopied = bytesCopied + bytesRead;
                         }
                         itmFileStream.Flush();
                         itmFileStream.Close();
@@ -865,7 +854,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                         msg1 = MimeFactory.CreateMimeMessage(m_ctxmime);
                         ManagedIStream istm = new ManagedIStream(itmFileStream2);
                         istm.Seek(0, 0, IntPtr.Zero);
-                        msg1.Load((UCOMIStream)istm);
+                        msg1.Load(istm);
                     }
                     catch (Exception e2)
                     {
@@ -930,7 +919,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                             FileStream extPartFileStream = new FileStream(extPartPath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read, DAL_READWRITEBUFFER, false);
                             ManagedIStream extPartIStream = new ManagedIStream(extPartFileStream);
                             // The whole part stream is copied, using the size reported by Stat.
-                            comStream.CopyTo((UCOMIStream)extPartIStream,dSize,IntPtr.Zero, IntPtr.Zero);
+                            comStream.CopyTo(extPartIStream,dSize,IntPtr.Zero, IntPtr.Zero);
                             extPartIStream.Commit(1);
                             SponsoredStream contractedPartData = new SponsoredStream(mcx, extPartFileStream);
                             QssMonitoredStream monStreamPart = new QssMonitoredStream(mcx, contractedPartData, tempPartId, qssCore.QssDiscardQueueManager);
@@ -987,13 +976,13 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
 
                 RemotingActivator ra = new RemotingActivator();
                 
-                if (null == gfidb)
+                if (null == ruleDb)
                 {
-                    gfidb = (IRuleDb)ra.GetObject(typeof(IRuleDb));
+                    ruleDb = (IRuleDb)ra.GetObject(typeof(IRuleDb));
                 }
 
-                IRule gfirule = gfidb.Read("Rule://general/<General>");
-                IRuleValueList rvlist = gfirule.GetValueEx("LOCALDOMAIN");
+                IRule generalRule = ruleDb.Read("Rule://general/<General>");
+                IRuleValueList rvlist = generalRule.GetValueEx("LOCALDOMAIN");
                 for (int i = 0; i < rvlist.Count; i++)
                 {
                     Object localDomainObj = rvlist.GetValue("LOCALDOMAIN", i);
@@ -1135,17 +1124,17 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                     // The mode and pickup path are read from the rules once and cached in the
                     // plugin. modeexch stays below 0 until a read succeeds.
                     RemotingActivator ra=new RemotingActivator();
-                    gfidb = (IRuleDb)ra.GetObject(typeof(IRuleDb));
+                    ruleDb = (IRuleDb)ra.GetObject(typeof(IRuleDb));
                     
                     // get mode
-                    IRule landetroRule = gfidb.Read("Rule://exchenv/exchenv");
+                    IRule landetroRule = ruleDb.Read("Rule://exchenv/exchenv");
                     modeexch = (int)landetroRule.GetValue("MODEXCH");
                     // The replay directory is needed only for modes 3 and above. Lower modes ask
                     // the SMTP service metabase for its pickup folder.
                     if (modeexch >= 3)
                     {
-                        IRule qsiRule = gfidb.Read("Rule://general/<General>");
-                        pathToPickup = (String)qsiRule.GetValue("REPLAYDIRECTORYPATH");
+                        IRule generalRule = ruleDb.Read("Rule://general/<General>");
+                        pathToPickup = (String)generalRule.GetValue("REPLAYDIRECTORYPATH");
                     }
 
                 }
@@ -1266,8 +1255,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             try
             {
                 IMimeMessage msgFromStream = MimeFactory.CreateMimeMessage(m_ctxmime);
-                ManagedIStream istm = new ManagedIStream(itemDataStream);
-                msgFromStream.Load((UCOMIStream)istm);
+                msgFromStream.Load(new ManagedIStream(itemDataStream));
 
                 IMimeEntity m = (IMimeEntity)msgFromStream;
 
@@ -1333,8 +1321,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                         partIDEnumerator.Reset();
                         while (partIDEnumerator.MoveNext())
                         {
-                            String strKeyValue = (String)partIDEnumerator.Current;
-                            removedEntities.Add(new SAThreatReport("Item-level Threats", 100, strKeyValue));
+                            removedEntities.Add(new SAThreatReport("Item-level Threats", 100, (String)partIDEnumerator.Current));
                         }
 
                         // clobber parts
@@ -1813,16 +1800,16 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
 
                 fileStreamOut = new FileStream(tempStreamItm, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, DAL_READWRITEBUFFER, false);					
                 fileStreamOut.Position = 0;
-                int temp0 = (int)rawData.Length;	// 51200 as defined in RawDataDal
-                int temp1 = 0;
+                int bytesLeft = (int)rawData.Length;
+                int bytesCopied = 0;
                 while (true)
                 {
-                    int temp2 = rawData.Read(RWBuf, 0, RWBuf.Length);
-                    if (0 >= temp2)
+                    int bytesRead = rawData.Read(RWBuf, 0, RWBuf.Length);
+                    if (0 >= bytesRead)
                         break;
-                    fileStreamOut.Write(RWBuf, 0, temp2);
-                    temp0 = temp0 - temp2;
-                    temp1 = temp1 + temp2;
+                    fileStreamOut.Write(RWBuf, 0, bytesRead);
+                    bytesLeft = bytesLeft - bytesRead;
+                    bytesCopied = bytesCopied + bytesRead;
                 }
                 fileStreamOut.Flush();
                 fileStreamOut.Close();
@@ -1836,7 +1823,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
                 ManagedIStream istm = new ManagedIStream(fileStreamIn);
                 IMimeMessage msg = MimeFactory.CreateMimeMessage(m_ctxmime);
                 istm.Seek(0, 0, IntPtr.Zero);
-                msg.Load((UCOMIStream)istm);
+                msg.Load(istm);
                 // Clearing MimeFormatted makes Save write the message as RFC822 with UUEncoded
                 // attachments. The file is truncated and overwritten in place with that form.
                 msg.MimeFormatted = false;
@@ -2268,7 +2255,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
             }
             IRule rule = confServices.Read("Rule://general/<General>");
             // The manager address from the general rule becomes the sender of the notification.
-            String manageremail = ((Object)rule.GetValue("MANAGEREMAIL")).ToString();
+            String manageremail = rule.GetValue("MANAGEREMAIL").ToString();
 
 
             StringBuilder strbuilder = new StringBuilder();
@@ -2299,9 +2286,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
 
             if (oItemThreatReport is byte[])
             {
-                Byte[] arrItemThreatReport = (byte[])(oItemThreatReport);
-                string itemThreatReportStr = Encoding.UTF8.GetString(arrItemThreatReport);
-                strbuilder.AppendFormat("<itemthreatreport>{0}</itemthreatreport>", itemThreatReportStr);
+                strbuilder.AppendFormat("<itemthreatreport>{0}</itemthreatreport>", Encoding.UTF8.GetString((byte[])oItemThreatReport));
             }
             else
             {
@@ -2367,7 +2352,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
 
                 strbuilder.Append("<part>");
                 strbuilder.AppendFormat("<partid><![CDATA[{0}]]></partid>", itemPartPropsHashTable["partid"].ToString());
-                strbuilder.AppendFormat("<filename>{0}</filename>", EncodeStringForXML(filename.ToString()));
+                strbuilder.AppendFormat("<filename>{0}</filename>", EncodeStringForXML(filename));
                 strbuilder.AppendFormat("<content-type>{0}</content-type>", EncodeStringForXML(itemPartPropsHashTable[PROPNAME_PartContentType].ToString()));
                 strbuilder.Append("</part>");
             }
@@ -2433,7 +2418,7 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
         {
             // '&' is replaced first so that the entities added by the later replacements are not
             // escaped again.
-            return value.ToString().Replace("&", "&amp;")
+            return value.Replace("&", "&amp;")
                                    .Replace("\"", "&quot;")
                                    .Replace("'", "&apos;")
                                    .Replace("<", "&lt;")
@@ -2520,14 +2505,14 @@ namespace SelraNix.ML.QSS.SrcIDExt.MSec
 
                 // A removed part is reported by its file name, or by its content type when it has
                 // no file name.
-                String mimetype = childEntity.FileName;
-                if (null == mimetype) { mimetype = ""; }
-                if (mimetype == "")
+                String partName = childEntity.FileName;
+                if (null == partName) { partName = ""; }
+                if (partName == "")
                 {
-                    mimetype = childEntity.ContentType;
+                    partName = childEntity.ContentType;
                 }
 
-                output.Add(new SAThreatReport(mimetype, 10, (String)partIDsToRemove[foundPartId]));
+                output.Add(new SAThreatReport(partName, 10, (String)partIDsToRemove[foundPartId]));
                 partIDsToRemove.Remove(foundPartId);
                 mimeEntity.RemoveBodyPart(i);
             }
