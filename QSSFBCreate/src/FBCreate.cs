@@ -140,8 +140,7 @@ namespace QSSFBCreate
         sb.Dialect = 3;
 
         sb.ServerType = FbServerType.Embedded; 
-        string connectionString = sb.ToString();
-        cnx = new FbConnection(connectionString);
+        cnx = new FbConnection(sb.ToString());
         cnx.Open();
         // * Get Storage Schema Version *
         FbCommand cmd = new FbCommand();

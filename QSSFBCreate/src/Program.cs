@@ -88,8 +88,7 @@ namespace QSSFBCreate
 
       string rootPath = "";
 
-      TextWriter tw = Console.Out;
-      consoleOut = tw;
+      consoleOut = Console.Out;
       if (args.Length>0)
       {
         // A single argument that does not start with "/" is taken as the root path. Otherwise
@@ -133,8 +132,7 @@ namespace QSSFBCreate
                 logname = Path.Combine(logname,"QSSFBCreate.log");
               try
               {
-                TextWriter nwout = File.CreateText(logname);
-                Console.SetOut(nwout);
+                Console.SetOut(File.CreateText(logname));
               }
               catch{}
               break;
