@@ -30,10 +30,10 @@ namespace QSSFBCreate
 
       // Resource names carry the default namespace, so the script must be embedded under
       // "QSSFBCreate." plus the given file name.
-      Stream stream2 = Assembly.GetExecutingAssembly().GetManifestResourceStream("QSSFBCreate."+sqlsfilename);
-      if (stream2 == null)
+      Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("QSSFBCreate."+sqlsfilename);
+      if (stream == null)
         throw new Exception("SQL in Resource MISSING");
-      StreamReader sr = new StreamReader(stream2);
+      StreamReader sr = new StreamReader(stream);
       String qarsqls = sr.ReadToEnd();
       sr.Close();
 
@@ -87,10 +87,10 @@ namespace QSSFBCreate
 
       sb.ServerType = FbServerType.Embedded;
 
-      Stream stream2 = Assembly.GetExecutingAssembly().GetManifestResourceStream("QSSFBCreate."+sqlsfilename);
-      if (stream2 == null)
+      Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("QSSFBCreate."+sqlsfilename);
+      if (stream == null)
         throw new Exception("SQL in Resource MISSING");
-      StreamReader sr = new StreamReader(stream2);
+      StreamReader sr = new StreamReader(stream);
       String qarsqls = sr.ReadToEnd();
       sr.Close();
 
