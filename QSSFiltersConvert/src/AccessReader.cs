@@ -75,16 +75,16 @@ namespace QSSFiltersConvert
 					filter.Add("fltdisplayname", reader.GetString(1));
 					// Booleans are stored as 1 or 0 integers because the Firebird columns take
 					// numeric flags. For example, true becomes 1.
-					filter.Add("fltsysflag", itob(sysflag));
-					filter.Add("fltautprgflag", itob(reader.GetBoolean(3)));
+					filter.Add("fltsysflag", btoi(sysflag));
+					filter.Add("fltautprgflag", btoi(reader.GetBoolean(3)));
 					filter.Add("fltautprginterval", reader.GetInt32(4));
-					filter.Add("fltrssflag", itob(reader.GetBoolean(5)));
+					filter.Add("fltrssflag", btoi(reader.GetBoolean(5)));
 					filter.Add("fltrssupdateinterval", reader.GetInt32(6));
 					filter.Add("fltrssmaxitems", reader.GetInt32(7));
 					// A null text column throws here. The whole row is then logged and dropped,
 					// not copied in part.
 					filter.Add("fltdefstring", reader.GetString(8));
-					filter.Add("fltrssprivguidflag", itob(reader.GetBoolean(9)));
+					filter.Add("fltrssprivguidflag", btoi(reader.GetBoolean(9)));
 					filter.Add("fltrssprivguid", reader.GetString(10));
 
 					filters.Add(filter);
@@ -146,7 +146,7 @@ namespace QSSFiltersConvert
 		/// <summary>
 		/// Maps true to 1 and false to 0.
 		/// </summary>
-		private static int itob(bool b)
+		private static int btoi(bool b)
 		{
 			if (b == true) 
 				return 1;
