@@ -28,15 +28,15 @@ namespace QSSFiltersConvert
 		/// </summary>
 		public static int ReadFiltersSchema(string connectionStr)
 		{
-			string cmdString3 = "SELECT schemaversion FROM quarfilterstoreinfo";
+			string cmdString = "SELECT schemaversion FROM quarfilterstoreinfo";
 
 			OleDbConnection	conn = new OleDbConnection(connectionStr);
 			conn.Open();
 
-			OleDbCommand cmd3 = new OleDbCommand();
-			cmd3.CommandText = cmdString3;
-			cmd3.Connection = conn;
-			int	schemaVer = (int)cmd3.ExecuteScalar();
+			OleDbCommand cmd = new OleDbCommand();
+			cmd.CommandText = cmdString;
+			cmd.Connection = conn;
+			int	schemaVer = (int)cmd.ExecuteScalar();
 
 			conn.Close();
 			return schemaVer;
