@@ -18,7 +18,7 @@ namespace QssImport
 
 		private OleDbConnection conn;
 		private ImportWindow form;
-		private string pathtord;
+		private string rawDataDir;
 				
 
 		//--------------------------------------------------------------------
@@ -30,7 +30,7 @@ namespace QssImport
 			
 			this.form=form;
 			this.conn = conn;
-			pathtord=pathtoRawDir;
+			rawDataDir=pathtoRawDir;
 		}
 
 		public void work()
@@ -74,7 +74,7 @@ namespace QssImport
 					if ( Hash != null)
 					{
 						
-						rawdataPath = pathtord + (string) Hash[MEC.ItemSchema.PROPID_ItemRawDataFile];
+						rawdataPath = rawDataDir + (string) Hash[MEC.ItemSchema.PROPID_ItemRawDataFile];
 						// Write the file, if it exists						
 						try
 						{
