@@ -255,14 +255,14 @@ namespace QssImport
 		private object getElement(string colname,DataSet ds)
 		{
 					
-			DataColumn evar  = ds.Tables[0].Columns[colname];
-			if (evar == null)
+			DataColumn column  = ds.Tables[0].Columns[colname];
+			if (column == null)
 			{
 				return null;
 			}
 						
-			int temp = ds.Tables[0].Columns.IndexOf(evar);
-			object retval = ds.Tables[0].Rows[0].ItemArray[temp];
+			int index = ds.Tables[0].Columns.IndexOf(column);
+			object retval = ds.Tables[0].Rows[0].ItemArray[index];
 	
 			if( retval == System.DBNull.Value)
 				return null;
