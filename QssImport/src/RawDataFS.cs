@@ -15,7 +15,7 @@ namespace QssImport
 		//======INSTANCE VARIABLES=====
 
 		private CryptoStream	_cryptoStream;
-		private FileStream		_fileStreamPlaceHolder;
+		private FileStream		_encodedStream;
 		private FileStream			_fileStream;
 
 		//======CONSTRUCTORS & DESTRUCTORS=====
@@ -45,13 +45,13 @@ namespace QssImport
 
 			// Open file for read access only 
 			rawDataAccessMode = CryptoStreamMode.Read;
-			_fileStreamPlaceHolder = stream;
+			_encodedStream = stream;
 
 			ICryptoTransform rawDataAccessTransform = rijndaelEncryptionAlgorithm.CreateDecryptor();
 			_fileStream = new  FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
 			
 			
-			_cryptoStream = new CryptoStream(_fileStreamPlaceHolder, rawDataAccessTransform, rawDataAccessMode);
+			_cryptoStream = new CryptoStream(_encodedStream, rawDataAccessTransform, rawDataAccessMode);
 		}
 
 
