@@ -151,7 +151,7 @@ namespace QssImport
 
 			try
 			{
-				conn = new ReadQuarDB().oleDbConnection1;
+				conn = new ReadQuarDB().connection;
 				DbConnectionStringBuilder jet = new DbConnectionStringBuilder();
 				jet.ConnectionString = conn.ConnectionString;
 				jet["Data Source"] = mdbFile.Text;

@@ -8,7 +8,7 @@ namespace QssImport
 	{
 		private System.Data.OleDb.OleDbCommand oleDbSelectCommand1;
 		private System.Data.OleDb.OleDbCommand oleDbInsertCommand1;
-		public System.Data.OleDb.OleDbConnection oleDbConnection1;
+		public System.Data.OleDb.OleDbConnection connection;
 		private System.Data.OleDb.OleDbDataAdapter oleDbDataAdapter1;
 		private System.Data.OleDb.OleDbCommand oleDbSelectCommand2;
 		private System.Data.OleDb.OleDbCommand oleDbInsertCommand2;
@@ -53,7 +53,7 @@ namespace QssImport
 		{
 			this.oleDbSelectCommand1 = new System.Data.OleDb.OleDbCommand();
 			this.oleDbInsertCommand1 = new System.Data.OleDb.OleDbCommand();
-			this.oleDbConnection1 = new System.Data.OleDb.OleDbConnection();
+			this.connection = new System.Data.OleDb.OleDbConnection();
 			this.oleDbDataAdapter1 = new System.Data.OleDb.OleDbDataAdapter();
 			this.oleDbSelectCommand2 = new System.Data.OleDb.OleDbCommand();
 			this.oleDbInsertCommand2 = new System.Data.OleDb.OleDbCommand();
@@ -63,22 +63,22 @@ namespace QssImport
 			// 
 			this.oleDbSelectCommand1.CommandText = "SELECT itemid, itempropsid, itemrawbagfile, itemrawdataencodetype, itemrawdatafil" +
 				"e FROM quaritems";
-			this.oleDbSelectCommand1.Connection = this.oleDbConnection1;
+			this.oleDbSelectCommand1.Connection = this.connection;
 			// 
 			// oleDbInsertCommand1
 			// 
 			this.oleDbInsertCommand1.CommandText = "INSERT INTO quaritems(itemid, itempropsid, itemrawbagfile, itemrawdataencodetype" +
 				", itemrawdatafile) VALUES (?, ?, ?, ?, ?)";
-			this.oleDbInsertCommand1.Connection = this.oleDbConnection1;
+			this.oleDbInsertCommand1.Connection = this.connection;
 			this.oleDbInsertCommand1.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemid", System.Data.OleDb.OleDbType.VarWChar, 255, "itemid"));
 			this.oleDbInsertCommand1.Parameters.Add(new System.Data.OleDb.OleDbParameter("itempropsid", System.Data.OleDb.OleDbType.VarWChar, 255, "itempropsid"));
 			this.oleDbInsertCommand1.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemrawbagfile", System.Data.OleDb.OleDbType.VarWChar, 255, "itemrawbagfile"));
 			this.oleDbInsertCommand1.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemrawdataencodetype", System.Data.OleDb.OleDbType.Integer, 0, "itemrawdataencodetype"));
 			this.oleDbInsertCommand1.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemrawdatafile", System.Data.OleDb.OleDbType.VarWChar, 255, "itemrawdatafile"));
 			// 
-			// oleDbConnection1
+			// connection
 			// 
-			this.oleDbConnection1.ConnectionString = "Jet OLEDB:Global Partial Bulk Ops=2;Jet OLEDB:Registry Path=;Jet OLEDB:Database" +
+			this.connection.ConnectionString = "Jet OLEDB:Global Partial Bulk Ops=2;Jet OLEDB:Registry Path=;Jet OLEDB:Database" +
 				" Locking Mode=1;Data Source=\"C:\\Documents and Settings\\user\\My Documents\\quarmda" +
 				"t.mdb\";Jet OLEDB:Engine Type=5;Provider=\"Microsoft.Jet.OLEDB.4.0\";Jet OLEDB:System" +
 				" database=;Jet OLEDB:SFP=False;persist security info=False;Extended Properties=" +
@@ -101,12 +101,12 @@ namespace QssImport
 			// oleDbSelectCommand2
 			// 
 			this.oleDbSelectCommand2.CommandText = @"SELECT itemaddrcc, itemaddrto, itemdatabasename, itemdeliverydatepart, itemdeliverytime, itemdeliverytimepart, itemdisplaycc, itemdisplaydstaddr, itemdisplaysrcaddr, itemdisplayto, itemfoldername, itemid, itemidshort, itemmailboxname, itemmultiparttype, itempartcount, itempropsid, itemquarstoretime, itemreceivedbyaddrtype, itemreceivedbyemailaddress, itemreceivedbyname, itemscandirection, itemscanresult, itemsenderaddrtype, itemsenderemailaddress, itemsendername, itemsentrepresentingaddrtype, itemsentrepresentingemailaddress, itemsentrepresentingname, itemservername, itemsourceclassid, itemsourceid, itemsubject, itemsubmitdatepart, itemsubmittime, itemsubmittimepart, itemthreatreport, itemtopthreaterror, itemtopthreatparentpluginid, itemtopthreatpluginid, itemurlname FROM quaritemprops";
-			this.oleDbSelectCommand2.Connection = this.oleDbConnection1;
+			this.oleDbSelectCommand2.Connection = this.connection;
 			// 
 			// oleDbInsertCommand2
 			// 
 			this.oleDbInsertCommand2.CommandText = @"INSERT INTO quaritemprops(itemaddrcc, itemaddrto, itemdatabasename, itemdeliverydatepart, itemdeliverytime, itemdeliverytimepart, itemdisplaycc, itemdisplaydstaddr, itemdisplaysrcaddr, itemdisplayto, itemfoldername, itemid, itemmailboxname, itemmultiparttype, itempartcount, itempropsid, itemquarstoretime, itemreceivedbyaddrtype, itemreceivedbyemailaddress, itemreceivedbyname, itemscandirection, itemscanresult, itemsenderaddrtype, itemsenderemailaddress, itemsendername, itemsentrepresentingaddrtype, itemsentrepresentingemailaddress, itemsentrepresentingname, itemservername, itemsourceclassid, itemsourceid, itemsubject, itemsubmitdatepart, itemsubmittime, itemsubmittimepart, itemthreatreport, itemtopthreaterror, itemtopthreatparentpluginid, itemtopthreatpluginid, itemurlname) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)";
-			this.oleDbInsertCommand2.Connection = this.oleDbConnection1;
+			this.oleDbInsertCommand2.Connection = this.connection;
 			this.oleDbInsertCommand2.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemaddrcc", System.Data.OleDb.OleDbType.VarWChar, 0, "itemaddrcc"));
 			this.oleDbInsertCommand2.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemaddrto", System.Data.OleDb.OleDbType.VarWChar, 0, "itemaddrto"));
 			this.oleDbInsertCommand2.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemdatabasename", System.Data.OleDb.OleDbType.VarWChar, 255, "itemdatabasename"));
