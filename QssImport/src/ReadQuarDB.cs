@@ -9,10 +9,10 @@ namespace QssImport
 		private System.Data.OleDb.OleDbCommand oleDbSelectCommand1;
 		private System.Data.OleDb.OleDbCommand oleDbInsertCommand1;
 		public System.Data.OleDb.OleDbConnection connection;
-		private System.Data.OleDb.OleDbDataAdapter oleDbDataAdapter1;
+		private System.Data.OleDb.OleDbDataAdapter quaritemsAdapter;
 		private System.Data.OleDb.OleDbCommand oleDbSelectCommand2;
 		private System.Data.OleDb.OleDbCommand oleDbInsertCommand2;
-		private System.Data.OleDb.OleDbDataAdapter oleDbDataAdapter2;
+		private System.Data.OleDb.OleDbDataAdapter quaritempropsAdapter;
 		/// <summary> 
 		/// Required designer variable.
 		/// </summary>
@@ -54,10 +54,10 @@ namespace QssImport
 			this.oleDbSelectCommand1 = new System.Data.OleDb.OleDbCommand();
 			this.oleDbInsertCommand1 = new System.Data.OleDb.OleDbCommand();
 			this.connection = new System.Data.OleDb.OleDbConnection();
-			this.oleDbDataAdapter1 = new System.Data.OleDb.OleDbDataAdapter();
+			this.quaritemsAdapter = new System.Data.OleDb.OleDbDataAdapter();
 			this.oleDbSelectCommand2 = new System.Data.OleDb.OleDbCommand();
 			this.oleDbInsertCommand2 = new System.Data.OleDb.OleDbCommand();
-			this.oleDbDataAdapter2 = new System.Data.OleDb.OleDbDataAdapter();
+			this.quaritempropsAdapter = new System.Data.OleDb.OleDbDataAdapter();
 			// 
 			// oleDbSelectCommand1
 			// 
@@ -86,11 +86,11 @@ namespace QssImport
 				"atabase=False;Jet OLEDB:Don\'t Copy Locale on Compact=False;Jet OLEDB:Compact Wit" +
 				"hout Replica Repair=False;User ID=Admin;Jet OLEDB:Global Bulk Transactions=1";
 			// 
-			// oleDbDataAdapter1
+			// quaritemsAdapter
 			// 
-			this.oleDbDataAdapter1.InsertCommand = this.oleDbInsertCommand1;
-			this.oleDbDataAdapter1.SelectCommand = this.oleDbSelectCommand1;
-			this.oleDbDataAdapter1.TableMappings.AddRange(new System.Data.Common.DataTableMapping[] {
+			this.quaritemsAdapter.InsertCommand = this.oleDbInsertCommand1;
+			this.quaritemsAdapter.SelectCommand = this.oleDbSelectCommand1;
+			this.quaritemsAdapter.TableMappings.AddRange(new System.Data.Common.DataTableMapping[] {
 																										new System.Data.Common.DataTableMapping("Table", "quaritems", new System.Data.Common.DataColumnMapping[] {
 																																																					  new System.Data.Common.DataColumnMapping("itemid", "itemid"),
 																																																					  new System.Data.Common.DataColumnMapping("itempropsid", "itempropsid"),
@@ -148,11 +148,11 @@ namespace QssImport
 			this.oleDbInsertCommand2.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemtopthreatpluginid", System.Data.OleDb.OleDbType.Integer, 0, "itemtopthreatpluginid"));
 			this.oleDbInsertCommand2.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemurlname", System.Data.OleDb.OleDbType.VarWChar, 0, "itemurlname"));
 			// 
-			// oleDbDataAdapter2
+			// quaritempropsAdapter
 			// 
-			this.oleDbDataAdapter2.InsertCommand = this.oleDbInsertCommand2;
-			this.oleDbDataAdapter2.SelectCommand = this.oleDbSelectCommand2;
-			this.oleDbDataAdapter2.TableMappings.AddRange(new System.Data.Common.DataTableMapping[] {
+			this.quaritempropsAdapter.InsertCommand = this.oleDbInsertCommand2;
+			this.quaritempropsAdapter.SelectCommand = this.oleDbSelectCommand2;
+			this.quaritempropsAdapter.TableMappings.AddRange(new System.Data.Common.DataTableMapping[] {
 																										new System.Data.Common.DataTableMapping("Table", "quaritemprops", new System.Data.Common.DataColumnMapping[] {
 																																																						  new System.Data.Common.DataColumnMapping("itemaddrcc", "itemaddrcc"),
 																																																						  new System.Data.Common.DataColumnMapping("itemaddrto", "itemaddrto"),
