@@ -18,7 +18,7 @@ namespace QssImport
 
 		private OleDbConnection conn;
 		private ImportWindow form;
-		private string pathtord;
+		private string rawDataDir;
 				
 
 		//--------------------------------------------------------------------
@@ -30,7 +30,7 @@ namespace QssImport
 			
 			this.form=form;
 			this.conn = conn;
-			pathtord=pathtoRawDir;
+			rawDataDir=pathtoRawDir;
 		}
 
 		public void work()
@@ -74,7 +74,7 @@ namespace QssImport
 					if ( Hash != null)
 					{
 						
-						rawdataPath = pathtord + (string) Hash[MEC.ItemSchema.PROPID_ItemRawDataFile];
+						rawdataPath = rawDataDir + (string) Hash[MEC.ItemSchema.PROPID_ItemRawDataFile];
 						// Write the file, if it exists						
 						try
 						{
@@ -255,14 +255,14 @@ namespace QssImport
 		private object getElement(string colname,DataSet ds)
 		{
 					
-			DataColumn evar  = ds.Tables[0].Columns[colname];
-			if (evar == null)
+			DataColumn column  = ds.Tables[0].Columns[colname];
+			if (column == null)
 			{
 				return null;
 			}
 						
-			int temp = ds.Tables[0].Columns.IndexOf(evar);
-			object retval = ds.Tables[0].Rows[0].ItemArray[temp];
+			int index = ds.Tables[0].Columns.IndexOf(column);
+			object retval = ds.Tables[0].Rows[0].ItemArray[index];
 	
 			if( retval == System.DBNull.Value)
 				return null;

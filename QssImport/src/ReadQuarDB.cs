@@ -8,11 +8,11 @@ namespace QssImport
 	{
 		private System.Data.OleDb.OleDbCommand oleDbSelectCommand1;
 		private System.Data.OleDb.OleDbCommand oleDbInsertCommand1;
-		public System.Data.OleDb.OleDbConnection oleDbConnection1;
-		private System.Data.OleDb.OleDbDataAdapter oleDbDataAdapter1;
+		public System.Data.OleDb.OleDbConnection connection;
+		private System.Data.OleDb.OleDbDataAdapter quaritemsAdapter;
 		private System.Data.OleDb.OleDbCommand oleDbSelectCommand2;
 		private System.Data.OleDb.OleDbCommand oleDbInsertCommand2;
-		private System.Data.OleDb.OleDbDataAdapter oleDbDataAdapter2;
+		private System.Data.OleDb.OleDbDataAdapter quaritempropsAdapter;
 		/// <summary> 
 		/// Required designer variable.
 		/// </summary>
@@ -53,32 +53,32 @@ namespace QssImport
 		{
 			this.oleDbSelectCommand1 = new System.Data.OleDb.OleDbCommand();
 			this.oleDbInsertCommand1 = new System.Data.OleDb.OleDbCommand();
-			this.oleDbConnection1 = new System.Data.OleDb.OleDbConnection();
-			this.oleDbDataAdapter1 = new System.Data.OleDb.OleDbDataAdapter();
+			this.connection = new System.Data.OleDb.OleDbConnection();
+			this.quaritemsAdapter = new System.Data.OleDb.OleDbDataAdapter();
 			this.oleDbSelectCommand2 = new System.Data.OleDb.OleDbCommand();
 			this.oleDbInsertCommand2 = new System.Data.OleDb.OleDbCommand();
-			this.oleDbDataAdapter2 = new System.Data.OleDb.OleDbDataAdapter();
+			this.quaritempropsAdapter = new System.Data.OleDb.OleDbDataAdapter();
 			// 
 			// oleDbSelectCommand1
 			// 
 			this.oleDbSelectCommand1.CommandText = "SELECT itemid, itempropsid, itemrawbagfile, itemrawdataencodetype, itemrawdatafil" +
 				"e FROM quaritems";
-			this.oleDbSelectCommand1.Connection = this.oleDbConnection1;
+			this.oleDbSelectCommand1.Connection = this.connection;
 			// 
 			// oleDbInsertCommand1
 			// 
 			this.oleDbInsertCommand1.CommandText = "INSERT INTO quaritems(itemid, itempropsid, itemrawbagfile, itemrawdataencodetype" +
 				", itemrawdatafile) VALUES (?, ?, ?, ?, ?)";
-			this.oleDbInsertCommand1.Connection = this.oleDbConnection1;
+			this.oleDbInsertCommand1.Connection = this.connection;
 			this.oleDbInsertCommand1.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemid", System.Data.OleDb.OleDbType.VarWChar, 255, "itemid"));
 			this.oleDbInsertCommand1.Parameters.Add(new System.Data.OleDb.OleDbParameter("itempropsid", System.Data.OleDb.OleDbType.VarWChar, 255, "itempropsid"));
 			this.oleDbInsertCommand1.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemrawbagfile", System.Data.OleDb.OleDbType.VarWChar, 255, "itemrawbagfile"));
 			this.oleDbInsertCommand1.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemrawdataencodetype", System.Data.OleDb.OleDbType.Integer, 0, "itemrawdataencodetype"));
 			this.oleDbInsertCommand1.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemrawdatafile", System.Data.OleDb.OleDbType.VarWChar, 255, "itemrawdatafile"));
 			// 
-			// oleDbConnection1
+			// connection
 			// 
-			this.oleDbConnection1.ConnectionString = "Jet OLEDB:Global Partial Bulk Ops=2;Jet OLEDB:Registry Path=;Jet OLEDB:Database" +
+			this.connection.ConnectionString = "Jet OLEDB:Global Partial Bulk Ops=2;Jet OLEDB:Registry Path=;Jet OLEDB:Database" +
 				" Locking Mode=1;Data Source=\"C:\\Documents and Settings\\user\\My Documents\\quarmda" +
 				"t.mdb\";Jet OLEDB:Engine Type=5;Provider=\"Microsoft.Jet.OLEDB.4.0\";Jet OLEDB:System" +
 				" database=;Jet OLEDB:SFP=False;persist security info=False;Extended Properties=" +
@@ -86,11 +86,11 @@ namespace QssImport
 				"atabase=False;Jet OLEDB:Don\'t Copy Locale on Compact=False;Jet OLEDB:Compact Wit" +
 				"hout Replica Repair=False;User ID=Admin;Jet OLEDB:Global Bulk Transactions=1";
 			// 
-			// oleDbDataAdapter1
+			// quaritemsAdapter
 			// 
-			this.oleDbDataAdapter1.InsertCommand = this.oleDbInsertCommand1;
-			this.oleDbDataAdapter1.SelectCommand = this.oleDbSelectCommand1;
-			this.oleDbDataAdapter1.TableMappings.AddRange(new System.Data.Common.DataTableMapping[] {
+			this.quaritemsAdapter.InsertCommand = this.oleDbInsertCommand1;
+			this.quaritemsAdapter.SelectCommand = this.oleDbSelectCommand1;
+			this.quaritemsAdapter.TableMappings.AddRange(new System.Data.Common.DataTableMapping[] {
 																										new System.Data.Common.DataTableMapping("Table", "quaritems", new System.Data.Common.DataColumnMapping[] {
 																																																					  new System.Data.Common.DataColumnMapping("itemid", "itemid"),
 																																																					  new System.Data.Common.DataColumnMapping("itempropsid", "itempropsid"),
@@ -101,12 +101,12 @@ namespace QssImport
 			// oleDbSelectCommand2
 			// 
 			this.oleDbSelectCommand2.CommandText = @"SELECT itemaddrcc, itemaddrto, itemdatabasename, itemdeliverydatepart, itemdeliverytime, itemdeliverytimepart, itemdisplaycc, itemdisplaydstaddr, itemdisplaysrcaddr, itemdisplayto, itemfoldername, itemid, itemidshort, itemmailboxname, itemmultiparttype, itempartcount, itempropsid, itemquarstoretime, itemreceivedbyaddrtype, itemreceivedbyemailaddress, itemreceivedbyname, itemscandirection, itemscanresult, itemsenderaddrtype, itemsenderemailaddress, itemsendername, itemsentrepresentingaddrtype, itemsentrepresentingemailaddress, itemsentrepresentingname, itemservername, itemsourceclassid, itemsourceid, itemsubject, itemsubmitdatepart, itemsubmittime, itemsubmittimepart, itemthreatreport, itemtopthreaterror, itemtopthreatparentpluginid, itemtopthreatpluginid, itemurlname FROM quaritemprops";
-			this.oleDbSelectCommand2.Connection = this.oleDbConnection1;
+			this.oleDbSelectCommand2.Connection = this.connection;
 			// 
 			// oleDbInsertCommand2
 			// 
 			this.oleDbInsertCommand2.CommandText = @"INSERT INTO quaritemprops(itemaddrcc, itemaddrto, itemdatabasename, itemdeliverydatepart, itemdeliverytime, itemdeliverytimepart, itemdisplaycc, itemdisplaydstaddr, itemdisplaysrcaddr, itemdisplayto, itemfoldername, itemid, itemmailboxname, itemmultiparttype, itempartcount, itempropsid, itemquarstoretime, itemreceivedbyaddrtype, itemreceivedbyemailaddress, itemreceivedbyname, itemscandirection, itemscanresult, itemsenderaddrtype, itemsenderemailaddress, itemsendername, itemsentrepresentingaddrtype, itemsentrepresentingemailaddress, itemsentrepresentingname, itemservername, itemsourceclassid, itemsourceid, itemsubject, itemsubmitdatepart, itemsubmittime, itemsubmittimepart, itemthreatreport, itemtopthreaterror, itemtopthreatparentpluginid, itemtopthreatpluginid, itemurlname) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)";
-			this.oleDbInsertCommand2.Connection = this.oleDbConnection1;
+			this.oleDbInsertCommand2.Connection = this.connection;
 			this.oleDbInsertCommand2.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemaddrcc", System.Data.OleDb.OleDbType.VarWChar, 0, "itemaddrcc"));
 			this.oleDbInsertCommand2.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemaddrto", System.Data.OleDb.OleDbType.VarWChar, 0, "itemaddrto"));
 			this.oleDbInsertCommand2.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemdatabasename", System.Data.OleDb.OleDbType.VarWChar, 255, "itemdatabasename"));
@@ -148,11 +148,11 @@ namespace QssImport
 			this.oleDbInsertCommand2.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemtopthreatpluginid", System.Data.OleDb.OleDbType.Integer, 0, "itemtopthreatpluginid"));
 			this.oleDbInsertCommand2.Parameters.Add(new System.Data.OleDb.OleDbParameter("itemurlname", System.Data.OleDb.OleDbType.VarWChar, 0, "itemurlname"));
 			// 
-			// oleDbDataAdapter2
+			// quaritempropsAdapter
 			// 
-			this.oleDbDataAdapter2.InsertCommand = this.oleDbInsertCommand2;
-			this.oleDbDataAdapter2.SelectCommand = this.oleDbSelectCommand2;
-			this.oleDbDataAdapter2.TableMappings.AddRange(new System.Data.Common.DataTableMapping[] {
+			this.quaritempropsAdapter.InsertCommand = this.oleDbInsertCommand2;
+			this.quaritempropsAdapter.SelectCommand = this.oleDbSelectCommand2;
+			this.quaritempropsAdapter.TableMappings.AddRange(new System.Data.Common.DataTableMapping[] {
 																										new System.Data.Common.DataTableMapping("Table", "quaritemprops", new System.Data.Common.DataColumnMapping[] {
 																																																						  new System.Data.Common.DataColumnMapping("itemaddrcc", "itemaddrcc"),
 																																																						  new System.Data.Common.DataColumnMapping("itemaddrto", "itemaddrto"),
