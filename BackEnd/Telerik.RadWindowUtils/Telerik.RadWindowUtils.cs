@@ -171,7 +171,7 @@ namespace Telerik.RadWindowUtils
 			// Swaps the physical folder prefix for the virtual dir; the "+ 1" drops the separator
 			// after the folder. With dirPath "C:\s" and path "C:\s\x.js" the result is dir +
 			// "/x.js".
-			return Telerik.RadWindowUtils.Utility.VerifyTrailingSlash(dir) + path.Substring(dirPath.Length + 1);;
+			return Telerik.RadWindowUtils.Utility.VerifyTrailingSlash(dir) + path.Substring(dirPath.Length + 1);
 		}
     }
 
