@@ -260,7 +260,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 			catch (Exception ex)
 			{
 				m_mcx.logDebugError("getDataSetFromQuery....EXCEPTION " + ex);
-				return QSSRESULT.UNEXPECTED; ;
+				return QSSRESULT.UNEXPECTED;
 			}
 			finally
 			{
@@ -294,7 +294,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 			catch (Exception ex)
 			{
 				m_mcx.logDebugError("getDataSetFromCommand....EXCEPTION " + ex);
-				return QSSRESULT.UNEXPECTED; ;
+				return QSSRESULT.UNEXPECTED;
 			}
 			finally
 			{
@@ -323,7 +323,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 			catch (Exception ex)
 			{
 				m_mcx.logDebugError("getScalarFromCommand....EXCEPTION " + ex);
-				return QSSRESULT.UNEXPECTED; ;
+				return QSSRESULT.UNEXPECTED;
 			}
 			finally
 			{
@@ -353,7 +353,7 @@ namespace SelraNix.ML.QSS.DAL.FB.QuarItems
 			catch (Exception ex)
 			{
 				m_mcx.logDebugError("executeNonQuary....EXCEPTION " + ex);
-				return QSSRESULT.UNEXPECTED; ;
+				return QSSRESULT.UNEXPECTED;
 			}
 			finally
 			{
