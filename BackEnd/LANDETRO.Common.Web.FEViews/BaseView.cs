@@ -97,7 +97,7 @@ namespace LANDETRO.Common.Web.FEViews
 			FEHost FEHostInterlayer = new FEHost(Request.ApplicationPath, AppContextPath + MasterPage, "");			
 			// Parse the current path
 			if(!FEHostInterlayer.ParseRequest())
-				throw new Exception("Failed to parse request");;
+				throw new Exception("Failed to parse request");
 	
 			// This generates a control tree from the Master page ASPX file
 			// Context page will have reference to a form which will be 
