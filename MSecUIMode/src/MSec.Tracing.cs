@@ -266,8 +266,6 @@ namespace MSecUIMode
 				// The first listener's initializeData becomes the shown debug location.
 				this._debuglocation = xNodeList[0].Attributes["initializeData"].Value;
 			}
-
-			xTextReader.Close();
 		}
 
 		private void SetXmlTracingSettings(bool enabled, string source)
@@ -318,9 +316,8 @@ namespace MSecUIMode
 						break;
 				}
 			}
-			// The reader is closed before Save so the file is not held open while it is
+			// The reader was closed once loaded, so the file is not held open while it is
 			// overwritten.
-			xTextReader.Close();
 			xDocument.Save(source);
 		}
 
@@ -371,10 +368,8 @@ namespace MSecUIMode
 		private void SetDwordRegistryEntry(string key, string rValue, int val)
 		{
 			RegistryKey rk = Registry.LocalMachine;
-			RegistryKey sk1;
 			// Made when missing, as reading took a missing key for 0.
-			sk1 = rk.CreateSubKey(key);
-			using (sk1)
+			using (RegistryKey sk1 = rk.CreateSubKey(key))
 				sk1.SetValue(rValue, val);
 		}
 		#endregion

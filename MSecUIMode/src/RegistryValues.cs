@@ -114,16 +114,11 @@ namespace MSecUIMode
 				path=path+rKey+"\\";
 			// Opened writable, so this needs rights to modify HKEY_LOCAL_MACHINE.
 			RegistryKey writer2 = writer.OpenSubKey(path,true);
+			// A failure of SetValue, like a missing key (null writer2), goes to
+			// WriteRegistryEntries, which then returns false.
 			try
 			{
 				writer2.SetValue(rValueName,rValue);
-			}
-			catch(Exception exc)
-			{
-				// A failure of SetValue, like a missing key (null writer2), goes to
-				// WriteRegistryEntries, which then returns false.
-				string msg = exc.Message;
-				throw;
 			}
 			finally
 			{

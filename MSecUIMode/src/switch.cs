@@ -115,9 +115,8 @@ namespace MSecUIMode
 					plugInNode.SetAttribute("Enabled", pEnabled.ToString().ToLower());
 				}
 
-				// The reader is closed (once loaded) before Save, since the save writes to the
+				// The reader was closed once loaded, before Save, since the save writes to the
 				// same file.
-				objReader.Close();
 				objDoc.Save(selranixfolder + "Data\\asettings.xml");
 
 				return true;
@@ -287,7 +286,6 @@ namespace MSecUIMode
 					authorizeNodes = objDoc.SelectNodes(quarxpath);
 				}
 
-				objReader.Close();
 				objDoc.Save(selranixfolder + "WwwConf\\web.config");
 
 				// A failed RSS write fails the whole call; exc carries its failure.
@@ -351,7 +349,6 @@ namespace MSecUIMode
 					authorizeNode.AppendChild(catchAllNode);
 				}
 
-				objReader.Close();
 				objDoc.Save(selranixfolder + "MailSecurity\\WwwRss\\web.config");
 
 				return true;
